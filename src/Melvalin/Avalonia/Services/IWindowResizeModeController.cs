@@ -1,0 +1,9 @@
+namespace Melvalin.Avalonia.Services;
+
+/// <summary>
+/// Turns window resizing on or off.
+/// </summary>
+interface IWindowResizeModeController
+{
+    void SetEnabled(bool enabled);
+}
