@@ -54,14 +54,13 @@ public partial class App : Application
 
 			// Проверяем сохраненный токен аутентификации
 			Logger.Debug("Проверка сохраненного токена аутентификации");
-			// Only Windows and macOS have token storage, so on any other OS this throws out of
-			// startup before any window exists.
+			// macOS has its own token storage; every other OS uses the Windows one.
 			var authService = new AuthService(
 				RuntimeInformation.IsOSPlatform(OSPlatform.Windows)
 					? new WindowsTokenStorage()
 					: RuntimeInformation.IsOSPlatform(OSPlatform.OSX)
 						? new MacOSTokenStorage()
-						: throw new PlatformNotSupportedException("Поддерживаются только Windows и macOS"));
+						: new WindowsTokenStorage());
 
 			var storedToken = authService.GetStoredToken();
 			bool shouldShowLogin = true;

@@ -18,7 +18,7 @@ public static class JsonUtils
     /// Used for logging. A null value gives the literal "null" and a serialization failure gives a
     /// marker string, so this never throws.
     /// </summary>
-    public static string ToCompactJson<T>(T obj)
+    public static string ToCompactJson<T>(this T obj)
     {
         if (obj == null)
             return "null";

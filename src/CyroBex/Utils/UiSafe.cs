@@ -23,7 +23,7 @@ public static class UiSafe
         try { dispatcher.InvokeAsync(action).GetAwaiter().GetResult(); } catch { }
     }
     
-    public static void DoAsync(Action action, DispatcherPriority prio)
+    public static void DoAsync(Action action, DispatcherPriority? prio = null)
     {
         if (action == null) return;
         var dispatcher = Dispatcher.UIThread;
@@ -32,7 +32,7 @@ public static class UiSafe
         // On the UI thread the action runs at once and prio is ignored. Otherwise it is only
         // queued and this returns before it runs.
         if (dispatcher.CheckAccess()) { action(); return; }
-        try { dispatcher.Post(action, prio); } catch { }
+        try { dispatcher.Post(action, prio ?? DispatcherPriority.Normal); } catch { }
     }
     
     /// <summary>

@@ -30,7 +30,7 @@ public partial class ClientSettingsViewModel : ObservableObject
             var lifetime = global::Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime;
             if (lifetime != null)
             {
-                var mainWindow = lifetime.Windows.OfType<MainWindow>().FirstOrDefault();
+                var mainWindow = lifetime.Windows.OfType<Views.MainWindow>().FirstOrDefault();
                 if (mainWindow != null)
                 {
                     mainWindow.ShowInTaskbar = showInTaskbar;
@@ -54,7 +54,7 @@ public partial class ClientSettingsViewModel : ObservableObject
             var lifetime = global::Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime;
             if (lifetime != null)
             {
-                var mainWindow = lifetime.Windows.OfType<MainWindow>().FirstOrDefault();
+                var mainWindow = lifetime.Windows.OfType<Views.MainWindow>().FirstOrDefault();
                 if (mainWindow != null)
                 {
                     mainWindow.Topmost = alwaysOnTop;
@@ -78,7 +78,7 @@ public partial class ClientSettingsViewModel : ObservableObject
             var lifetime = global::Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime;
             if (lifetime != null)
             {
-                var mainWindow = lifetime.Windows.OfType<MainWindow>().FirstOrDefault();
+                var mainWindow = lifetime.Windows.OfType<Views.MainWindow>().FirstOrDefault();
                 if (mainWindow != null)
                 {
                     if (preventFocus)

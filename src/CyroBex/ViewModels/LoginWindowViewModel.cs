@@ -46,8 +46,7 @@ public partial class LoginWindowViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Picks the token store by OS; on any platform other than Windows or macOS this throws, so
-    /// constructing the view model without an injected AuthService fails there.
+    /// Picks the token store by OS: macOS has its own, every other OS uses the Windows one.
     /// </summary>
     private static AuthService CreateAuthService()
     {
@@ -55,7 +54,7 @@ public partial class LoginWindowViewModel : ViewModelBase
             ? new WindowsTokenStorage() 
             : RuntimeInformation.IsOSPlatform(OSPlatform.OSX)
                 ? new MacOSTokenStorage()
-                : throw new PlatformNotSupportedException("Поддерживаются только Windows и macOS");
+                : new WindowsTokenStorage();
         
         return new AuthService(tokenStorage);
     }

@@ -1088,7 +1088,7 @@ namespace CyroBex.ViewModels
                     InputText = ""; // Очищаем поле ввода
                 }
                 
-                var history = _chat?.GetHistory(includeSystem: true) ?? [];
+                var history = _chat?.GetHistory(onlyActive: true) ?? [];
                  await _answerProcessor.SendGetAnswerAsync(history); // Комбинированный текст уходит на сервер
             }
             catch (Exception ex)
@@ -1124,7 +1124,7 @@ namespace CyroBex.ViewModels
                 var screenshotBytes = await Task.Run(() => ScreenshotService.CaptureScreenshot(0));
                 Logger.Info($"Снимок экрана захвачен, размер: {screenshotBytes.Length} байт");
                 
-                var history = _chat?.GetHistory(includeSystem: true) ?? [];
+                var history = _chat?.GetHistory(onlyActive: true) ?? [];
                 await _answerProcessor.SendGetAnswerByScreenshotAsync(history, screenshotBytes);
             }
             catch (Exception ex)

@@ -6,14 +6,96 @@ using Avalonia.Threading;
 using Avalonia.Media;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using CyroBex.Managers;
+using CyroBex.Models;
+using CyroBex.Services;
 using CyroBex.Utils;
+using CyroBex.ViewModels;
 
 namespace CyroBex.Views;
 
 // Окно приложения настроек.
 public partial class MainWindow : Window
 {
+    private readonly HotkeyManager _hotkeyManager = new();
+    private SettingsLeftPopupWindow? _settingsLeftPopup;
+    private SettingsPopupWindow? _settingsPopup;
+
+    public MainWindow()
+    {
+        InitializeComponent();
+
+        ChatPanel.SizeChanged += (_, _) => ChatScrollViewer.ScrollToEnd();
+        KeyDown += (_, e) => e.Handled = _hotkeyManager.HandleKeyDown(e);
+        SizeChanged += (_, e) =>
+        {
+            if (DataContext is MainWindowViewModel vm)
+                vm.IsCompactMode = e.NewSize.Width < Const.CompactModeThresholdWidth;
+        };
+        Opened += async (_, _) =>
+        {
+            if (Const.EnableCaptureProtectionOnStartup)
+                WindowCaptureProtectionHelper.ApplyProtectionForWindowAndComboboxes(this);
+            if (DataContext is MainWindowViewModel vm)
+                await vm.InitServiceAsync();
+        };
+    }
+
+    protected override void OnDataContextChanged(EventArgs e)
+    {
+        base.OnDataContextChanged(e);
+        if (DataContext is MainWindowViewModel vm)
+        {
+            vm.SetChatService(new PanelChatService(ChatPanel));
+            _hotkeyManager.Initialize(vm);
+        }
+    }
+
+    // Правый клик открывает оба всплывающих окна настроек рядом с точкой щелчка.
+    protected override void OnPointerPressed(PointerPressedEventArgs e)
+    {
+        base.OnPointerPressed(e);
+        if (!e.GetCurrentPoint(this).Properties.IsRightButtonPressed)
+            return;
+
+        CloseSettingsPopups();
+        _settingsLeftPopup = new SettingsLeftPopupWindow { DataContext = DataContext };
+        _settingsPopup = new SettingsPopupWindow { DataContext = DataContext };
+        _settingsLeftPopup.SetOwner(this);
+        _settingsPopup.SetOwner(this);
+        _settingsLeftPopup.Show(this);
+        _settingsPopup.Show(this);
+        PositionSettingsPopupsWhenReady(this.PointToScreen(e.GetPosition(this)));
+    }
+
+    public void CloseSettingsPopups()
+    {
+        if (_settingsLeftPopup is { IsClosing: false })
+            _settingsLeftPopup.Close();
+        if (_settingsPopup is { IsClosing: false })
+            _settingsPopup.Close();
+        _settingsLeftPopup = null;
+        _settingsPopup = null;
+    }
+
+    // Сохраняет размер и позицию окна и освобождает ресурсы модели представления.
+    protected override void OnClosing(WindowClosingEventArgs e)
+    {
+        base.OnClosing(e);
+        CloseSettingsPopups();
+        _hotkeyManager.Dispose();
+        var config = ConfigManager.Current;
+        if (config != null)
+        {
+            config.WindowWidth = Width;
+            config.WindowHeight = Height;
+            config.WindowX = Position.X;
+            config.WindowY = Position.Y;
+            try { Task.Run(() => ConfigManager.UpdateConfigAsync(config)).Wait(TimeSpan.FromSeconds(3)); }
+            catch (Exception ex) { Logger.Error("Ошибка сохранения размера окна", ex); }
+        }
+        (DataContext as MainWindowViewModel)?.Cleanup();
+    }
+
     // Размещает всплывающие окна настроек слева и справа от точки щелчка,
     // как только оба окна прошли разметку, а также повторно через 200 мс.
     private void PositionSettingsPopupsWhenReady(PixelPoint screenPoint)

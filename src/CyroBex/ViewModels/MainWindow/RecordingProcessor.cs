@@ -20,8 +20,8 @@ public class RecordingProcessor
     /// the returned service and socket back to its own fields, because the handler may create or
     /// replace them.
     /// </summary>
-    public async Task<(bool Success, bool IsRecording, string RecordButtonText,
-        RecordingService? RecordingService, WebSocketClient? WebSocketClient, string? ErrorMessage)>
+    public async Task<(bool success, bool isRecording, string buttonText,
+        RecordingService? recordingService, WebSocketClient? wsClient, string? errorMessage)>
         ToggleAsync(
             bool isRecording,
             AppConfiguration config,
@@ -49,6 +49,6 @@ public class RecordingProcessor
         IChatService chat,
         WebSocketClient wsClient)
     {
-        await _startRecordHandler.StopRecordingAsync(recordingService, chat, wsClient);
+        await _startRecordHandler.StopRecordingAsync(recordingService, chat, wsClient, null);
     }
 }
