@@ -8,7 +8,7 @@ namespace CyroBex.Services;
 /// <summary>
 /// Сервис для создания снимков экрана
 /// </summary>
-public class ScreenshotService
+public partial class ScreenshotService
 {
     /// <summary>
     /// Создаёт снимок основного экрана
@@ -70,7 +70,4 @@ public class ScreenshotService
         // source URI.
         return $"data:image/png;base64,{base64}";
     }
-    
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
-    private static extern int GetSystemMetrics(int nIndex);
 }
