@@ -9,7 +9,7 @@ server="$here/server"
 data="${STUB_DATA_DIR:-$server/data}"
 log="$data/server.log"
 pidfile="$data/server.pid"
-probe="https://api.velbedex.example/api/updates/0"
+probe="https://api.velbedex.example:${STUB_PORT:-443}/api/updates/0"
 
 bash "$here/setup.sh"
 mkdir -p "$data"
@@ -17,6 +17,11 @@ mkdir -p "$data"
 if [ -s "$pidfile" ] && kill -0 "$(cat "$pidfile")" 2>/dev/null && curl -sf -o /dev/null "$probe"; then
 	echo "start-server.sh: already running, PID $(cat "$pidfile"), log $log"
 	exit 0
+fi
+
+if curl -s -o /dev/null "$probe"; then
+	echo "start-server.sh: another server already answers at $probe (port ${STUB_PORT:-443}); stop it first" >&2
+	exit 1
 fi
 
 dotnet build "$server/StubServer.csproj" -nologo -v q -c Debug >"$data/build.log" 2>&1 \
@@ -30,14 +35,14 @@ STUB_HOME="$server" STUB_DATA_DIR="$data" setsid nohup dotnet "$data/bin/StubSer
 echo $! > "$pidfile"
 
 for _ in $(seq 1 120); do
-	if curl -sf -o /dev/null "$probe"; then
-		echo "start-server.sh: stand-in server running, PID $(cat "$pidfile"), log $log"
-		exit 0
-	fi
 	if ! kill -0 "$(cat "$pidfile")" 2>/dev/null; then
 		echo "start-server.sh: server exited, see $log" >&2
 		cat "$log" >&2
 		exit 1
+	fi
+	if curl -sf -o /dev/null "$probe"; then
+		echo "start-server.sh: stand-in server running, PID $(cat "$pidfile"), log $log"
+		exit 0
 	fi
 	sleep 0.5
 done
