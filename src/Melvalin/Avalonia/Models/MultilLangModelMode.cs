@@ -10,6 +10,9 @@ namespace Melvalin.Avalonia.Models
     {
         BY_SILENCE,
         BY_PERIOD,
-        MANUAL
+        MANUAL,
+        MANUAL_ONE_TIME_ONLY,
+        LLM_CAPTION,
+        TEXT_ONLY
     }
 }

@@ -6,5 +6,5 @@ namespace Melvalin.Avalonia.Models
     /// Persisted as text names, so renaming invalidates stored settings.
     /// </summary>
     [JsonConverter(typeof(JsonStringEnumConverter))]
-    enum RecognizedTranslationMode { AUTO, AUTO_AND_BUTTON, BUTTON_ONLY }
+    enum RecognizedTranslationMode { AUTO, AUTO_AND_BUTTON, BUTTON_ONLY, MANUAL, ONLY_TRANSLATION }
 }

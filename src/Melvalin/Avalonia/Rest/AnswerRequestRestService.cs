@@ -148,7 +148,7 @@ internal sealed class AnswerRequestRestService : IAnswerService, IDisposable {
         Action<string, string> onPartialUpdate, CancellationToken cancellationToken = default) {
         // Only typed questions go straight to OpenAI or OpenRouter. Screenshots, code review and
         // ServerApi mode always go through the answer server, even with a custom key.
-        if (!screenShot && !reviewCode && AppState.RuntimeConfig.UseCustomApiKey && AppState.RuntimeConfig.CustomApiExecutionMode != CustomApiExecutionMode.ServerApi) {
+        if (!screenShot && !reviewCode && AppState.RuntimeConfig.UseCustomApiKey && AppState.RuntimeConfig.CustomApiExecutionMode != CustomApiExecutionMode.ViaServer) {
             await StreamAnswerWithDirectClient(jsonPayload, onPartialUpdate, cancellationToken).ConfigureAwait(false);
             return;
         }

@@ -5,7 +5,6 @@ using System.Text;
 using System.Text.Json;
 
 using Melvalin.Avalonia.Models;
-using Melvalin.Avalonia.ViewModels;
 
 // Регистрирует отдельную горячую клавишу для каждой модели ИИ.
 internal static class AiModelHotkeyActions

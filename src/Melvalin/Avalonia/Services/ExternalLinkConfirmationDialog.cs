@@ -108,7 +108,7 @@ namespace Melvalin.Avalonia.Services
                 CanResize = false,
                 ShowInTaskbar = false,
                 Topmost = true,
-                SystemDecorations = SystemDecorations.None,
+                WindowDecorations = WindowDecorations.None,
                 WindowStartupLocation = owner == null ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner,
                 Background = ApplicationThemeService.CreateBrush(palette.WindowBackground),
                 Content = new Border

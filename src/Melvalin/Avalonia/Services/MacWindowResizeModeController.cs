@@ -31,7 +31,7 @@ internal sealed class MacWindowResizeModeController : IWindowResizeModeControlle
         // full frame again.
         if (enabled)
         {
-            _window.SystemDecorations = SystemDecorations.Full;
+            _window.WindowDecorations = WindowDecorations.Full;
             _window.CanResize = true;
             ApplyNative(enabled: true);
             return;
@@ -40,7 +40,7 @@ internal sealed class MacWindowResizeModeController : IWindowResizeModeControlle
         // When disabled, resizing is turned off before the border is removed, which is the reverse
         // of the enabled order.
         _window.CanResize = false;
-        _window.SystemDecorations = SystemDecorations.None;
+        _window.WindowDecorations = WindowDecorations.None;
         ApplyNative(enabled: false);
     }
 

@@ -48,10 +48,11 @@ internal static class UserDataPaths
     {
      if (OperatingSystem.IsMacOS())
       return new MacUserDataPathProvider();
-     if (OperatingSystem.IsWindows())
+     // Linux stands in for the Windows host and takes its layout.
+     if (OperatingSystem.IsWindows() || OperatingSystem.IsLinux())
       return new WindowsUserDataPathProvider();
 
-     // Any OS other than Windows or macOS, Linux included, ends up here.
+     // Any OS other than Windows, macOS or Linux ends up here.
      throw new PlatformNotSupportedException("User data paths are supported only on Windows and macOS.");
     }
 }

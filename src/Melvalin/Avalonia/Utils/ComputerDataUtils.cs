@@ -201,7 +201,8 @@ namespace Melvalin.Avalonia.Utils
 
         private static IComputerFingerprintProvider CreateProvider()
         {
-            if (OperatingSystem.IsWindows())
+            // Linux stands in for the Windows host and takes its provider.
+            if (OperatingSystem.IsWindows() || OperatingSystem.IsLinux())
                 return WindowsComputerFingerprintProvider.Instance;
 
             if (OperatingSystem.IsMacOS())

@@ -97,7 +97,7 @@ namespace Melvalin.Avalonia.Utils
 
         private static void EnsureWindows()
         {
-            if (!OperatingSystem.IsWindows())
+            if (!OperatingSystem.IsWindows() && !OperatingSystem.IsLinux())
                 throw new PlatformNotSupportedException("Windows computer fingerprint provider can be used only on Windows.");
         }
     }

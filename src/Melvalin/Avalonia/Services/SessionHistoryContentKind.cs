@@ -1,0 +1,7 @@
+namespace Melvalin.Avalonia.Services;
+
+internal enum SessionHistoryContentKind
+{
+    Markdown,
+    Code
+}
