@@ -1,6 +1,7 @@
 // Local stand-in for the servers that can't be had here (a stub, not the real service):
 // it answers, over TLS on 127.0.0.1:443, the REST calls and WebSockets that src/CyroBex makes to
-// api.voicehub.example, api.velbedex.example and api.velbedex.ru, in the shapes the client parses.
+// api.voicehub.example, api.velbedex.example and api.velbedex.ru, in the shapes the client parses;
+// Melvalin.cs adds what src/Melvalin calls on api.melvalin.com / api1.melvalin.com.
 // stubs/setup.sh points those hosts at this machine and makes the certificate; stubs/start-server.sh
 // runs setup and this program. Sign-in reads stubs/server/users.json; user config and prompts are
 // stored in data/state.json; balance is zero until a test sets it through POST /stub/balance;
@@ -35,9 +36,10 @@ app.MapPost("/api/auth/login", (LoginBody body, HttpResponse res) =>
 	if (user == null)
 		return Results.Json(new { message = "Неверный email или пароль" }, statusCode: 401);
 	var exp = DateTimeOffset.UtcNow.AddDays(7);
-	res.Cookies.Append("JWT", Jwt.Issue(user.UserId, user.Email, exp),
-		new CookieOptions { HttpOnly = true, Secure = true, Path = "/", Expires = exp });
-	return Results.Json(new { userId = user.UserId, email = user.Email });
+	var token = Jwt.Issue(user.UserId, user.Email, exp);
+	res.Cookies.Append("JWT", token, new CookieOptions { HttpOnly = true, Secure = true, Path = "/", Expires = exp });
+	// CyroBex reads the cookie, Melvalin reads success and token from the body.
+	return Results.Json(new { success = true, userId = user.UserId, email = user.Email, token });
 });
 app.MapPost("/api/auth/logout", (HttpResponse res) =>
 {
@@ -107,6 +109,8 @@ app.Map("/answer", async ctx =>
 	await Answers.RunAsync(ws, ctx.Request.Query["userId"].ToString(), answers, ctx.RequestAborted);
 });
 
+app.MapMelvalin(store);
+
 // --- stand-in only: for tests ---
 // Sets the balance of the user named by email (the first user when omitted).
 app.MapPost("/stub/balance", (StubBalanceBody body) =>
@@ -149,6 +153,8 @@ class State
 	public Dictionary<string, JsonObject> Configs { get; set; } = new();
 	public Dictionary<string, List<PromptItem>> Prompts { get; set; } = new();
 	public long NextPromptId { get; set; } = 1;
+	public List<UserEntry> RegisteredUsers { get; set; } = new();
+	public Dictionary<string, string> Telegram { get; set; } = new();
 }
 
 static class Stub
@@ -258,11 +264,49 @@ class Store
 			: new State();
 	}
 
-	List<UserEntry> Users() =>
-		JsonSerializer.Deserialize<List<UserEntry>>(File.ReadAllText(Path.Combine(_home, "users.json")), Stub.Json) ?? new();
+	/// <summary>The accounts of users.json, then those registered through the stand-in.</summary>
+	public List<UserEntry> Users()
+	{
+		var users = JsonSerializer.Deserialize<List<UserEntry>>(File.ReadAllText(Path.Combine(_home, "users.json")), Stub.Json) ?? new();
+		lock (_gate) users.AddRange(_state.RegisteredUsers);
+		return users;
+	}
+
+	public UserEntry? FindByEmail(string? email) =>
+		Users().FirstOrDefault(u => string.Equals(u.Email, email?.Trim(), StringComparison.OrdinalIgnoreCase));
+
+	/// <summary>Adds an account with the next free numeric id; null when the email is taken.</summary>
+	public UserEntry? Register(string email, string password)
+	{
+		var users = Users();
+		lock (_gate)
+		{
+			if (users.Any(u => string.Equals(u.Email, email, StringComparison.OrdinalIgnoreCase))) return null;
+			var id = users.Select(u => long.TryParse(u.UserId, out var n) ? n : 0).DefaultIfEmpty(0).Max() + 1;
+			var user = new UserEntry(id.ToString(), email, password, null);
+			_state.RegisteredUsers.Add(user);
+			Save();
+			return user;
+		}
+	}
+
+	public string GetTelegram(string userId)
+	{
+		lock (_gate) return _state.Telegram.GetValueOrDefault(userId, "");
+	}
+
+	public void SetTelegram(string userId, string? telegram)
+	{
+		lock (_gate)
+		{
+			if (string.IsNullOrEmpty(telegram)) _state.Telegram.Remove(userId);
+			else _state.Telegram[userId] = telegram;
+			Save();
+		}
+	}
 
 	public UserEntry? FindUser(string? email, string? password) =>
-		Users().FirstOrDefault(u => string.Equals(u.Email, email?.Trim(), StringComparison.OrdinalIgnoreCase) && u.Password == password);
+		FindByEmail(email) is { } user && user.Password == password ? user : null;
 
 	public BalanceItem GetBalance(string userId)
 	{
@@ -275,9 +319,7 @@ class Store
 
 	public BalanceItem? SetBalance(StubBalanceBody body)
 	{
-		var users = Users();
-		var user = body.Email == null ? users.FirstOrDefault()
-			: users.FirstOrDefault(u => string.Equals(u.Email, body.Email, StringComparison.OrdinalIgnoreCase));
+		var user = body.Email == null ? Users().FirstOrDefault() : FindByEmail(body.Email);
 		if (user == null) return null;
 		lock (_gate)
 		{
@@ -401,8 +443,10 @@ class Store
 /// <summary>
 /// Speech-recognition socket. After the CONFIG handshake each binary PCM chunk (16 kHz, 16-bit mono)
 /// counts towards the current phrase: [START_RECOGNIZE] opens it, a PARTIAL goes out every half second
-/// of audio, and after two seconds FINAL_RECOGNIZE and FINISH_RECOGNIZE close it and its seconds are
-/// taken off the voice balance. With a zero voice balance the audio is refused with [BALANCE_ZERO].
+/// of audio, and after two seconds (or on Melvalin's FINISH_MANUAL_RECOGNIZE) FINAL_RECOGNIZE and
+/// FINISH_RECOGNIZE close it and its seconds are taken off the voice balance. With a zero voice
+/// balance the audio is refused with [BALANCE_ZERO] (CyroBex's {"type":"CONFIG"} handshake) or
+/// [ZERO_BALANCE] (Melvalin's {"requestType":"CONFIG"}).
 /// </summary>
 static class Stt
 {
@@ -412,21 +456,28 @@ static class Stt
 	public static async Task RunAsync(WebSocket ws, string userId, Store store, CancellationToken ct)
 	{
 		var first = await Stub.ReceiveAsync(ws, ct);
-		if (first is not { Type: WebSocketMessageType.Text } hello || !IsConfig(hello.Data))
+		var kind = first is { Type: WebSocketMessageType.Text } hello ? RequestOf(hello.Data) : null;
+		if (kind is not ("CONFIG" or "0"))
 		{
 			await ws.CloseAsync(WebSocketCloseStatus.PolicyViolation, "CONFIG expected", ct);
 			return;
 		}
+		var zeroBalance = kind == "CONFIG" && IsCyroBex(first!.Value.Data) ? "[BALANCE_ZERO]" : "[ZERO_BALANCE]";
 		await Stub.SendTextAsync(ws, "HANDSHAKE_SUCCESS", ct);
 
 		long phrase = 0, partials = 0;
 		var zeroSent = false;
 		while (await Stub.ReceiveAsync(ws, ct) is { } msg)
 		{
-			if (msg.Type != WebSocketMessageType.Binary) continue;
+			if (msg.Type == WebSocketMessageType.Text)
+			{
+				// FINISH_MANUAL_RECOGNIZE: the user ends the phrase by hand.
+				if (RequestOf(msg.Data) is "FINISH_MANUAL_RECOGNIZE" or "1" && phrase > 0) await EndPhrase();
+				continue;
+			}
 			if (store.GetBalance(userId).VoiceBalance <= 0)
 			{
-				if (!zeroSent) await Stub.SendTextAsync(ws, "[BALANCE_ZERO]", ct);
+				if (!zeroSent) await Stub.SendTextAsync(ws, zeroBalance, ct);
 				zeroSent = true;
 				continue;
 			}
@@ -434,10 +485,7 @@ static class Stt
 			phrase += msg.Data.Length;
 			if (phrase >= PhraseBytes)
 			{
-				await Stub.SendTextAsync(ws, $"type=FINAL_RECOGNIZE, alternatives=[{Describe(phrase)}]", ct);
-				await Stub.SendTextAsync(ws, "type=FINISH_RECOGNIZE, alternatives=[]", ct);
-				store.ChargeVoice(userId, (phrase + BytesPerSecond - 1) / BytesPerSecond);
-				phrase = partials = 0;
+				await EndPhrase();
 			}
 			else if (phrase / (BytesPerSecond / 2) > partials)
 			{
@@ -446,13 +494,35 @@ static class Stt
 			}
 		}
 		if (phrase > 0) store.ChargeVoice(userId, (phrase + BytesPerSecond - 1) / BytesPerSecond);
+
+		async Task EndPhrase()
+		{
+			await Stub.SendTextAsync(ws, $"type=FINAL_RECOGNIZE, alternatives=[{Describe(phrase)}]", ct);
+			await Stub.SendTextAsync(ws, "type=FINISH_RECOGNIZE, alternatives=[]", ct);
+			store.ChargeVoice(userId, (phrase + BytesPerSecond - 1) / BytesPerSecond);
+			phrase = partials = 0;
+		}
 	}
 
-	static bool IsConfig(byte[] data)
+	/// <summary>The request kind of a text frame: "type" (CyroBex) or "requestType" (Melvalin, name or number).</summary>
+	static string? RequestOf(byte[] data)
 	{
 		try
 		{
-			return (string?)JsonNode.Parse(data)?["type"] == "CONFIG";
+			var node = JsonNode.Parse(data);
+			return (node?["type"] ?? node?["requestType"])?.ToString();
+		}
+		catch (JsonException)
+		{
+			return null;
+		}
+	}
+
+	static bool IsCyroBex(byte[] data)
+	{
+		try
+		{
+			return JsonNode.Parse(data)?["type"] != null;
 		}
 		catch (JsonException)
 		{

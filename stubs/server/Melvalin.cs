@@ -1,0 +1,158 @@
+// Local stand-in (part of stubs/server): the REST calls src/Melvalin makes to its servers
+// (api.melvalin.com, api1.melvalin.com). Accounts are those of users.json plus any registered here;
+// billing answers from the same balances as CyroBex (zero until POST /stub/balance); answers are
+// streamed UTF-8 text computed from the question received. Login, updates and the /stt socket are
+// shared with CyroBex in Program.cs.
+using System.Collections.Concurrent;
+using System.Text.Json.Nodes;
+
+static class MelvalinEndpoints
+{
+	static readonly ConcurrentDictionary<string, DateTime> SessionStarts = new();
+	static readonly ConcurrentDictionary<string, long> LastSessionSeconds = new();
+
+	public static void MapMelvalin(this WebApplication app, Store store)
+	{
+		// --- auth ---
+		app.MapPost("/api/auth/register", (RegisterBody body) =>
+		{
+			if (string.IsNullOrWhiteSpace(body.Email) || string.IsNullOrEmpty(body.Password))
+				return Results.Json(new { success = false, message = "Укажите email и пароль" }, statusCode: 400);
+			if (body.Password != body.ConfirmPassword)
+				return Results.Json(new { success = false, message = "Пароли не совпадают" }, statusCode: 400);
+			if (store.Register(body.Email.Trim(), body.Password) is not { } user)
+				return Results.Json(new { success = false, message = "Пользователь с таким email уже существует" }, statusCode: 409);
+			var token = Jwt.Issue(user.UserId, user.Email, DateTimeOffset.UtcNow.AddDays(7));
+			return Results.Json(new { success = true, message = "", email = user.Email, userId = user.UserId, token });
+		});
+		app.MapPost("/api/auth/forgot-password", (EmailBody body) =>
+			store.FindByEmail(body.Email) is { } user
+				? Results.Json(new { success = true, message = $"Письмо для восстановления пароля отправлено на {user.Email}" })
+				: Results.Json(new { success = false, message = "Пользователь с таким email не найден" }, statusCode: 404));
+		app.MapPost("/user/exist", (ExistBody body) => Results.Json(new
+		{
+			exist = store.Users().Any(u => u.UserId == body.UserId
+				|| string.Equals(u.Email, body.Email?.Trim(), StringComparison.OrdinalIgnoreCase))
+		}));
+		app.MapGet("/user/{userId}/uiUserId", (string userId) =>
+			store.Users().Any(u => u.UserId == userId) ? Results.Json(userId) : Results.NotFound());
+
+		// --- billing: unpaid unless a test set a balance ---
+		app.MapGet("/billing/balances3", (string userId) =>
+		{
+			var seconds = store.GetBalance(userId).VoiceBalance.ToString();
+			// SttModel RU, MULTI_LANG, MULTI_LANG_STREAM as the client's enum numbers.
+			return Results.Json(new { balances = new[] { 0, 1, 2 }.Select(m => new { sttModel = m, balance = seconds }) });
+		});
+		app.MapGet("/billing/shot_balance", (string userId) => Results.Text(store.GetBalance(userId).Shots.ToString()));
+		app.MapGet("/billing/subscriptions", (string userId) => Results.Json(Array.Empty<object>()));
+		app.MapPost("/billing/session/start", (string userId) =>
+		{
+			if (store.GetBalance(userId).VoiceBalance <= 0)
+				return Results.Json(new { message = "Баланс равен 0" }, statusCode: 402);
+			SessionStarts[userId] = DateTime.UtcNow;
+			return Results.Ok();
+		});
+		app.MapPost("/billing/session/end", (string userId) =>
+		{
+			if (SessionStarts.TryRemove(userId, out var started))
+				LastSessionSeconds[userId] = (long)(DateTime.UtcNow - started).TotalSeconds;
+			return Results.Ok();
+		});
+		app.MapGet("/billing/last_history", (string userId) =>
+		{
+			var seconds = LastSessionSeconds.GetValueOrDefault(userId);
+			return Results.Json(new { actualSeconds = seconds, billingSeconds = seconds });
+		});
+
+		// --- settings and plain data ---
+		// The client's own fallback values (ServerConfig.CreateFallback and initialisers).
+		app.MapGet("/api/server-config", () => Results.Json(new
+		{
+			historySize = 10, multiLangHistorySize = 10, screenShotHistorySize = 10, multiLangScreenShotHistorySize = 10,
+			retryHistorySize = 11, maxTemplateLength = 200, throttleWPF = 50, throttleBrowser = 50, throttleRichText = 50,
+			questionInputMaxLength = 100, showSessionDurationInfo = false, showProblemReportButton = false
+		}));
+		app.MapGet("/api/telegram/get", (string userId) =>
+		{
+			var telegram = store.GetTelegram(userId);
+			// No bot here to confirm the link, so a stored link counts as approved.
+			return Results.Json(new { telegram, approved = telegram.Length > 0 });
+		});
+		app.MapPost("/api/telegram/connect", (TelegramBody body) =>
+		{
+			if (string.IsNullOrWhiteSpace(body.UserId) || string.IsNullOrWhiteSpace(body.Telegram)) return Results.Json(false);
+			store.SetTelegram(body.UserId, body.Telegram.Trim());
+			return Results.Json(true);
+		});
+		app.MapPost("/api/telegram/disconnect", (TelegramBody body) =>
+		{
+			if (string.IsNullOrWhiteSpace(body.UserId)) return Results.Json(false);
+			store.SetTelegram(body.UserId, null);
+			return Results.Json(true);
+		});
+		app.MapPost("/api/client-error", async (HttpRequest req, ILogger<Store> log) =>
+		{
+			log.LogWarning("client error: {Body}", await new StreamReader(req.Body).ReadToEndAsync());
+			return Results.Ok();
+		});
+
+		// --- answers: streamed text ---
+		app.MapPost("/getAnswerStream2", async (HttpRequest req, HttpResponse res) =>
+		{
+			var body = await JsonNode.ParseAsync(req.Body);
+			await StreamAsync(res, Reply(body, null));
+		});
+		app.MapPost("/getAnswerStreamByClipboardText", async (HttpRequest req, HttpResponse res) =>
+		{
+			var body = await JsonNode.ParseAsync(req.Body);
+			await StreamAsync(res, Reply(body, null));
+		});
+		app.MapPost("/getAnswerStreamByScreenShotWithImage", async (HttpRequest req, HttpResponse res) =>
+		{
+			var form = await req.ReadFormAsync();
+			var body = JsonNode.Parse(form["requestDto"].ToString());
+			var shots = form.Files.GetFiles("screenshots");
+			await StreamAsync(res, Reply(body, $" Получено снимков экрана: {shots.Count}, {shots.Sum(f => f.Length)} байт."));
+		});
+		app.MapPost("/translateRecognizedText", async (HttpRequest req) =>
+		{
+			var body = await JsonNode.ParseAsync(req.Body);
+			var language = (string?)body?["templateData"]?["recognizedPhrasesTranslationLanguage"] ?? "";
+			return Results.Json(new { answerText = $"[{language}] {(string?)body?["text"]}" });
+		});
+	}
+
+	/// <summary>Repeats the question (the request text, else the last user-side history line).</summary>
+	static string Reply(JsonNode? body, string? extra)
+	{
+		var history = body?["chatHistory"]?.AsArray().Where(x => x != null).Select(x => x!).ToList() ?? new();
+		var question = ((string?)body?["text"])?.Trim();
+		// A screenshot request carries this marker in place of a question.
+		if (string.IsNullOrEmpty(question) || question == "[SCREENSHOT_IMAGE]")
+			question = history.LastOrDefault(x => (string?)x["role"] is "interviewer" or "candidate") is { } last
+				? ((string?)last["content"])?.Trim()
+				: null;
+		var reply = string.IsNullOrEmpty(question)
+			? "Вопрос не получен: история пуста."
+			: $"Вы спросили: «{question}». Сообщений в истории: {history.Count}.";
+		return reply + extra;
+	}
+
+	static async Task StreamAsync(HttpResponse res, string reply)
+	{
+		res.ContentType = "text/plain; charset=utf-8";
+		var words = reply.Split(' ');
+		for (var i = 0; i < words.Length; i++)
+		{
+			await res.WriteAsync((i == 0 ? "" : " ") + words[i]);
+			await res.Body.FlushAsync();
+			await Task.Delay(30);
+		}
+	}
+}
+
+record RegisterBody(string? Email, string? Password, string? ConfirmPassword);
+record EmailBody(string? Email);
+record ExistBody(string? UserId, string? Email);
+record TelegramBody(string? UserId, string? Telegram);
