@@ -47,7 +47,7 @@ internal sealed class MacSystemAudioCaptureBackend : IAudioCaptureBackend, IDisp
     public void Start()
     {
         // Any source other than Speaker is rejected before the plugin is loaded.
-        if (_source != AudioSourceType.Speaker)
+        if (_source != AudioSourceType.SPEAKER)
         {
             throw new InvalidOperationException("macOS system audio backend captures system audio only.");
         }

@@ -35,7 +35,7 @@ internal sealed class WindowsWasapiAudioCaptureBackend : IAudioCaptureBackend
     public void Start()
     {
         // Anything that is not Speaker falls through to the microphone.
-        if (_source == AudioSourceType.Speaker)
+        if (_source == AudioSourceType.SPEAKER)
         {
             StartSpeakerCapture();
             return;

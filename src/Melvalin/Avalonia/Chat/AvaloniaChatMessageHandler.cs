@@ -192,7 +192,7 @@ namespace Melvalin.Avalonia.Chat
                 });
         }
 
-        public Border AddMessageToChat(string text, ChatRole chatRole, bool manualRequest = false)
+        public Border AddMessageToChat(string text, ChatRole chatRole, bool manualRequest = false, bool addToHistory = true)
         {
             return UiSafe.Do<Border>(_messagesPanel, action: () =>
             {
@@ -210,10 +210,11 @@ namespace Melvalin.Avalonia.Chat
                     AppState.TeleprompterInProgress = true;
                 }
 
-                // Assistant text is kept out of history here. Tag -1 marks the bubble so updates
-                // and removal skip the history.
+                // Assistant text, and bubbles asked to stay out (such as a translation in
+                // progress), are kept out of history here. Tag -1 marks the bubble so updates and
+                // removal skip the history.
                 var tag = -1;
-                if (chatRole is not ChatRole.ASSISTANT)
+                if (chatRole is not ChatRole.ASSISTANT && addToHistory)
                 {
                     tag = _history.Add(text, chatRole);
                 }
@@ -614,7 +615,7 @@ namespace Melvalin.Avalonia.Chat
 
             if (LinkTextBlockHelper.ContainsLink(text))
             {
-                LinkTextBlockHelper.SetTextWithLinks(textBlock, text, openInEdge: true);
+                LinkTextBlockHelper.SetTextWithLinks(textBlock, text, useHandCursor: true);
             }
             else
             {
@@ -661,7 +662,7 @@ namespace Melvalin.Avalonia.Chat
 
                 if (LinkTextBlockHelper.ContainsLink(text))
                 {
-                    LinkTextBlockHelper.SetTextWithLinks(rawTextBlock, text, openInEdge: true);
+                    LinkTextBlockHelper.SetTextWithLinks(rawTextBlock, text, useHandCursor: true);
                 }
                 else
                 {
@@ -757,7 +758,7 @@ namespace Melvalin.Avalonia.Chat
                 HorizontalAlignment = HorizontalAlignment.Center
             };
 
-            LinkTextBlockHelper.SetTextWithLinks(textBlock, text, openInEdge: true);
+            LinkTextBlockHelper.SetTextWithLinks(textBlock, text, useHandCursor: true);
             return textBlock;
         }
 
@@ -830,7 +831,7 @@ namespace Melvalin.Avalonia.Chat
                     HorizontalAlignment = HorizontalAlignment.Stretch
                 };
 
-                LinkTextBlockHelper.SetTextWithLinks(textBlock, text, openInEdge: false, versionIds);
+                LinkTextBlockHelper.SetTextWithLinks(textBlock, text, useHandCursor: false, versionIds);
 
                 var shouldKeepAtEnd = _scrollPositionController.IsScrolledToEnd();
                 if (shouldKeepAtEnd && CanResumeAutoScrollAtEnd())
@@ -1104,7 +1105,7 @@ namespace Melvalin.Avalonia.Chat
             // An answer is requested automatically unless recognition is manual, or the
             // multi-language model is in manual mode. An auto-mode call or a pending recognise-now
             // request forces it.
-            if ((_config.RecognizeMode == RecognizeMode.AUTOMATIC &&
+            if ((_config.RecognizeMode == RecognizeMode.AUTO &&
                 !(_config.SttModel == SttModel.MULTI_LANG && _config.MultiLangModelMode == MultilLangModelMode.MANUAL)) ||
                 autoMode ||
                 TextFromRecognizeNow)
@@ -1112,7 +1113,7 @@ namespace Melvalin.Avalonia.Chat
                 var addClipBoard = TextFromRecognizeNow;
                 // Automatic triggers avoid picking up the clipboard. A recognise-now request adds
                 // it instead.
-                var avoidPickClipBoard = !addClipBoard && ((_config.RecognizeMode == RecognizeMode.AUTOMATIC &&
+                var avoidPickClipBoard = !addClipBoard && ((_config.RecognizeMode == RecognizeMode.AUTO &&
                                                             !(_config.SttModel == SttModel.MULTI_LANG && _config.MultiLangModelMode == MultilLangModelMode.MANUAL)) || autoMode || TextFromRecognizeNow);
                 var useKnowledgeFromRecognizeNow = UseKnowledgeFromRecognizeNow;
                 TextFromRecognizeNow = false;

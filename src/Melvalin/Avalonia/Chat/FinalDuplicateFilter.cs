@@ -19,7 +19,7 @@ namespace Melvalin.Avalonia.Chat
             }
 
             // The microphone is the user; every other source is treated as the interviewer.
-            var previousRole = source.Value == AudioSourceType.MICROPHONE ? ChatRole.USER : ChatRole.INTERVIEWER;
+            var previousRole = source.Value == AudioSourceType.MICROPHONE ? ChatRole.CANDIDATE : ChatRole.INTERVIEWER;
             var previousText = getLastMessageTextByRole(previousRole);
 
             if (string.IsNullOrWhiteSpace(previousText))

@@ -1,7 +1,5 @@
 using Melvalin.Avalonia.Audio;
 using Melvalin.Avalonia.Chat;
-using Melvalin.Avalonia.Globalization;
-using Melvalin.Avalonia.Lifecycle;
 using Melvalin.Avalonia.Models;
 using Melvalin.Avalonia.Services;
 
@@ -88,7 +86,7 @@ internal sealed class SecondarySttPipeline
             _sendQueueCts = new();
             // Started only after the connection succeeds, because the loop exits at once when the
             // client is not connected.
-            ProcessSendQueueAsync(_sendQueueCts.Token).FireAndForget(nameof(SecondarySttPipeline) + ".ProcessSendQueue");
+            SafeTask.FireAndForget(ProcessSendQueueAsync(_sendQueueCts.Token), nameof(SecondarySttPipeline) + ".ProcessSendQueue");
 
             _audioCaptureManager = new(micConfig, AudioSourceType.MICROPHONE);
             _audioCaptureManager.AudioChunkAvailable += EnqueueAudioChunk;
