@@ -9,7 +9,7 @@ namespace Melvalin.Avalonia.Services;
 internal sealed class WindowsUserDataPathProvider : UserDataPathLayout
 {
     public WindowsUserDataPathProvider()
-        : base(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Const.APP_NAME))
+        : base(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), Const.APP_NAME))
     {
     }
 
