@@ -1,9 +1,10 @@
 // Local stand-in (part of stubs/server): the REST calls src/Melvalin makes to its servers
 // (api.melvalin.com, api1.melvalin.com). Accounts are those of users.json plus any registered here;
 // billing answers from the same balances as CyroBex (zero until POST /stub/balance); answers are
-// streamed UTF-8 text computed from the question received. Login, updates and the /stt socket are
-// shared with CyroBex in Program.cs.
+// streamed UTF-8 text computed from the question received; manual recognition reports how much
+// audio arrived. Login, updates and the /stt socket are shared with CyroBex in Program.cs.
 using System.Collections.Concurrent;
+using System.Text;
 using System.Text.Json.Nodes;
 
 static class MelvalinEndpoints
@@ -97,6 +98,55 @@ static class MelvalinEndpoints
 			return Results.Ok();
 		});
 
+		// --- AI models: the stand-in's catalogue, named as the client's request defaults name them ---
+		app.MapGet("/api/ai-models/{kind}", (string kind) => kind switch
+		{
+			"answer" => Results.Json(new[]
+			{
+				new { technicalName = "CHAT_GPT_AUTO", humanName = "Быстрая", description = "Локальный стенд: повторяет вопрос", maxTemplateSize = 2000, thinkingLevel = "low" },
+				new { technicalName = "GPT_5_4", humanName = "Умная", description = "Локальный стенд: повторяет вопрос", maxTemplateSize = 4000, thinkingLevel = "medium" }
+			}),
+			"shot" => Results.Json(new[]
+			{
+				new { technicalName = "GPT_5_4", humanName = "Снимки", description = "Локальный стенд: считает снимки", maxTemplateSize = 200, thinkingLevel = "none" }
+			}),
+			_ => Results.NotFound()
+		});
+		// AiResponseMode FAST = 0, SMART = 1 as the client's enum numbers.
+		app.MapGet("/api/ai-response-modes", () => Results.Json(new
+		{
+			standardModels = new[]
+			{
+				new { mode = 0, technicalName = "CHAT_GPT_AUTO", maxTemplateSize = 2000, thinkingLevel = "low" },
+				new { mode = 1, technicalName = "GPT_5_4", maxTemplateSize = 4000, thinkingLevel = "medium" }
+			},
+			shotModels = new[]
+			{
+				new { mode = 0, technicalName = "GPT_5_4", maxTemplateSize = 200, thinkingLevel = "none" },
+				new { mode = 1, technicalName = "GPT_5_4", maxTemplateSize = 200, thinkingLevel = "low" }
+			}
+		}));
+		app.MapPost("/api/stt-prompt/process", () => Results.Ok());
+
+		// --- manual recognition over REST ---
+		// Ends the phrase in progress on the user's open /stt sockets.
+		app.MapPost("/stt/recognize-now", async (HttpRequest req) =>
+		{
+			var body = await JsonNode.ParseAsync(req.Body);
+			var userId = Stub.BearerUser(req) ?? PayloadUser(body?["payload"]);
+			return userId == null ? Results.BadRequest() : Results.Json(new { finished = await Stt.FinishAsync(userId) });
+		});
+		// Recognises an uploaded WAV: reports how much audio it holds.
+		app.MapPost("/stt/recognize-file", async (HttpRequest req) =>
+		{
+			var form = await req.ReadFormAsync();
+			if (form.Files.GetFile("file") is not { } file) return Results.BadRequest();
+			using var ms = new MemoryStream();
+			await file.CopyToAsync(ms);
+			var (bytes, rate) = WavData(ms.ToArray());
+			return Results.Json(new { text = Stt.Describe(bytes, rate) });
+		});
+
 		// --- answers: streamed text ---
 		app.MapPost("/getAnswerStream2", async (HttpRequest req, HttpResponse res) =>
 		{
@@ -121,6 +171,34 @@ static class MelvalinEndpoints
 			var language = (string?)body?["templateData"]?["recognizedPhrasesTranslationLanguage"] ?? "";
 			return Results.Json(new { answerText = $"[{language}] {(string?)body?["text"]}" });
 		});
+	}
+
+	static string? PayloadUser(JsonNode? payload)
+	{
+		try
+		{
+			return (string?)(payload is JsonValue ? JsonNode.Parse((string)payload!) : payload)?["userId"];
+		}
+		catch (Exception e) when (e is System.Text.Json.JsonException or InvalidOperationException)
+		{
+			return null;
+		}
+	}
+
+	/// <summary>The size of a WAV file's data chunk and its byte rate (the whole file at 16 kHz mono when not RIFF).</summary>
+	static (long Bytes, int Rate) WavData(byte[] wav)
+	{
+		if (wav.Length < 12 || Encoding.ASCII.GetString(wav, 0, 4) != "RIFF") return (wav.Length, Stt.BytesPerSecond);
+		int rate = Stt.BytesPerSecond;
+		for (var pos = 12; pos + 8 <= wav.Length;)
+		{
+			var id = Encoding.ASCII.GetString(wav, pos, 4);
+			var size = BitConverter.ToInt32(wav, pos + 4);
+			if (id == "fmt " && pos + 20 <= wav.Length) rate = BitConverter.ToInt32(wav, pos + 16);
+			if (id == "data") return (Math.Min(size, wav.Length - pos - 8), rate);
+			pos += 8 + size + (size & 1);
+		}
+		return (0, rate);
 	}
 
 	/// <summary>Repeats the question (the request text, else the last user-side history line).</summary>

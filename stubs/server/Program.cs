@@ -174,6 +174,10 @@ static class Stub
 
 	public static string? UserOf(HttpRequest req) => Jwt.UserOf(req.Cookies["JWT"]);
 
+	/// <summary>The user of a valid "Authorization: Bearer" token (Melvalin's requests).</summary>
+	public static string? BearerUser(HttpRequest req) =>
+		req.Headers.Authorization.ToString() is { } h && h.StartsWith("Bearer ") ? Jwt.UserOf(h[7..].Trim()) : null;
+
 	public static Version? ParseVersion(string? v)
 	{
 		if (v == null) return null;
@@ -450,8 +454,18 @@ class Store
 /// </summary>
 static class Stt
 {
-	const int BytesPerSecond = 16000 * 2;
+	public const int BytesPerSecond = 16000 * 2;
 	const int PhraseBytes = BytesPerSecond * 2;
+	/// <summary>Open sockets: their phrase-ending call and user, for POST /stt/recognize-now.</summary>
+	static readonly ConcurrentDictionary<Func<Task>, string> Open = new();
+
+	/// <summary>Ends the phrase in progress on each open socket of the user; returns how many there were.</summary>
+	public static async Task<int> FinishAsync(string userId)
+	{
+		var mine = Open.Where(x => x.Value == userId).Select(x => x.Key).ToList();
+		foreach (var finish in mine) await finish();
+		return mine.Count;
+	}
 
 	public static async Task RunAsync(WebSocket ws, string userId, Store store, CancellationToken ct)
 	{
@@ -467,19 +481,48 @@ static class Stt
 
 		long phrase = 0, partials = 0;
 		var zeroSent = false;
-		while (await Stub.ReceiveAsync(ws, ct) is { } msg)
+		var gate = new SemaphoreSlim(1, 1);
+		Func<Task> finish = async () =>
+		{
+			await gate.WaitAsync(ct);
+			try { await EndPhrase(); }
+			finally { gate.Release(); }
+		};
+		Open[finish] = userId;
+		try
+		{
+			while (await Stub.ReceiveAsync(ws, ct) is { } msg)
+			{
+				await gate.WaitAsync(ct);
+				try
+				{
+					await HandleAsync(msg);
+				}
+				finally
+				{
+					gate.Release();
+				}
+			}
+		}
+		finally
+		{
+			Open.TryRemove(finish, out _);
+		}
+		if (phrase > 0) store.ChargeVoice(userId, (phrase + BytesPerSecond - 1) / BytesPerSecond);
+
+		async Task HandleAsync((WebSocketMessageType Type, byte[] Data) msg)
 		{
 			if (msg.Type == WebSocketMessageType.Text)
 			{
 				// FINISH_MANUAL_RECOGNIZE: the user ends the phrase by hand.
-				if (RequestOf(msg.Data) is "FINISH_MANUAL_RECOGNIZE" or "1" && phrase > 0) await EndPhrase();
-				continue;
+				if (RequestOf(msg.Data) is "FINISH_MANUAL_RECOGNIZE" or "1") await EndPhrase();
+				return;
 			}
 			if (store.GetBalance(userId).VoiceBalance <= 0)
 			{
 				if (!zeroSent) await Stub.SendTextAsync(ws, zeroBalance, ct);
 				zeroSent = true;
-				continue;
+				return;
 			}
 			if (phrase == 0) await Stub.SendTextAsync(ws, "[START_RECOGNIZE]", ct);
 			phrase += msg.Data.Length;
@@ -493,10 +536,10 @@ static class Stt
 				await Stub.SendTextAsync(ws, $"type=PARTIAL, alternatives=[{Describe(phrase)}]", ct);
 			}
 		}
-		if (phrase > 0) store.ChargeVoice(userId, (phrase + BytesPerSecond - 1) / BytesPerSecond);
 
 		async Task EndPhrase()
 		{
+			if (phrase == 0 || ws.State != WebSocketState.Open) return;
 			await Stub.SendTextAsync(ws, $"type=FINAL_RECOGNIZE, alternatives=[{Describe(phrase)}]", ct);
 			await Stub.SendTextAsync(ws, "type=FINISH_RECOGNIZE, alternatives=[]", ct);
 			store.ChargeVoice(userId, (phrase + BytesPerSecond - 1) / BytesPerSecond);
@@ -530,9 +573,9 @@ static class Stt
 		}
 	}
 
-	static string Describe(long bytes)
+	public static string Describe(long bytes, int bytesPerSecond = BytesPerSecond)
 	{
-		var tenths = bytes * 10 / BytesPerSecond;
+		var tenths = bytes * 10 / Math.Max(1, bytesPerSecond);
 		return $"получено {bytes} байт аудио ({tenths / 10},{tenths % 10} с)";
 	}
 }
