@@ -157,11 +157,6 @@ internal sealed class UmlDiagramCanvas : Control
                 DrawDiamond(context, pen, start, end, arrow.EndsWith('*'));
             }
 
-            if (relation.Label.Length > 0)
-            {
-                var label = Text(relation.Label, size: _fontSize - 1);
-                context.DrawText(label, new Point((start.X + end.X) / 2 + 4, (start.Y + end.Y) / 2 - label.Height));
-            }
         }
 
         foreach (var node in _model.Classes)
@@ -177,6 +172,18 @@ internal sealed class UmlDiagramCanvas : Control
                 var separatorY = box.Y + BoxPadding * 1.5 + title.Height;
                 context.DrawLine(new Pen(LineBrush, 1), new Point(box.X, separatorY), new Point(box.Right, separatorY));
                 context.DrawText(Text(string.Join('\n', node.Members)), new Point(box.X + BoxPadding, separatorY + BoxPadding / 2));
+            }
+        }
+
+        // Labels go on top of the boxes so a short relation does not hide its own label.
+        foreach (var relation in _model.Relations.Where(relation => relation.Label.Length > 0))
+        {
+            if (_boxes.TryGetValue(relation.From, out var from) && _boxes.TryGetValue(relation.To, out var to))
+            {
+                var start = ClipToRect(from, to.Center);
+                var end = ClipToRect(to, from.Center);
+                var label = Text(relation.Label, size: _fontSize - 1);
+                context.DrawText(label, new Point((start.X + end.X) / 2 - label.Width / 2, (start.Y + end.Y) / 2 - label.Height - 2));
             }
         }
     }
