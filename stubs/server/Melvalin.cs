@@ -147,6 +147,19 @@ static class MelvalinEndpoints
 			return Results.Json(new { text = Stt.Describe(bytes, rate) });
 		});
 
+		// --- session history statistics: counted from the history text ("Роль: текст" lines) ---
+		app.MapPost("/ephemeral/statistics/generate", (StatisticsBody body) =>
+		{
+			var lines = (body.HistoryText ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+			var sessions = lines.Count(l => l.StartsWith("Старт сессии:"));
+			var messages = lines.Where(l => !l.StartsWith("Старт сессии:") && !l.StartsWith("Окончание сессии:")).ToList();
+			var roles = messages.Where(l => l.IndexOf(": ", StringComparison.Ordinal) > 0)
+				.GroupBy(l => l[..l.IndexOf(": ", StringComparison.Ordinal)])
+				.ToDictionary(g => g.Key, g => g.Count());
+			var words = messages.Sum(l => l[(l.IndexOf(": ", StringComparison.Ordinal) + 1)..].Split(' ', StringSplitOptions.RemoveEmptyEntries).Length);
+			return Results.Json(new { statistics = new { sessions, messages = messages.Count, words, roles } });
+		});
+
 		// --- answers: streamed text ---
 		app.MapPost("/getAnswerStream2", async (HttpRequest req, HttpResponse res) =>
 		{
@@ -234,3 +247,4 @@ record RegisterBody(string? Email, string? Password, string? ConfirmPassword);
 record EmailBody(string? Email);
 record ExistBody(string? UserId, string? Email);
 record TelegramBody(string? UserId, string? Telegram);
+record StatisticsBody(string? HistoryText, string? Language);
