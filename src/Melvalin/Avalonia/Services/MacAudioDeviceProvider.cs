@@ -127,6 +127,7 @@ internal sealed class MacAudioDeviceProvider : IAudioDeviceProvider
     private static extern int AudioObjectGetPropertyData(uint objectId, ref PropertyAddress address, uint qualifierSize, IntPtr qualifier, ref uint dataSize, IntPtr data);
 
     [DllImport(CoreFoundation)]
+    [return: MarshalAs(UnmanagedType.I1)]
     private static extern bool CFStringGetCString(IntPtr cfString, byte[] buffer, long bufferSize, uint encoding);
 
     [DllImport(CoreFoundation)]
