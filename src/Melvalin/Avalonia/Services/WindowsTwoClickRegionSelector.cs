@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Rectangle = System.Drawing.Rectangle;
 using Avalonia.Input;
 using Avalonia.Media;
@@ -116,9 +117,10 @@ internal static class WindowsTwoClickRegionSelector
     /// </summary>
     private static PixelRect ClipToScreens(int left, int top, int width, int height)
     {
-        var probe = new Window();
-        var desktop = probe.Screens.All.Select(s => s.Bounds).Aggregate((a, b) => a.Union(b));
-        probe.Close();
+        var screens = (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow?.Screens.All;
+        var desktop = screens is { Count: > 0 }
+            ? screens.Select(s => s.Bounds).Aggregate((a, b) => a.Union(b))
+            : new PixelRect(0, 0, 1920, 1080);
         var right = (int)Math.Min(desktop.Right, (long)left + width);
         var bottom = (int)Math.Min(desktop.Bottom, (long)top + height);
         var x = Math.Max(desktop.X, left);
