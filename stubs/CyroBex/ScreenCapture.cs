@@ -107,7 +107,7 @@ namespace System.Drawing
 		private static IntPtr Open()
 		{
 			var display = XOpenDisplay(IntPtr.Zero);
-			return display != IntPtr.Zero ? display : throw new InvalidOperationException("No X display (DISPLAY is not set)");
+			return display != IntPtr.Zero ? display : throw new InvalidOperationException($"Cannot open the X display \"{Environment.GetEnvironmentVariable("DISPLAY")}\"");
 		}
 	}
 }
