@@ -188,7 +188,7 @@ public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionO
     /// </summary>
     private void RestoreQuestionInputWithoutFocus()
     {
-        FocusManager?.ClearFocus();
+        FocusManager?.Focus(null);
         var wasFocusable = QuestionInputTextBox.Focusable;
         QuestionInputTextBox.Focusable = false;
         // Focusability is given back at Input priority only if the box had it before, so a box

@@ -41,7 +41,7 @@ public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionO
         {
             await SubscriptionService.RefreshSubscriptionsAsync(AppState.UserId);
 
-            SubscriptionDto? subscription = SubscriptionService.GetSubscriptionByType(SubscriptionType.COMPLEX);
+            UserSubscriptionResponse? subscription = SubscriptionService.GetSubscriptionByType(SubscriptionType.COMPLEX);
             bool subscriptionExists = SubscriptionService.IsSubscriptionExists(AppState.UserId, SubscriptionType.COMPLEX);
 
             UiSafe.Do(this, () => ApplySubscriptionInfo(subscription));

@@ -15,7 +15,7 @@ namespace Melvalin.Avalonia.Views
 {
     public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionOwner
     {
-        private partial class MainWindowXamlBuilder
+        private static partial class MainWindowXamlBuilder
         {
             public static object BuildStartSessionHoverSurface(IServiceProvider serviceProvider)
             {
@@ -150,7 +150,7 @@ namespace Melvalin.Avalonia.Views
 
             private static void BindToTemplate(AvaloniaObject target, AvaloniaProperty property, AvaloniaProperty templateProperty)
             {
-                AvaloniaObjectExtensions.Bind(target, property, new TemplateBinding(templateProperty), null);
+                target.Bind(property, new TemplateBinding(templateProperty));
             }
 
             private static void RegisterName(IServiceProvider serviceProvider, string name, object element)

@@ -8,17 +8,14 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using AvaloniaEdit.Editing;
 using Melvalin.Avalonia.Services;
-using Melvalin.Avalonia.Views.Panels;
 
 using MdAvalonia = LiveMarkdown.Avalonia;
-using ChatWindow.Models;
-using ChatWindow.Services;
 
 namespace Melvalin.Avalonia.Views
 {
     public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionOwner
     {
-        private static class MainWindowXamlBuilder
+        private static partial class MainWindowXamlBuilder
         {
             public static object BuildMainWindowContent(IServiceProvider serviceProvider)
             {

@@ -20,8 +20,6 @@ using Melvalin.Avalonia.Models;
 using Melvalin.Avalonia.Services;
 using ChatWindow.Localization;
 using static Melvalin.Avalonia.Services.UiText;
-using Key = ChatWindow.Input.Key;
-using KeyModifier = ChatWindow.Input.KeyModifier;
 
 namespace Melvalin.Avalonia.Views
 {
@@ -65,7 +63,7 @@ namespace Melvalin.Avalonia.Views
         internal async Task RefreshFromSavedSettingsAsync()
         {
             RefreshLocalSettingsFromSavedConfig();
-            await LoadAccountStatusAsync(requestRefresh: false);
+            await LoadAccountStatusAsync(showStartupSubscriptionMessage: false);
         }
 
         /// <summary>

@@ -21,28 +21,19 @@ using Avalonia.Platform;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Melvalin.Avalonia.Audio;
-using Melvalin.Avalonia.Chat.Notes;
-using Melvalin.Avalonia.Chat.StreamReplay;
-using Melvalin.Avalonia.Chat.Training;
-using Melvalin.Avalonia.Chat.Voice;
 using Melvalin.Avalonia.Controls;
-using Melvalin.Avalonia.DebugTools;
 using Melvalin.Avalonia.Models;
 using Melvalin.Avalonia.Chat;
 using Melvalin.Avalonia.Services;
 using Melvalin.Avalonia.Views;
 using Melvalin.Avalonia.Rest;
-using ChatMessageKind = Melvalin.Avalonia.Chat.ChatMessageKind;
 using Melvalin.Avalonia.Recognize;
 using Avalonia.Markup.Xaml;
 using AvaloniaGraphControl;
 using ChatWindow.Localization;
 using CSharpMath.Avalonia;
 using LiveMarkdown.Avalonia;
-using LiveMarkdown.Avalonia.Math;
 using Microsoft.Win32;
-using MyApp.Enums;
-using AnswerMode = Melvalin.Avalonia.Chat.AnswerMode;
 using LogHelper = Melvalin.Avalonia.Services.LogHelper;
 using Point = Avalonia.Point;
 
@@ -279,7 +270,7 @@ public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionO
         LogHelper.Log("[MainWindow] Loading account status. userId=" + LogSanitizer.ShortId(AppState.UserId));
         // Started on its own before Task.WhenAll so the typed status can be read afterwards.
         // Awaiting it again below returns the stored result and sends no second request.
-        var subscriptionStatusTask = LoadSubscriptionDateAsync();
+        var subscriptionStatusTask = LoadSubscriptionAccountStatusAsync();
 
         await Task.WhenAll(
             LoadAudioBalanceAsync(),

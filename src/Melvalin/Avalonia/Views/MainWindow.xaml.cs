@@ -21,8 +21,6 @@ using Melvalin.Avalonia.Chat;
 using Melvalin.Avalonia.Models;
 using Melvalin.Avalonia.Recognize;
 using Melvalin.Avalonia.Rest;
-using Melvalin.Avalonia.Rest.Payloads;
-using Melvalin.Avalonia.Configuration;
 using Melvalin.Avalonia.Services;
 using System.Collections.Generic;
 using System.Linq;
@@ -33,7 +31,7 @@ using Avalonia.Platform.Storage;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using CSharpMath.Avalonia;
-using Const = Melvalin.Avalonia.Configuration.Const;
+using Const = Melvalin.Avalonia.Const;
 using ChatWindow.Localization;
 using System.Text.Json.Serialization;
 using LiveMarkdown.Avalonia;
@@ -682,7 +680,7 @@ public partial class MainWindow
         }
 
         LogHelper.Log("[UserAction] Primary answer request started from current chat");
-        await _chatMessageHandler.ProcessAnswerAsync();
+        await _chatMessageHandler.ProcessAnswerAsync(manualRequest: true);
     }
 
     private async Task KnowledgeActionButtonOnClick()
@@ -711,7 +709,7 @@ public partial class MainWindow
         }
 
         LogHelper.Log("[UserAction] Knowledge answer request started from current chat");
-        await _chatMessageHandler.ProcessAnswerAsync(useKnowledge: true);
+        await _chatMessageHandler.ProcessAnswerAsync(manualRequest: true, useKnowledge: true);
     }
 
     private async Task TranslateActionButtonOnClick()
@@ -727,155 +725,6 @@ public partial class MainWindow
         await TranslateLastMessageAsync();
     }
 
-    private async Task TranslateLastMessageAsync()
-    {
-        var chat = _chatMessageHandler;
-        var processor = _answerProcessor;
-        if (chat == null || processor == null)
-        {
-            return;
-        }
-
-        LogHelper.Log("[ProgramAction] Translate last message button clicked");
-
-        // The current answer is read on the UI thread because it comes from chat controls. The
-        // local variable carries it out of the lambda.
-        ChatMessage? selectedMessage = null;
-        await UiSafe.RunOnUiAsync(() =>
-        {
-            selectedMessage = chat.GetCurrentAnswerMessageForEdit();
-            return Task.CompletedTask;
-        });
-
-        if (selectedMessage == null)
-        {
-            await UiSafe.RunOnUiAsync(() =>
-            {
-                chat.ShowSystemMessage(
-                    TranslationManager.GetUiTranslation("toast_translate_empty"),
-                    SystemMessageType.Error);
-                return Task.CompletedTask;
-            });
-            return;
-        }
-
-        var targetAvailable = await UiSafe.RunOnUiAsync(() =>
-        {
-            if (!chat.PrepareAnswerMessageForTranslation(selectedMessage))
-            {
-                return Task.FromResult(false);
-            }
-
-            chat.SetAnswerTranslateState(true);
-            chat.SetAnswerActionsState(true);
-            chat.ScrollChatToBottom();
-            return Task.FromResult(true);
-        });
-
-        if (!targetAvailable)
-        {
-            await UiSafe.RunOnUiAsync(() =>
-            {
-                chat.ShowSystemMessage(
-                    TranslationManager.GetUiTranslation("toast_translate_empty"),
-                    SystemMessageType.Error);
-                chat.SetAnswerActionsState(true);
-                return Task.CompletedTask;
-            });
-            return;
-        }
-        await UiSafe.RunOnUiAsync(() =>
-        {
-            chat.ScrollChatToBottom();
-            return Task.CompletedTask;
-        });
-
-        // A null message text is sent as an empty string, so the translation request always gets a
-        // non-null original.
-        var originalAnswer = selectedMessage.Text ?? string.Empty;
-
-        var preloadedTemplate = await processor.TrySendLastMessageAsync(
-            chat.EnableWebSearch,
-            false,
-            originalAnswer);
-        // A non-null template means the request was already answered in a single pass. The
-        // per-segment retranslation below is then skipped.
-        if (preloadedTemplate != null)
-        {
-            await UiSafe.RunOnUiAsync(() =>
-            {
-                chat.ShowSystemMessage(
-                    TranslationManager.GetUiTranslation("qa_answer_ready_vpn"),
-                    SystemMessageType.Status);
-                return Task.CompletedTask;
-            });
-
-            await TranslateSingleAnswerAsync(processor, originalAnswer, preloadedTemplate);
-            return;
-        }
-
-        // The displayed text of each partial answer is recorded, keyed by its order, before
-        // retranslation starts. After success these exact texts are removed, leaving only the
-        // translated versions.
-        var originalDisplaySegments = new Dictionary<long, string>();
-        await UiSafe.RunOnUiAsync(() =>
-        {
-            foreach (var partial in chat.CurrentPartialAnswers)
-            {
-                var text = partial.Panel.Messages.LastOrDefault()?.Text;
-                if (!string.IsNullOrWhiteSpace(text))
-                {
-                    originalDisplaySegments[partial.Order] = text;
-                }
-            }
-
-            return Task.CompletedTask;
-        });
-
-        var completed = await processor.RetranslateLastMessageAsync(
-            chat.EnableWebSearch,
-            async (partialOrder, rawText) =>
-            {
-                await UiSafe.RunOnUiAsync(() =>
-                {
-                    if (TranslationProgressController.TryGetByOrder(chat.CurrentPartialAnswers, partialOrder, out var partial))
-                    {
-                        partial.RawText = rawText ?? string.Empty;
-                        var displayText = TranslationManager.TranslateText(rawText) ?? string.Empty;
-                        AnswerSegmentFormatter.EnsureMessageMarkdownSupport(AnswerSegmentFormatter.BuildDisplayText(displayText));
-                        AnswerSegmentFormatter.UpdatePartialMessageText(partial.Panel, displayText);
-                    }
-                    return Task.CompletedTask;
-                });
-            },
-            rawAnswer =>
-            {
-                UiSafe.Do(() =>
-                {
-                    chat.SetEditableRawAnswer(rawAnswer, selectedMessage.AnswerSegmentIndex);
-                    chat.ScrollChatToBottom();
-                });
-            });
-
-        // If the retranslation did not complete, the original segments stay on screen and the
-        // action buttons are not re-enabled here.
-        if (!completed)
-        {
-            return;
-        }
-
-        UiSafe.Do(() =>
-        {
-            foreach (var kvp in originalDisplaySegments)
-                if (TranslationProgressController.TryGetByOrder(chat.CurrentPartialAnswers, kvp.Key, out var partial))
-                    chat.RemoveMessageFromEnd(partial.Panel, kvp.Value ?? string.Empty);
-            chat.SetAnswerActionsState(true);
-            chat.ShowSystemMessage(
-                TranslationManager.GetUiTranslation("qa_translate_done_vpn"),
-                SystemMessageType.Status);
-            chat.ScrollChatToBottom();
-        });
-    }
     /// <summary>Запуск манульного распознавания в Multilang. Синхронизирует флаг useKnowledge и запускает перехват текста для ответа.</summary>
     private async Task RecognizeMultilangNowAsync(bool? useKnowledge = null)
     {
@@ -927,7 +776,7 @@ public partial class MainWindow
         }
 
         return UiSafe.Do(
-            () => _chatMessageHandler.ProcessAnswerAsync(updateTime: true, useKnowledge: useKnowledge),
+            () => _chatMessageHandler.ProcessAnswerAsync(manualRequest: false, useKnowledge: useKnowledge),
             default(DispatcherPriority),
             () => Task.CompletedTask);
     }
