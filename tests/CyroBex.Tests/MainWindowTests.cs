@@ -10,26 +10,23 @@ namespace CyroBex.Tests;
 /// <summary>
 /// The main window's jobs as App joins them after sign-in: config, then MainWindow with its view model.
 /// </summary>
-public class MainWindowTests : IAsyncLifetime
+public class MainWindowTests
 {
+	private static MainWindow? _previous;
 	private MainWindow _window = null!;
 	private MainWindowViewModel _vm = null!;
 
-	public async Task InitializeAsync()
+	private async Task OpenAsync()
 	{
+		_previous?.Close();
 		await TestSetup.StubAsync("/stub/reset", new { });
 		var userId = await TestSetup.SignInAsync();
 		await ConfigManager.InitializeAsync();
 		_vm = new MainWindowViewModel(userId);
 		_window = new MainWindow { DataContext = _vm };
 		_window.Show();
+		_previous = _window;
 		Assert.True(TestSetup.WaitFor(() => _vm.Prompts.Count > 0 && ChatConnected()));
-	}
-
-	public Task DisposeAsync()
-	{
-		_window.Close();
-		return Task.CompletedTask;
 	}
 
 	private bool ChatConnected() => _vm.GetType().GetField("_answerProcessor", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
@@ -41,8 +38,9 @@ public class MainWindowTests : IAsyncLifetime
 	private bool ChatShows(string text) => TestSetup.WaitFor(() => ChatLines().Any(l => l.Contains(text)));
 
 	[AvaloniaFact]
-	public void NormalizerSavesDefaultsAndBalanceShowsZero()
+	public async Task NormalizerSavesDefaultsAndBalanceShowsZero()
 	{
+		await OpenAsync();
 		var saved = new UserConfigService(new WindowsTokenStorage()).GetConfigAsync().Result;
 		Assert.Equal("SPEAKER", saved.AudioSourceType);
 		Assert.Equal("light", saved.Theme);
@@ -53,6 +51,7 @@ public class MainWindowTests : IAsyncLifetime
 	[AvaloniaFact]
 	public async Task ChosenPromptIsSaved()
 	{
+		await OpenAsync();
 		_vm.SelectedPrompt = _vm.Prompts.Last();
 		Assert.True(TestSetup.WaitFor(() => ConfigManager.Current?.SelectedPromptId == _vm.Prompts.Last().Id));
 		var saved = await new UserConfigService(new WindowsTokenStorage()).GetConfigAsync();
@@ -60,8 +59,9 @@ public class MainWindowTests : IAsyncLifetime
 	}
 
 	[AvaloniaFact]
-	public void GetAnswerStreamsTheReplyToTheHistory()
+	public async Task GetAnswerStreamsTheReplyToTheHistory()
 	{
+		await OpenAsync();
 		_vm.InputText = "Как дела?";
 		_vm.GetAnswerCommand.Execute(null);
 		Assert.True(ChatShows("Как дела?»"));
@@ -70,6 +70,7 @@ public class MainWindowTests : IAsyncLifetime
 	[AvaloniaFact]
 	public async Task ServerPushesDoWhatTheirHandlersSay()
 	{
+		await OpenAsync();
 		await TestSetup.StubAsync("/stub/balance", new { voiceBalance = 3725, tokens = 5, shots = 2 });
 		await TestSetup.StubAsync("/stub/answer-push", new { message = "[REFRESH_BALANCE]" });
 		Assert.True(TestSetup.WaitFor(() => _vm.BalanceText == "01:02"));
@@ -85,6 +86,7 @@ public class MainWindowTests : IAsyncLifetime
 	[AvaloniaFact]
 	public async Task ScreenshotIsRefusedWithoutShotsAndAnsweredWithThem()
 	{
+		await OpenAsync();
 		_vm.TakeScreenshotCommand.Execute(null);
 		Assert.True(ChatShows("Баланс снимков равен 0"));
 
@@ -96,6 +98,7 @@ public class MainWindowTests : IAsyncLifetime
 	[AvaloniaFact]
 	public async Task RecordingIsRefusedAtZeroBalanceAndTranscribedWithOne()
 	{
+		await OpenAsync();
 		_vm.ToggleRecordingCommand.Execute(null);
 		Assert.True(ChatShows("Баланс равен 0"));
 		Assert.True(TestSetup.WaitFor(() => !_vm.IsRecording || StopRecording()));
@@ -115,16 +118,18 @@ public class MainWindowTests : IAsyncLifetime
 	}
 
 	[AvaloniaFact]
-	public void AudioSourceToggleIsSaved()
+	public async Task AudioSourceToggleIsSaved()
 	{
+		await OpenAsync();
 		_vm.ToggleAudioSourceCommand.Execute(null);
 		Assert.Equal(AudioSourceType.MICROPHONE, _vm.AudioSourceType);
 		Assert.True(TestSetup.WaitFor(() => ConfigManager.Current?.AudioSourceType == "MICROPHONE"));
 	}
 
 	[AvaloniaFact]
-	public void ProfileOpensTheTokenLoginAddress()
+	public async Task ProfileOpensTheTokenLoginAddress()
 	{
+		await OpenAsync();
 		var log = Path.GetTempFileName();
 		Environment.SetEnvironmentVariable("BROWSER_STANDIN_LOG", log);
 		Environment.SetEnvironmentVariable("PATH", Path.GetFullPath("../../../../../stubs/browser") + ":" + Environment.GetEnvironmentVariable("PATH"));

@@ -73,7 +73,7 @@ namespace CyroBex.Views
                 // window reachable and call ApplyTheme even after it has closed.
                 Avalonia.Application.Current.ActualThemeVariantChanged += (_, _) => ApplyTheme();
             }
-            ConfigManager.Changed += _ => ApplyTheme();
+            ConfigManager.Changed += _ => UiSafe.DoAsync(ApplyTheme);
             
             // Подписываемся на смену вкладок - размещаем после загрузки окна
             this.Loaded += (_, _) =>

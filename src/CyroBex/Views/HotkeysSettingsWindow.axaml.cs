@@ -49,7 +49,7 @@ namespace CyroBex.Views
                 Application.Current.ActualThemeVariantChanged += (_, _) => ApplyTheme();
             }
 
-            ConfigManager.Changed += (_) => ApplyTheme();
+            ConfigManager.Changed += (_) => UiSafe.DoAsync(ApplyTheme);
         }
 
         private void ApplyTheme()

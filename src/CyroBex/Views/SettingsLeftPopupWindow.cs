@@ -58,7 +58,7 @@ public partial class SettingsLeftPopupWindow : Window
         }
         // These handlers are never removed, so they keep this window reachable after it closes and
         // still rerun ApplyTheme.
-        ConfigManager.Changed += _ => ApplyTheme();
+        ConfigManager.Changed += _ => UiSafe.DoAsync(ApplyTheme);
     }
 
     private void ApplyTheme()

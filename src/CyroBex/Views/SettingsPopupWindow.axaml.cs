@@ -62,7 +62,7 @@ public partial class SettingsPopupWindow : Window
         {
             Avalonia.Application.Current.ActualThemeVariantChanged += (_, _) => ApplyTheme();
         }
-        Services.ConfigManager.Changed += _ => ApplyTheme();
+        Services.ConfigManager.Changed += _ => UiSafe.DoAsync(ApplyTheme);
     }
 
     private void ApplyTheme()

@@ -1,0 +1,45 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using CommunityToolkit.Mvvm.Input;
+using CyroBex.Services;
+using CyroBex.ViewModels;
+using CyroBex.Views;
+
+namespace CyroBex.Tests;
+
+public class ClientSettingsTests
+{
+	[AvaloniaFact]
+	public async Task FieldsSaveAndPromptsAreCreatedAndEditedThroughTheServer()
+	{
+		await TestSetup.StubAsync("/stub/reset", new { });
+		await TestSetup.SignInAsync();
+		await ConfigManager.InitializeAsync();
+		var window = new ClientSettingsWindow();
+		window.Show();
+
+		var vm = (ClientSettingsViewModel)window.DataContext!;
+		Assert.True(TestSetup.WaitFor(() => !vm.IsLoading && vm.Prompts.Count == 2));
+		var prompts = new PromptService(new WindowsTokenStorage());
+		var configs = new UserConfigService(new WindowsTokenStorage());
+
+		vm.MessageHistorySize = 8;
+		Assert.True(TestSetup.WaitFor(() => configs.GetConfigAsync().Result.MessageHistorySize == 8));
+
+		vm.NewPromptCommand.Execute(null);
+		vm.PromptTitle = "Новый";
+		vm.PromptContent = "текст";
+		await ((IAsyncRelayCommand)vm.SavePromptCommand).ExecuteAsync(null);
+		Assert.Contains(await prompts.GetPromptsAsync(), p => p.Title == "Новый" && p.Content == "текст");
+
+		vm.SelectedPrompt = vm.Prompts.Single(p => p.Title == "Новый");
+		vm.EditSelectedPromptCommand.Execute(null);
+		vm.PromptContent = "другой";
+		await ((IAsyncRelayCommand)vm.SavePromptCommand).ExecuteAsync(null);
+		Assert.Contains(await prompts.GetPromptsAsync(), p => p.Title == "Новый" && p.Content == "другой");
+
+		await ((IAsyncRelayCommand)vm.RefreshDevicesCommand).ExecuteAsync(null);
+		Assert.Contains("Stand-in speaker", vm.SpeakerDevices);
+		window.Close();
+	}
+}
