@@ -42,4 +42,17 @@ public class ClientSettingsTests
 		Assert.Contains("Stand-in speaker", vm.SpeakerDevices);
 		window.Close();
 	}
+
+	[AvaloniaFact]
+	public async Task HotkeyGestureSavedSurvivesARestart()
+	{
+		await TestSetup.SignInAsync();
+		await ConfigManager.InitializeAsync();
+		var actions = HotkeysConfig.Load();
+		actions.Single(a => a.Id == "GetAnswer").Gesture = Avalonia.Input.KeyGesture.Parse("Ctrl+Shift+G");
+		await HotkeysConfig.SaveAsync(actions);
+
+		await ConfigManager.InitializeAsync();
+		Assert.Equal("Ctrl+Shift+G", HotkeysConfig.Load().Single(a => a.Id == "GetAnswer").DisplayGesture);
+	}
 }
