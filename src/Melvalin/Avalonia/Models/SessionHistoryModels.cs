@@ -24,7 +24,7 @@ namespace Melvalin.Avalonia.Models
     /// <summary>
     /// One session picked from the list: its day, its place within the day and the session.
     /// </summary>
-    internal sealed record SessionHistorySessionReference(DateOnly Date, int Index, SessionHistorySession Session);
+    internal sealed record SessionHistorySessionReference(DateOnly Date, int SessionIndex, SessionHistorySession Session);
 
     /// <summary>
     /// Statistics the server computed for a history text, kept as the server sent them.

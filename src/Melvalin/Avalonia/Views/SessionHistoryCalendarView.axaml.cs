@@ -6,6 +6,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
+using Melvalin.Avalonia.Services;
 
 namespace Melvalin.Avalonia.Views
 {

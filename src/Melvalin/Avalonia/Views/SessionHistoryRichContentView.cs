@@ -64,7 +64,7 @@ internal sealed class SessionHistoryRichContentView : StackPanel
         double fontSize,
         ApplicationThemePalette themePalette)
     {
-        if (segment.Kind == SessionHistoryContentSegmentKind.Markdown)
+        if (segment.Kind == SessionHistoryContentKind.Markdown)
         {
             return new MarkdownChatMessageView(segment.Text, foreground, fontSize);
         }

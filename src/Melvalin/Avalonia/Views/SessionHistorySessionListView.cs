@@ -13,6 +13,7 @@ namespace Melvalin.Avalonia.Views;
 
 public partial class SessionHistorySessionListView : UserControl
 {
+    private readonly Dictionary<(DateOnly Date, int SessionIndex), Button> _buttons;
     private readonly List<string> _displayedSessionTimes;
     private DateOnly _selectedDate;
     private int? _selectedSessionIndex;
@@ -93,10 +94,9 @@ public partial class SessionHistorySessionListView : UserControl
         };
         // Follows the parent button's Foreground so the text turns white with the "selected"
         // style.
-        timeText.Bind(TextBlock.ForegroundProperty, new Binding(
-            "Foreground",
-            BindingMode.Default)
+        timeText.Bind(TextBlock.ForegroundProperty, new Binding("Foreground")
         {
+            Mode = BindingMode.Default,
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
                 AncestorType = typeof(Button)
@@ -117,6 +117,27 @@ public partial class SessionHistorySessionListView : UserControl
             SessionSelected?.Invoke(reference);
         };
         return button;
+    }
+
+    /// <summary>
+    /// Marks the sessions of the selected date and the selected session; the selected session, or
+    /// else the newest one of the date, is scrolled into view when asked.
+    /// </summary>
+    private void UpdateSelection(bool bringIntoView)
+    {
+        Button? target = null;
+        foreach (var ((date, sessionIndex), button) in _buttons)
+        {
+            var sameDate = date == _selectedDate;
+            var selected = sameDate && sessionIndex == _selectedSessionIndex;
+            SetClass(button, "same-date", sameDate && !selected);
+            SetClass(button, "selected", selected);
+            if (selected || (sameDate && _selectedSessionIndex is null && target is null))
+                target = button;
+        }
+
+        if (bringIntoView)
+            target?.BringIntoView();
     }
 
     private static void SetClass(Control control, string className, bool enabled)
