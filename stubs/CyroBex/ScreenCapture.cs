@@ -46,13 +46,15 @@ namespace System.Drawing
 		private const string LibX11 = "libX11.so.6";
 
 		[DllImport(LibX11)] private static extern IntPtr XOpenDisplay(IntPtr name);
-		[DllImport(LibX11)] private static extern int XCloseDisplay(IntPtr display);
 		[DllImport(LibX11)] private static extern int XDefaultScreen(IntPtr display);
 		[DllImport(LibX11)] private static extern IntPtr XDefaultRootWindow(IntPtr display);
 		[DllImport(LibX11)] private static extern int XDisplayWidth(IntPtr display, int screen);
 		[DllImport(LibX11)] private static extern int XDisplayHeight(IntPtr display, int screen);
 		[DllImport(LibX11)] private static extern IntPtr XGetImage(IntPtr display, IntPtr drawable, int x, int y, uint width, uint height, ulong planeMask, int format);
 		[DllImport(LibX11)] private static extern int XDestroyImage(IntPtr image);
+
+		private static readonly object Sync = new();
+		private static IntPtr _display;
 
 		private const int ZPixmap = 2;
 		// Offsets in the 64-bit XImage struct: data pointer, bytes_per_line.
@@ -61,23 +63,19 @@ namespace System.Drawing
 
 		public static int Metric(int index)
 		{
-			var display = Open();
-			try
+			lock (Sync)
 			{
+				var display = Open();
 				var screen = XDefaultScreen(display);
 				return index == 0 ? XDisplayWidth(display, screen) : XDisplayHeight(display, screen);
-			}
-			finally
-			{
-				XCloseDisplay(display);
 			}
 		}
 
 		public static void Copy(SKBitmap target, int sourceX, int sourceY, int destinationX, int destinationY, int width, int height)
 		{
-			var display = Open();
-			try
+			lock (Sync)
 			{
+				var display = Open();
 				var image = XGetImage(display, XDefaultRootWindow(display), sourceX, sourceY, (uint)width, (uint)height, ulong.MaxValue, ZPixmap);
 				if (image == IntPtr.Zero)
 					throw new InvalidOperationException("XGetImage failed");
@@ -98,16 +96,15 @@ namespace System.Drawing
 					XDestroyImage(image);
 				}
 			}
-			finally
-			{
-				XCloseDisplay(display);
-			}
 		}
 
+		// One connection for the process: a bare X server resets when its last client leaves, and
+		// refuses connections while it does.
 		private static IntPtr Open()
 		{
-			var display = XOpenDisplay(IntPtr.Zero);
-			return display != IntPtr.Zero ? display : throw new InvalidOperationException($"Cannot open the X display \"{Environment.GetEnvironmentVariable("DISPLAY")}\"");
+			if (_display == IntPtr.Zero)
+				_display = XOpenDisplay(IntPtr.Zero);
+			return _display != IntPtr.Zero ? _display : throw new InvalidOperationException($"Cannot open the X display \"{Environment.GetEnvironmentVariable("DISPLAY")}\"");
 		}
 	}
 }
