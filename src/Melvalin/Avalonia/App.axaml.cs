@@ -30,7 +30,7 @@ public partial class App : Application
         base.OnFrameworkInitializationCompleted();
     }
 
-    private static async Task StartAsync(IClassicDesktopStyleApplicationLifetime desktop)
+    internal static async Task StartAsync(IClassicDesktopStyleApplicationLifetime desktop)
     {
         GlobalExceptionHandler.RegisterUiThreadHandlers();
         AppState.Config = JsonConfigStore.Load();
