@@ -11,7 +11,6 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Threading;
-using Melvalin.Avalonia.Config;
 using Melvalin.Avalonia.Services;
 using ShapePath = Avalonia.Controls.Shapes.Path;
 
@@ -34,7 +33,7 @@ internal partial class TemplateEditorWindow : ProtectedWindow {
         CanResize = false;
         // With no system decorations the window has no native title bar. The custom 28-pixel
         // HeaderBar and CloseButton take its place.
-        SystemDecorations = SystemDecorations.None;
+        WindowDecorations = WindowDecorations.None;
         ShowInTaskbar = false;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         Background = Brushes.Transparent;
