@@ -1,0 +1,75 @@
+using System.IO.Compression;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Melvalin.Avalonia.Models;
+using Melvalin.Avalonia.Services;
+using Melvalin.Avalonia.Views;
+
+namespace Melvalin.Tests;
+
+[Collection("UserData")]
+public sealed class TemplateEditorTests
+{
+    [Fact]
+    public Task TemplateAddedInTheEditorIsSavedToTheConfig() => HeadlessUi.Run(async () =>
+    {
+        var config = JsonConfigStore.Load();
+        config.SetList("Templates", new List<TemplateModel>());
+        var owner = new Window();
+        owner.Show();
+        var control = new AssistantTemplatesSettingsControl(config, owner);
+
+        var editing = control.EditAsync(null);
+        var editor = Assert.Single(owner.OwnedWindows.OfType<TemplateEditorWindow>());
+        editor.FindControl<TextBox>("NameTextBox")!.Text = "Собеседование Java";
+        editor.FindControl<TextBox>("DescriptionTextBox")!.Text = "Я Java-разработчик";
+        editor.FindControl<TextBox>("RecognizedTranslationLanguageTextBox")!.Text = "en";
+        Click(editor, "Сохранить");
+        await editing;
+
+        var saved = Assert.Single(config.GetList<TemplateModel>("Templates"));
+        Assert.Equal(("Собеседование Java", "Я Java-разработчик", "Английский"),
+            (saved.Name, saved.Description, saved.RecognizedPhrasesTranslationLanguage));
+        Assert.Equal(["Собеседование Java"], control.TemplateNames);
+        owner.Close();
+    });
+
+    [Fact]
+    public Task TemplateWithoutNameIsNotSaved() => HeadlessUi.Run(() =>
+    {
+        var editor = new TemplateEditorWindow();
+        editor.Show();
+        editor.FindControl<TextBox>("DescriptionTextBox")!.Text = "описание";
+
+        Click(editor, "Сохранить");
+
+        Assert.True(editor.IsVisible);
+        Assert.Null(editor.Result);
+        Assert.True(editor.FindControl<Border>("ErrorBorder")!.IsVisible);
+        editor.Close();
+        return Task.CompletedTask;
+    });
+
+    [Fact]
+    public Task CvDescriptionComesFromTheAnswerServer() => HeadlessUi.Run(async () =>
+    {
+        ServerUriManager.SetCurrentHost("https://api.melvalin.com");
+        var editor = new TemplateEditorWindow();
+        using var cv = new MemoryStream();
+        using (var zip = new ZipArchive(cv, ZipArchiveMode.Create, true))
+        using (var writer = new StreamWriter(zip.CreateEntry("word/document.xml").Open()))
+            writer.Write("""<w:document xmlns:w="http://schemas.openxmlformats.org/wordprocessingml/2006/main"><w:body><w:p><w:r><w:t>Опыт: 5 лет Kotlin</w:t></w:r></w:p></w:body></w:document>""");
+        cv.Position = 0;
+
+        var description = await editor.GenerateCvDescriptionAsync(cv, "cv.docx");
+
+        Assert.Contains("Опыт: 5 лет Kotlin", description);
+    });
+
+    private static void Click(Window window, string text)
+    {
+        var button = window.GetLogicalDescendants().OfType<Button>().First(b => Equals(b.Content, text));
+        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    }
+}
