@@ -449,8 +449,24 @@ namespace Melvalin.Avalonia.Models
 
     internal sealed class PromptTemplateModel
     {
+        public PromptTemplateModel()
+        {
+        }
+
+        public PromptTemplateModel(string name, string description)
+        {
+            Name = name;
+            Description = description;
+        }
+
         [JsonPropertyName("name")]
         public string Name { get; set; } = string.Empty;
+
+        /// <summary>
+        /// The name the template selector shows: Name under the settings window's name for it.
+        /// </summary>
+        [JsonIgnore]
+        public string SelectorName { get => Name; set => Name = value; }
 
         [JsonPropertyName("description")]
         public string Description { get; set; } = string.Empty;

@@ -38,7 +38,7 @@ public partial class SettingsWindow : ProtectedWindow
         window.CanResize = false;
         // With no system decorations there is no native title bar or close box. HeaderBar and
         // CloseButton are the only title row and close control the window shows.
-        window.SystemDecorations = SystemDecorations.None;
+        window.WindowDecorations = WindowDecorations.None;
         window.ShowInTaskbar = false;
         window.WindowStartupLocation = WindowStartupLocation.CenterOwner;
         // A fully transparent background (alpha 0) lets the blur hint below show through. It is
@@ -106,10 +106,7 @@ public partial class SettingsWindow : ProtectedWindow
         headerIconStyle.Add(new Setter(ContentControl.VerticalContentAlignmentProperty, VerticalAlignment.Center));
         // The template is produced by a deferred factory with this service provider, so each
         // header-icon button gets its own template instance.
-        headerIconStyle.Add(new Setter(TemplatedControl.TemplateProperty, new ControlTemplate
-        {
-            Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV2<Control>(TemplateBuilderClosure.Build_1, serviceProvider)
-        }));
+        headerIconStyle.Add(new Setter(TemplatedControl.TemplateProperty, HeaderIconTemplate));
         window.Styles.Add(headerIconStyle);
 
         var headerIconHoverStyle = new Style(x => x.OfType<Button>().Class("header-icon").Class(":pointerover"));

@@ -9,7 +9,6 @@ using Avalonia.Media;
 using Melvalin.Avalonia.Models;
 using Melvalin.Avalonia.Rest;
 using Melvalin.Avalonia.Services;
-using Melvalin.Avalonia.Utilities;
 
 namespace Melvalin.Avalonia.Views;
 
@@ -144,7 +143,7 @@ public partial class SettingsWindow : ProtectedWindow
 
     private async void OnUploadKnowledgeFileButtonClick(object? sender, RoutedEventArgs e)
     {
-        await UploadKnowledgeFileAsync();
+        await ChooseKnowledgeFileAsync();
     }
 
     private void ShowKnowledgeUploadStatus(KnowledgeStatusResponse? status)

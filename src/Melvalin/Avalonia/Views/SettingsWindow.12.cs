@@ -11,6 +11,7 @@ using Avalonia.Media;
 using ChatWindow.Localization;
 using Melvalin.Avalonia.Models;
 using Melvalin.Avalonia.Services;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace Melvalin.Avalonia.Views
 {
@@ -272,7 +273,7 @@ namespace Melvalin.Avalonia.Views
                 CanResize = false,
                 ShowInTaskbar = false,
                 Topmost = true,
-                SystemDecorations = SystemDecorations.None,
+                WindowDecorations = WindowDecorations.None,
                 Background = ApplicationThemeService.CreateBrush(palette.WindowBackground, "#000000"),
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
                 Content = new Border

@@ -7,10 +7,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
-using ChatWindow.Input;
 using ChatWindow.Localization;
-using ChatWindow.Utils;
-using Melvalin.Avalonia.Configuration;
 using Melvalin.Avalonia.Services;
 using System;
 using System.Collections.Concurrent;
@@ -40,7 +37,7 @@ namespace Melvalin.Avalonia.Views
         /// <summary>
         /// Асинхронно открывает диалоговое окно ввода текста над текущим окном.
         /// </summary>
-        private async Task<string?> ShowInputDialogAsync(string title, string message, string defaultValue)
+        private async Task<string?> ShowInputDialogAsync(string title, string message, string defaultValue = "")
         {
             // The palette follows the configured theme, with "Light" used when none is set.
             var palette = ApplicationThemeService.GetPalette(_config.GetString("Theme", "Light"));
@@ -103,7 +100,7 @@ namespace Melvalin.Avalonia.Views
                 CanResize = false,
                 ShowInTaskbar = false,
                 Topmost = true,
-                SystemDecorations = SystemDecorations.None,
+                WindowDecorations = WindowDecorations.None,
                 Background = ApplicationThemeService.CreateBrush(palette.WindowBackground),
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
                 Content = new Border

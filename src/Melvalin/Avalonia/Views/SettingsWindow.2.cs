@@ -367,13 +367,12 @@ public partial class SettingsWindow : ProtectedWindow
         Grid.SetColumn(noBackgroundCheckBox, 5);
         row.Children.Add(noBackgroundCheckBox);
 
-        noBackgroundCheckBox.IsCheckedChanged += (_, _) => OnNoBackgroundChanged(backgroundKey, backgroundText, noBackgroundCheckBox);
         // Run once at build time so the colour inputs start out enabled or disabled to match the
         // stored setting before any toggle.
         UpdateBackgroundColorEnabledState(backgroundKey, backgroundText, noBackgroundCheckBox);
         // Saving is deferred to the registered save action; toggling the box only changes state
         // until then.
-        Register(() => SaveNoBackgroundSetting(backgroundKey, backgroundText, noBackgroundCheckBox));
+        Register(AttachBackgroundCheckbox(backgroundKey, noBackgroundCheckBox, backgroundText));
 
         parent.Children.Add(row);
     }
@@ -400,10 +399,8 @@ public partial class SettingsWindow : ProtectedWindow
             Cursor = new Cursor(StandardCursorType.Hand)
         };
 
-        textBox.TextChanged += (_, _) => OnAppearanceColorTextChanged(key, textBox, swatch);
-        swatch.PointerPressed += (_, e) => OnAppearanceColorSwatchPressed(key, textBox, swatch, e);
         UpdateAppearanceColorSwatch(key, textBox, swatch);
-        Register(() => SaveAppearanceColor(key, textBox, swatch));
+        Register(AttachColorSwatch(key, swatch, textBox));
 
         return (textBox, swatch);
     }

@@ -148,7 +148,7 @@ public partial class SettingsWindow : ProtectedWindow
             StopKnowledgeStatusTimer();
             DisposeStealthIconPreview();
             RestoreExternalPageWindows();
-            StopPaymentStatusCheck(restoreButtonState: true);
+            StopPaymentStatusCheck(hideStatus: true);
         };
         // The balance panel is the landing page; showing it also starts the first subscription
         // load.
@@ -452,7 +452,7 @@ public partial class SettingsWindow : ProtectedWindow
         try
         {
             await SubscriptionService.RefreshSubscriptionsAsync(AppState.UserId);
-            Subscription? multilangSub = SubscriptionService.GetSubscriptionByType(SubscriptionType.COMPLEX);
+            UserSubscriptionResponse? multilangSub = SubscriptionService.GetSubscriptionByType(SubscriptionType.COMPLEX);
             // Controls are updated through UiSafe because the code after the await may not be on
             // the UI thread.
             UiSafe.Do(this, () =>

@@ -66,7 +66,7 @@ public partial class SettingsWindow : ProtectedWindow
             Category = "Уточнения",
             DisplayName = AnswerClarificationHotkeyActions.CreateDisplayName(string.Empty)
         };
-        TextBox hotkeyTextBox = CreateHotkeyTextBox(draftHotkeyAction, hotkeyActions, 118, 28, addColumnGap: false);
+        TextBox hotkeyTextBox = CreateHotkeyTextBox(draftHotkeyAction, hotkeyActions, 118, 28);
         hotkeyTextBox.Margin = new Thickness(8, 0, 0, 0);
 
         var addButton = new Button
@@ -346,7 +346,7 @@ public partial class SettingsWindow : ProtectedWindow
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center
         };
-        TextBox hotkeyTextBox = CreateHotkeyTextBox(action, hotkeyActions, 130, 24, addColumnGap: false);
+        TextBox hotkeyTextBox = CreateHotkeyTextBox(action, hotkeyActions, 130, 24);
         editor.Children.Add(hotkeyTextBox);
         return editor;
     }

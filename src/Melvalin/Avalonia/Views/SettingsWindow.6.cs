@@ -18,7 +18,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
-using ChatModels = ChatWindow.Models;
 using Avalonia.Threading;
 using ChatWindow.Localization;
 using MelvalinLog = Melvalin.Avalonia.Services.LogHelper;
@@ -164,7 +163,7 @@ public partial class SettingsWindow : ProtectedWindow
 
     private async Task DeleteKnowledgeFileAsync(long fileId)
     {
-        var confirmed = await ConfirmAsync(Tr("knowledge_delete_confirm_title"), Tr("knowledge_delete_confirm_message"), true);
+        var confirmed = await ShowConfirmAsync(Tr("knowledge_delete_confirm_title"), Tr("knowledge_delete_confirm_message"), true);
         if (!confirmed)
             return;
 
@@ -415,7 +414,7 @@ public partial class SettingsWindow : ProtectedWindow
         CloseWithResult(false);
         // Logout ends the whole desktop application; without a classic desktop lifetime only the
         // owner window is closed.
-        if (Application.Current?.ApplicationLifetime is Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime desktop)
+        if (Application.Current?.ApplicationLifetime is global::Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime desktop)
             desktop.Shutdown();
         else if (Owner is Window owner)
             owner.Close();
@@ -434,7 +433,7 @@ public partial class SettingsWindow : ProtectedWindow
         panel.Children.Add(BuildAdvancedSettingsSection(CompactFrame(
             BuildTemplateEditor("ShotTemplates", "SelectedShotTemplateIndex", "DefaultShotTemplateText", "Использовать свой шаблон (промпт) для обычных шотов", out _useShotTemplateCheckBox, out _shotTemplateCombo, out _shotTemplateTextBox, out _shotTemplateCounterText),
             Divider(),
-            BuildTemplateEditor("ReviewCodeTemplateModels", "SelectedReviewCodeTemplateIndex", "DefaultReviewCodeTemplateText", "Использовать свой шаблон (промпт) для код ревью шотов", out _useReviewTemplateCheckBox, out _reviewTemplateCombo, out _reviewTemplateTextBox, out _reviewTemplateCounterText, reviewTemplate: true))));
+            BuildTemplateEditor("ReviewCodeTemplateModels", "SelectedReviewCodeTemplateIndex", "DefaultReviewCodeTemplateText", "Использовать свой шаблон (промпт) для код ревью шотов", out _useReviewTemplateCheckBox, out _reviewTemplateCombo, out _reviewTemplateTextBox, out _reviewTemplateCounterText, isReview: true))));
         WrapContentInFrame(panel);
         return panel;
     }
@@ -487,7 +486,7 @@ public partial class SettingsWindow : ProtectedWindow
         row.Children.Add(directoryText);
         row.Children.Add(selectDirectoryButton);
         selector.Children.Add(row);
-        _saveActions.Add(() => _config.SetString("ScreenshotDirectory", currentDirectory));
+        Register(() => _config.SetString("ScreenshotDirectory", currentDirectory));
 
         return selector;
     }

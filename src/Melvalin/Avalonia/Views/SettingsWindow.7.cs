@@ -24,7 +24,7 @@ public partial class SettingsWindow : ProtectedWindow
         out ComboBox templateComboBox,
         out TextBox templateTextBox,
         out TextBlock counterText,
-        bool isReview)
+        bool isReview = false)
     {
         var panel = Vertical(0);
         var templates = _config.GetList<PromptTemplateModel>(listKey);
@@ -248,10 +248,10 @@ public partial class SettingsWindow : ProtectedWindow
             var idx = combo.SelectedIndex;
             if (idx < 0 || idx >= list.Count)
                 return;
-            if (!await ConfirmAsync(
+            if (!await ShowConfirmAsync(
                     Tr("template_delete_title"),
                     TrFormat("template_delete_single", SettingsSelectorText.PromptTemplateName(list[idx])),
-                    danger: true))
+                    isDestructive: true))
                 return;
 
             list.RemoveAt(idx);
@@ -486,7 +486,7 @@ public partial class SettingsWindow : ProtectedWindow
             HorizontalAlignment = HorizontalAlignment.Left
         };
         UiSafe.Do(_stealthApplyButton, () => _stealthApplyButton.Content = Tr("stealth_apply_button"));
-        _stealthApplyButton.Click += async (_, _) => await ApplyStealthAsync();
+        _stealthApplyButton.Click += async (_, _) => await ApplyMacStealthAsync();
         var applyRow = new StackPanel
         {
             Orientation = Orientation.Horizontal,

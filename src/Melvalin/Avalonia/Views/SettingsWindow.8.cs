@@ -8,9 +8,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using Melvalin.Avalonia.Avalonia;
-using Melvalin.Avalonia.MacPlatform;
-using Melvalin.Avalonia.Presentation;
 using Melvalin.Avalonia.Services;
 using ChatWindow.Localization;
 using System;
@@ -18,7 +15,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
-using CrossPlatformUtils = Melvalin.Avalonia.Presentation.CrossPlatformUtils;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace Melvalin.Avalonia.Views;
 

@@ -6,11 +6,8 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Layout;
-using Melvalin.Avalonia.Containers;
 using Melvalin.Avalonia.Models;
 using Melvalin.Avalonia.Services;
-using Melvalin.Avalonia.Services.Processing;
-using Melvalin.Avalonia.Services.Platform;
 using Avalonia.Media;
 using Avalonia.Threading;
 

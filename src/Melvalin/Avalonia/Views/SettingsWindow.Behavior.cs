@@ -376,7 +376,7 @@ public partial class SettingsWindow
             HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Left,
             Margin = new Thickness(0, 0, 0, 10)
         };
-        _knowledgeUploadButton.Click += async (_, _) => await UploadKnowledgeFileAsync();
+        _knowledgeUploadButton.Click += async (_, _) => await ChooseKnowledgeFileAsync();
 
         _knowledgeStatusText = new TextBlock
         {
@@ -461,8 +461,8 @@ public partial class SettingsWindow
 
         UiSafe.Do(this, () =>
         {
-            ApplyKnowledgeStatus(status);
-            RenderKnowledgeFiles(files);
+            ShowKnowledgeUploadStatus(status);
+            UpdateKnowledgeFilesList(files);
             UpdateKnowledgeUploadButtonState();
         });
 
@@ -499,7 +499,7 @@ public partial class SettingsWindow
     private async Task LoadKnowledgeFilesAsync()
     {
         var response = await _knowledgeApiService.GetFilesAsync(AppState.UserId);
-        RenderKnowledgeFiles(response);
+        UpdateKnowledgeFilesList(response);
     }
 
     private void RenderKnowledgeFiles(KnowledgeFilesResponse? response)

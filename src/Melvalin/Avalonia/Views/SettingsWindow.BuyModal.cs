@@ -71,7 +71,7 @@ public partial class SettingsWindow : ProtectedWindow
 
     private async Task ProcessCouponPaymentAsync(string? message, DateTime? subscriptionEndDateBeforePayment)
     {
-        var coupon = await PromptTextAsync(
+        var coupon = await ShowInputDialogAsync(
             "Купон",
             string.IsNullOrWhiteSpace(message) ? T("Введите код купона") : message);
 

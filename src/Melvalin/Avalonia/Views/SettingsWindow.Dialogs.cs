@@ -187,7 +187,7 @@ namespace Melvalin.Avalonia.Views
                 MinHeight = 360,
                 ShowInTaskbar = false,
                 Topmost = Topmost,
-                SystemDecorations = SystemDecorations.None,
+                WindowDecorations = WindowDecorations.None,
                 Background = ApplicationThemeService.CreateBrush(palette.WindowBackground, "#000000"),
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
                 Content = new Border

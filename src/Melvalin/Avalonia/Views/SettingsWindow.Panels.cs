@@ -9,7 +9,6 @@ using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using Melvalin.Avalonia.Rest;
-using Melvalin.Avalonia.Screens;
 using Melvalin.Avalonia.Services;
 using Avalonia.Controls.Shapes;
 using Path = Avalonia.Controls.Shapes.Path;
@@ -37,7 +36,7 @@ public partial class SettingsWindow
         row.Children.Add(_telegramConnectButton = new Button { Content = "Подключить", Width = 160, Height = 26, Margin = new Thickness(5, 0, 0, 0) });
         panel.Children.Add(row);
         _telegramInputBox.TextChanged += (_, _) => UpdateTelegramControls();
-        _telegramConnectButton.Click += async (_, _) => await ConnectOrDisconnectTelegramAsync();
+        _telegramConnectButton.Click += async (_, _) => await ToggleTelegramConnectionAsync();
         WrapContentInFrame(panel);
         return panel;
     }
@@ -123,8 +122,8 @@ public partial class SettingsWindow
     private Control BuildTeleprompterPanel()
     {
         var panel = Section(Tr("nav_teleprompter"));
-        var enableCheckBox = AddCheckBox(panel, "TelePrompterEnabled", Tr("teleprompter_enable"), false);
-        var settingsPanel = Vertical();
+        var enableCheckBox = _teleprompterEnabledCheckBox = AddCheckBox(panel, "TelePrompterEnabled", Tr("teleprompter_enable"), false);
+        var settingsPanel = _teleprompterSettingsPanel = Vertical();
         panel.Children.Add(settingsPanel);
         var showButton = new Button { Content = Tr("show_teleprompter"), Height = 26, Margin = new Thickness(0, 0, 0, 6), HorizontalAlignment = HorizontalAlignment.Left };
         var showHint = Hint(Tr("teleprompter_resize_hint"));
@@ -249,7 +248,7 @@ public partial class SettingsWindow
         return new StackPanel { Orientation = Orientation.Vertical, Margin = new Thickness(0, 0, 0, bottom), HorizontalAlignment = HorizontalAlignment.Stretch };
     }
 
-    private static TextBlock SectionTitle(string text, double fontSize)
+    private static TextBlock SectionTitle(string text, double fontSize = 14)
     {
         var title = new TextBlock { FontSize = fontSize, FontWeight = FontWeight.Bold, Margin = new Thickness(0, 0, 0, 10) };
         UiSafe.Do(title, () => title.Text = T(text));

@@ -256,34 +256,11 @@ public partial class SettingsWindow : ProtectedWindow
 
     private async void OnTelegramConnectClick(object? sender, RoutedEventArgs e)
     {
-        await ConnectOrDisconnectTelegramAsync();
+        await ToggleTelegramConnectionAsync();
     }
 
     private string? ClearTelegramInput()
     {
         return _telegramInputBox.Text = string.Empty;
-    }
-
-    private void UpdateTelegramControls()
-    {
-        if (_telegramInputBox == null || _telegramConnectButton == null || _telegramApprovalIcon == null)
-        {
-            return;
-        }
-
-        // Approval counts only while the typed handle matches the server's stored handle ignoring
-        // case, so editing the box drops the check mark and re-offers connect.
-        bool approved = _serverTelegramApproved && string.Equals(_telegramInputBox.Text, _serverTelegram, StringComparison.OrdinalIgnoreCase);
-        _telegramApprovalIcon.Text = approved ? "✓" : "✖";
-        _telegramApprovalIcon.Foreground = approved ? Brushes.Green : Brushes.Red;
-        _telegramConnectButton.Content = approved
-            ? Tr("telegram_disconnect")
-            : _telegramCooldownSeconds > 0
-                ? Tf("telegram_connect_retry", _telegramCooldownSeconds)
-                : Tr("telegram_connect");
-        // The button stays clickable while approved so a disconnect is always possible; otherwise
-        // it unlocks only once the retry cooldown reaches zero.
-        _telegramConnectButton.IsEnabled = _telegramCooldownSeconds == 0 || approved;
-        _telegramInputBox.IsEnabled = !approved;
     }
 }

@@ -15,6 +15,7 @@ using Avalonia.Themes.Fluent;
 using Melvalin.Avalonia.Controls;
 using Melvalin.Avalonia.Models;
 using Melvalin.Avalonia.Services;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace Melvalin.Avalonia.Views;
 
