@@ -110,6 +110,8 @@ app.Map("/answer", async ctx =>
 });
 
 app.MapMelvalin(store);
+app.MapKnowledge(Environment.GetEnvironmentVariable("STUB_DATA_DIR") ?? Path.Combine(home, "data"));
+app.MapPayment();
 
 // --- stand-in only: for tests ---
 // Sets the balance of the user named by email (the first user when omitted).
