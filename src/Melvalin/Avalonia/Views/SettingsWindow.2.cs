@@ -26,6 +26,12 @@ public partial class SettingsWindow : ProtectedWindow
         ApplicationThemePalette palette = ApplicationThemeService.GetPalette(theme);
         _config.SetString("Theme", theme);
 
+        // The theme is previewed at once with its default colours; Cancel and Close put back the
+        // saved theme.
+        ComboBox themeCombo = BoundCombo("Theme", new[] { new Option("Light", "Светлая"), new Option("Dark", "Тёмная") }, theme, 200);
+        themeCombo.SelectionChanged += (_, _) => ApplySelectedAppearanceThemeDefaults(themeCombo);
+        content.Children.Add(LabeledControl("Тема:", themeCombo, HotkeyGestureTextBoxWidth, false));
+
         AddIntCombo(content, "CodeColorTheme", "Тема блоков кода:", new[]
         {
             new IntOption(0, "A11yDark"),
