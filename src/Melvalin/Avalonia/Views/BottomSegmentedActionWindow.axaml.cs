@@ -87,7 +87,7 @@ namespace Melvalin.Avalonia.Views
         {
             var scaling = anchor.DesktopScaling;
             var anchorWidth = (int)Math.Round(anchor.Bounds.Width * scaling);
-            var screen = anchor.Screens.ScreenFromWindow(anchor) ?? anchor.Screens.Primary;
+            var screen = anchor.Screens.ScreenFromWindow(anchor) ?? anchor.Screens.Primary ?? anchor.Screens.All.FirstOrDefault();
             var area = screen?.WorkingArea ?? new PixelRect(anchor.Position, new PixelSize(anchorWidth, Metrics.WindowHeightPixels));
             var left = anchor.Position.X + (int)Math.Round(anchorWidth * startShare);
             var width = Math.Max(1, (int)Math.Round(anchorWidth * (endShare - startShare)));

@@ -21,6 +21,7 @@ internal class TeleprompterWindow : ProtectedWindow, ITeleprompterWindow
     private bool _clickThrough;
     private bool _closeOnOutsideClick;
     private bool _hasText;
+    private bool _placed;
 
     public TeleprompterWindow(bool clickThrough)
     {
@@ -61,6 +62,9 @@ internal class TeleprompterWindow : ProtectedWindow, ITeleprompterWindow
         };
         Opened += (_, _) =>
         {
+            // Screens are known only once the window is open.
+            if (!_placed)
+                RestoreFromConfig();
             _timer.Start();
             SetClickThrough(_clickThrough);
         };
@@ -128,15 +132,17 @@ internal class TeleprompterWindow : ProtectedWindow, ITeleprompterWindow
         if (left >= 0 && top >= 0)
         {
             Position = new PixelPoint((int)left, (int)top);
+            _placed = true;
             return;
         }
 
-        if (Screens.Primary is { } screen)
+        if ((Screens.Primary ?? Screens.All.FirstOrDefault()) is { } screen)
         {
             var area = screen.WorkingArea;
             var width = (int)(Width * screen.Scaling);
             var height = (int)(Height * screen.Scaling);
             Position = new PixelPoint(area.X + (area.Width - width) / 2, area.Bottom - height - 40);
+            _placed = true;
         }
     }
 

@@ -32,6 +32,9 @@ internal sealed class TrainingWindow : ProtectedWindow
         CanResize = false;
         ShowInTaskbar = false;
         WindowStartupLocation = WindowStartupLocation.Manual;
+        var palette = ApplicationThemeService.GetPalette(ApplicationThemeService.GetConfiguredTheme(AppState.Config));
+        Background = ApplicationThemeService.CreateBrush(palette.TrainingDialogBackground, palette.WindowBackground);
+        Foreground = ApplicationThemeService.CreateBrush(palette.Foreground, "#E6E6E6");
 
         var skipButton = new Button { Content = "Пропустить" };
         skipButton.Click += (_, _) => Close(false);
