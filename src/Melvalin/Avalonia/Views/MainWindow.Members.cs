@@ -41,7 +41,7 @@ public partial class MainWindow
         ActualThemeVariantChanged += OnRequestedThemeChanged;
         KeyDown += MainWindowOnKeyDown;
         AddHandler(PointerPressedEvent, MainWindow_OnPointerPressedHideProblemReportHint, RoutingStrategies.Tunnel, handledEventsToo: true);
-        Closing += (_, _) => SaveWindowBounds();
+        Closing += MainWindowOnClosing;
         Closed += (_, _) =>
         {
             DisposeHotkeys();
@@ -93,6 +93,34 @@ public partial class MainWindow
         UpdateRestoreIcon();
         WireShotButtons();
         WireHoverButtons();
+    }
+
+    /// <summary>
+    /// A running session is stopped before the window closes, so its recording and billing end
+    /// properly; the close is repeated once the stop is done.
+    /// </summary>
+    private void MainWindowOnClosing(object? sender, WindowClosingEventArgs e)
+    {
+        if (AppState.SessionInProgress && !_closingAfterSessionStop && _sessionController != null)
+        {
+            e.Cancel = true;
+            _closingAfterSessionStop = true;
+            var controller = _sessionController;
+            SafeTask.FireAndForget(async () =>
+            {
+                await controller.StopAsync(stopMicrophone: true, reason: "Закрытие главного окна");
+                UiSafe.Do(this, Close);
+            }, "MainWindow.StopSessionBeforeClose");
+            return;
+        }
+
+        SaveWindowBounds();
+    }
+
+    internal void RequestApplicationExit()
+    {
+        LogHelper.Log("[MainWindow] Application exit requested");
+        UiSafe.Do(this, Close);
     }
 
     private void HeaderBarOnPointerPressed(object? sender, PointerPressedEventArgs e)
