@@ -8,6 +8,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Melvalin.Avalonia.Controls;
@@ -196,6 +197,7 @@ public partial class SettingsWindow
     {
         if (loadXaml)
             PopulateComponent(null!, this);
+        Styles.Add(new StyleInclude(new Uri("avares://Melvalin.Avalonia/")) { Source = new Uri("avares://Melvalin.Avalonia/Views/SettingsWindowStyles.axaml") });
 
         HeaderBar = this.FindControl<Grid>("HeaderBar")!;
         UiUserIdTextBox = this.FindControl<TextBox>("UiUserIdTextBox")!;
@@ -251,7 +253,7 @@ public partial class SettingsWindow
             new Option(nameof(AssistantResponseMode.ON_REQUEST), "По запросу"),
             new Option(nameof(AssistantResponseMode.CONTINUOUS), "Автоматически")
         }, nameof(AssistantResponseMode.ON_REQUEST), HotkeyGestureTextBoxWidth);
-        panel.Children.Add(SectionTitle("hotkey_category_key_protection", 14));
+        panel.Children.Add(SectionTitle(Tr("hotkey_category_key_protection"), 14));
         panel.Children.Add(ModifierProtectionHotkeyHeader());
         var actions = GetHotkeyActions();
         foreach (var binding in ModifierProtectionHotkeys)
