@@ -58,12 +58,17 @@ namespace Melvalin.Avalonia.Views
                     HorizontalContentAlignment = HorizontalAlignment.Center,
                     VerticalContentAlignment = VerticalAlignment.Center,
                     Margin = new Thickness(2, 0),
-                    Content = new TextBlock
+                    Padding = new Thickness(0),
+                    // A label wider than its region is scaled down to fit rather than cut.
+                    Content = new Viewbox
                     {
-                        Text = region.Text,
-                        FontSize = Metrics.LabelFontSize,
-                        Margin = Metrics.LabelMargin,
-                        TextTrimming = global::Avalonia.Media.TextTrimming.CharacterEllipsis
+                        StretchDirection = global::Avalonia.Media.StretchDirection.DownOnly,
+                        Child = new TextBlock
+                        {
+                            Text = region.Text,
+                            FontSize = Metrics.LabelFontSize,
+                            Margin = Metrics.LabelMargin
+                        }
                     }
                 };
                 if (region.IsPrimary)
