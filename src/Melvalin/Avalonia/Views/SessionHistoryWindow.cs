@@ -103,6 +103,7 @@ internal sealed class SessionHistoryWindow : ProtectedWindow
             ShowDay(initialDate, null);
         else
             ShowEmpty();
+        ChatWindow.Localization.TranslationManager.ApplyTranslations(this);
     }
 
     internal DateOnly? ShownDate { get; private set; }
