@@ -88,6 +88,10 @@ public partial class SettingsWindow : ProtectedWindow
         var panel = Section("Горячие клавиши");
         AddAlwaysUseVirtualCursorForRegionShotCheckBox(panel);
         panel.Children.Add(Hint(Tr("hotkeys_double_click_hint")));
+        // AI-model hotkeys are kept out of the list below and set in their own dialog.
+        var aiModelHotkeysButton = new Button { Content = T("Горячие клавиши для ИИ моделей"), Height = 26, Margin = new Thickness(0, 0, 0, 10) };
+        aiModelHotkeysButton.Click += async (_, _) => await ShowAiModelHotkeyDialogAsync();
+        panel.Children.Add(aiModelHotkeysButton);
         var list = Vertical(0);
         var actions = GetHotkeyActions();
         // Modifier-protection, AI-model and answer-clarification actions are filtered out here;

@@ -230,9 +230,6 @@ public partial class SettingsWindow
         panel.Children.Add(Frame(window));
 
         panel.Children.Add(BuildAiModelsPanel());
-        var hotkeysButton = new Button { Content = T("Горячие клавиши для ИИ моделей"), Height = 26, Margin = new Thickness(0, 0, 0, 10), HorizontalAlignment = HorizontalAlignment.Left };
-        hotkeysButton.Click += async (_, _) => await ShowAiModelHotkeyDialogAsync();
-        panel.Children.Add(hotkeysButton);
         panel.Children.Add(BuildTelegramPanel());
 
         _ = LoadAiModelsPanelAsync();
