@@ -1344,9 +1344,8 @@ namespace Melvalin.Avalonia.Chat
             {
                 TeleprompterManager.UpdateText(
                     prompterText,
-                    clearText: true,
-                    autoStart: TakeTeleprompterStartPending(),
-                    recordingStart: false);
+                    clickThrough: true,
+                    startNewText: TakeTeleprompterStartPending());
             }
         }
 
@@ -1383,9 +1382,8 @@ namespace Melvalin.Avalonia.Chat
             {
                 TeleprompterManager.UpdateText(
                     accumulatedPrompterText,
-                    clearText: true,
-                    autoStart: TakeTeleprompterStartPending(),
-                    recordingStart: false);
+                    clickThrough: true,
+                    startNewText: TakeTeleprompterStartPending());
             }
         }
 

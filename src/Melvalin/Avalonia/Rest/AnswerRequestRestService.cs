@@ -379,7 +379,7 @@ internal sealed class AnswerRequestRestService : IAnswerService, IDisposable {
                 UiSafe.Do<object>(() => {
                     onPartialUpdate(accumulatedText, chunk);
                     return null!;
-                });
+                }, default);
             }, cancellationToken).ConfigureAwait(false);
         }
         else {
@@ -391,7 +391,7 @@ internal sealed class AnswerRequestRestService : IAnswerService, IDisposable {
                 UiSafe.Do<object>(() => {
                     onPartialUpdate(accumulatedText, chunk);
                     return null!;
-                });
+                }, default);
             }, cancellationToken).ConfigureAwait(false);
         }
     }
