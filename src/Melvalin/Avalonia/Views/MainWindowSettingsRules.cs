@@ -14,11 +14,12 @@ internal static class PopupHintVisibilityPolicy
 }
 
 /// <summary>
-/// Right-click multishot capture on the screenshot buttons.
+/// Right-click multishot capture on the screenshot buttons; ScreenShotService collects the
+/// captures on every platform.
 /// </summary>
 internal static class MultiShotFeatureAvailability
 {
-    public static bool IsEnabled => AppState.Config.GetBool("MultiShotEnabled", true);
+    public static bool IsEnabled => true;
 }
 
 internal static class SttModelUtils
