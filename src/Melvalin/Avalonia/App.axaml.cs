@@ -24,7 +24,20 @@ public partial class App : Application
             // The login window is shown before any main window exists; closing it must not end
             // the program, so shutdown stays explicit until the main window is set.
             desktop.ShutdownMode = ShutdownMode.OnExplicitShutdown;
-            SafeTask.FireAndForget(() => StartAsync(desktop), "App.StartAsync");
+            SafeTask.FireAndForget(async () =>
+            {
+                try
+                {
+                    await StartAsync(desktop);
+                }
+                catch (Exception ex)
+                {
+                    // Without a window the program would keep running unseen.
+                    GlobalExceptionHandler.Report("Startup", ex);
+                    if (desktop.MainWindow == null)
+                        desktop.Shutdown(1);
+                }
+            }, "App.StartAsync");
         }
 
         base.OnFrameworkInitializationCompleted();
