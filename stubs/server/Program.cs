@@ -449,8 +449,8 @@ class Store
 /// <summary>
 /// Speech-recognition socket. After the CONFIG handshake each binary PCM chunk (16 kHz, 16-bit mono)
 /// counts towards the current phrase: [START_RECOGNIZE] opens it, a PARTIAL goes out every half second
-/// of audio, and after two seconds (or on Melvalin's FINISH_MANUAL_RECOGNIZE) FINAL_RECOGNIZE and
-/// FINISH_RECOGNIZE close it and its seconds are taken off the voice balance. With a zero voice
+/// of audio, and after two seconds (or on Melvalin's FINISH_MANUAL_RECOGNIZE) FINAL_REFINEMENT (the final
+/// type both clients take) and FINISH_RECOGNIZE close it and its seconds are taken off the voice balance. With a zero voice
 /// balance the audio is refused with [BALANCE_ZERO] (CyroBex's {"type":"CONFIG"} handshake) or
 /// [ZERO_BALANCE] (Melvalin's {"requestType":"CONFIG"}).
 /// </summary>
@@ -542,7 +542,7 @@ static class Stt
 		async Task EndPhrase()
 		{
 			if (phrase == 0 || ws.State != WebSocketState.Open) return;
-			await Stub.SendTextAsync(ws, $"type=FINAL_RECOGNIZE, alternatives=[{Describe(phrase)}]", ct);
+			await Stub.SendTextAsync(ws, $"type=FINAL_REFINEMENT, alternatives=[{Describe(phrase)}]", ct);
 			await Stub.SendTextAsync(ws, "type=FINISH_RECOGNIZE, alternatives=[]", ct);
 			store.ChargeVoice(userId, (phrase + BytesPerSecond - 1) / BytesPerSecond);
 			phrase = partials = 0;
@@ -578,7 +578,7 @@ static class Stt
 	public static string Describe(long bytes, int bytesPerSecond = BytesPerSecond)
 	{
 		var tenths = bytes * 10 / Math.Max(1, bytesPerSecond);
-		return $"получено {bytes} байт аудио ({tenths / 10},{tenths % 10} с)";
+		return $"получено {bytes} байт аудио за {tenths / 10},{tenths % 10} с";
 	}
 }
 

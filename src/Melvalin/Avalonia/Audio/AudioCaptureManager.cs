@@ -11,14 +11,14 @@ internal static class AudioCaptureBackendFactory
     /// the microphone.
     /// </summary>
     public static bool SupportsSpeakerCapture =>
-        OperatingSystem.IsWindows() || OperatingSystem.IsMacOSVersionAtLeast(13);
+        OperatingSystem.IsWindows() || OperatingSystem.IsLinux() || OperatingSystem.IsMacOSVersionAtLeast(13);
 
     public static IAudioCaptureBackend Create(
         RuntimeConfiguration config,
         AudioSourceType source,
         WaveFormat waveFormat)
     {
-        if (OperatingSystem.IsWindows())
+        if (OperatingSystem.IsWindows() || OperatingSystem.IsLinux())
         {
             return new WindowsWasapiAudioCaptureBackend(config, source, waveFormat);
         }

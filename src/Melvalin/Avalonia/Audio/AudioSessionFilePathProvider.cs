@@ -8,7 +8,7 @@ internal static class AudioSessionFilePathProvider
     {
         get
         {
-            if (OperatingSystem.IsWindows())
+            if (OperatingSystem.IsWindows() || OperatingSystem.IsLinux())
             {
                 return WindowsAudioSessionFilePathProvider.AudioDirectory;
             }

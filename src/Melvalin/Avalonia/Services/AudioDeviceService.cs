@@ -110,7 +110,7 @@ internal static class AudioDeviceService
 
     private static IAudioDeviceProvider CreateProvider()
     {
-        if (OperatingSystem.IsWindows())
+        if (OperatingSystem.IsWindows() || OperatingSystem.IsLinux())
         {
             return new WindowsAudioDeviceProvider();
         }
