@@ -378,7 +378,7 @@ public partial class SettingsWindow
 
     private async Task<string?> CreateSelectorNameAsync(Window owner)
     {
-        var name = await ShowInputDialogAsync(Tr("template_name_title"), T("Название шаблона:"), string.Empty);
+        var name = await ShowInputDialogAsync("Новый шаблон", "Название шаблона:", string.Empty);
         return name?.Trim();
     }
 
