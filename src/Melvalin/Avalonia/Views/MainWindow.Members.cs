@@ -39,7 +39,8 @@ public partial class MainWindow
         SizeChanged += OnWindowSizeChanged;
         PositionChanged += OnWindowPositionChanged;
         ActualThemeVariantChanged += OnRequestedThemeChanged;
-        KeyDown += MainWindowOnKeyDown;
+        // Tunnel, as a system-wide hook would: arrows and Tab reach hotkeys before focus navigation takes them.
+        AddHandler(KeyDownEvent, MainWindowOnKeyDown, RoutingStrategies.Tunnel);
         AddHandler(PointerPressedEvent, MainWindow_OnPointerPressedHideProblemReportHint, RoutingStrategies.Tunnel, handledEventsToo: true);
         Closing += MainWindowOnClosing;
         Closed += (_, _) =>
