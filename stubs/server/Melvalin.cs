@@ -1,8 +1,8 @@
 // Local stand-in (part of stubs/server): the REST calls src/Melvalin makes to its servers
 // (api.melvalin.com, api1.melvalin.com). Accounts are those of users.json plus any registered here;
-// billing answers from the same balances as CyroBex (zero until POST /stub/balance); answers are
-// streamed UTF-8 text computed from the question received; manual recognition reports how much
-// audio arrived. Login, updates and the /stt socket are shared with CyroBex in Program.cs.
+// billing answers from the same balances as CyroBex (zero until POST /stub/balance) and has no
+// subscription until a test grants one (POST /stub/subscription); answers are streamed UTF-8 text
+// computed from the question received; manual recognition reports how much audio arrived. Login, updates and the /stt socket are shared with CyroBex in Program.cs.
 using System.Collections.Concurrent;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -11,6 +11,8 @@ static class MelvalinEndpoints
 {
 	static readonly ConcurrentDictionary<string, DateTime> SessionStarts = new();
 	static readonly ConcurrentDictionary<string, long> LastSessionSeconds = new();
+	// userId -> end date of the COMPLEX subscription a test granted.
+	static readonly ConcurrentDictionary<string, DateTime> Subscriptions = new();
 
 	public static void MapMelvalin(this WebApplication app, Store store)
 	{
@@ -46,7 +48,24 @@ static class MelvalinEndpoints
 			return Results.Json(new { balances = new[] { 0, 1, 2 }.Select(m => new { sttModel = m, balance = seconds }) });
 		});
 		app.MapGet("/billing/shot_balance", (string userId) => Results.Text(store.GetBalance(userId).Shots.ToString()));
-		app.MapGet("/billing/subscriptions", (string userId) => Results.Json(Array.Empty<object>()));
+		// SubscriptionType COMPLEX = 1 as the client's enum number.
+		app.MapGet("/billing/subscriptions", (string userId) => Results.Json(Subscriptions.TryGetValue(userId, out var end)
+			? new[] { new { subscriptionType = 1, endDate = end } }
+			: Array.Empty<object>()));
+		// Stand-in only, for tests: grants the user named by email (the first user when omitted) a
+		// subscription for the given days; zero or less takes it away.
+		app.MapPost("/stub/subscription", (StubSubscriptionBody body) =>
+		{
+			var user = body.Email == null ? store.Users().FirstOrDefault() : store.FindByEmail(body.Email);
+			if (user == null) return Results.NotFound();
+			if (body.Days is not > 0)
+			{
+				Subscriptions.TryRemove(user.UserId, out _);
+				return Results.Json(new { userId = user.UserId, endDate = (DateTime?)null });
+			}
+			var end = Subscriptions[user.UserId] = DateTime.UtcNow.AddDays(body.Days.Value);
+			return Results.Json(new { userId = user.UserId, endDate = (DateTime?)end });
+		});
 		app.MapPost("/billing/session/start", (string userId) =>
 		{
 			if (store.GetBalance(userId).VoiceBalance <= 0)
@@ -227,7 +246,26 @@ static class MelvalinEndpoints
 		var reply = string.IsNullOrEmpty(question)
 			? "Вопрос не получен: история пуста."
 			: $"Вы спросили: «{question}». Сообщений в истории: {history.Count}.";
-		return reply + extra;
+		// The template and the knowledge switch the request carried, so the choice shows in the reply.
+		var template = ((string?)body?["templateData"]?["templateDescription"])?.Trim();
+		if (!string.IsNullOrEmpty(template))
+			reply += $" Шаблон: «{(template.Length > 60 ? template[..60] + "…" : template)}».";
+		if ((bool?)body?["useKnowledge"] == true)
+			reply += " Ответ по базе знаний.";
+		reply += extra;
+		if (string.IsNullOrEmpty(question)) return reply;
+		// A question that asks for code or a diagram gets a fenced block built from its own words.
+		var words = question.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+		var quoted = question.Replace("\\", "\\\\").Replace("\"", "\\\"");
+		if (question.Contains("код", StringComparison.OrdinalIgnoreCase) || question.Contains("code", StringComparison.OrdinalIgnoreCase))
+			reply += $"\n\n```python\nquestion = \"{quoted}\"\nprint(len(question.split()))  # {words.Length}\n```\n";
+		if (question.Contains("диаграмм", StringComparison.OrdinalIgnoreCase) || question.Contains("diagram", StringComparison.OrdinalIgnoreCase))
+		{
+			var nodes = words.Take(4).Select((w, i) => $"    N{i}[\"{w.Replace("\"", "'")}\"]").ToList();
+			var edges = Enumerable.Range(0, nodes.Count - 1).Select(i => $"    N{i} --> N{i + 1}");
+			reply += "\n\n```mermaid\nflowchart TD\n" + string.Join("\n", nodes.Concat(edges)) + "\n```\n";
+		}
+		return reply;
 	}
 
 	static async Task StreamAsync(HttpResponse res, string reply)
@@ -247,4 +285,5 @@ record RegisterBody(string? Email, string? Password, string? ConfirmPassword);
 record EmailBody(string? Email);
 record ExistBody(string? UserId, string? Email);
 record TelegramBody(string? UserId, string? Telegram);
+record StubSubscriptionBody(string? Email, int? Days);
 record StatisticsBody(string? HistoryText, string? Language);
