@@ -325,6 +325,18 @@ public sealed class SettingsWindowTests
     });
 
     [Fact]
+    public Task SessionsOpenTheHistoryWindow() => HeadlessUi.Run(async () =>
+    {
+        var window = Open();
+
+        Click(window.FindControl<StackPanel>("NavPanel")!.Children.OfType<Button>().Single(b => Equals(b.Tag, "ShareSessions")));
+
+        await WaitUntil(() => window.OwnedWindows.OfType<SessionHistoryWindow>().Any());
+        window.OwnedWindows.OfType<SessionHistoryWindow>().Single().Close();
+        window.Close();
+    });
+
+    [Fact]
     public Task LogoutForgetsTheUser() => HeadlessUi.Run(async () =>
     {
         UserInfoStore.SaveUserInfo(new UserInfo { UserId = "1", Email = "user@example.com", Token = "t" });
