@@ -392,6 +392,7 @@ namespace Melvalin.Avalonia.Views
                 return;
             }
             _availableUpdateVersions = updateResult.AvailableVersions;
+            UiSafe.Do(this, ShowUpdateButtons);
 
             ShowUpdateAnnouncement(_availableUpdateVersions);
             _updateCheckService.MarkUpdatesShown(_availableUpdateVersions);
