@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -68,6 +69,9 @@ public sealed class SettingsWindowTests
     [Fact]
     public Task BalanceShowsNoSubscriptionAndACouponIsRefused() => HeadlessUi.Run(async () =>
     {
+        // The stand-in grants subscriptions only at a test's call; this one takes it away.
+        using (var http = new HttpClient())
+            (await http.PostAsJsonAsync(Host + "/stub/subscription", new { email = "user@example.com", days = 0 })).EnsureSuccessStatusCode();
         var window = Open();
         var balance = (Control)window.FindControl<ContentControl>("ContentHost")!.Content!;
         await WaitUntil(() => All<TextBlock>(balance).Any(t => t.Text == "Нет подписки"));
