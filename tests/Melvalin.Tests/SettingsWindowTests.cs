@@ -329,6 +329,32 @@ public sealed class SettingsWindowTests
     });
 
     [Fact]
+    public Task KnowledgeListsAndDeletesTheUploadedFile() => HeadlessUi.Run(async () =>
+    {
+        // The section is hidden from the navigation by SettingsFeatureAvailability, so the test
+        // builds and opens it through the window's own methods.
+        using (var http = new HttpClient())
+        using (var form = new MultipartFormDataContent { { new StringContent("1"), "userId" }, { new ByteArrayContent("заметки"u8.ToArray()), "file", "notes.txt" } })
+            (await http.PostAsync(Host + "/api/knowledge/upload", form)).EnsureSuccessStatusCode();
+        var window = Open();
+        var panel = (Control)Invoke(window, "BuildKnowledgePanel")!;
+        window.FindControl<ContentControl>("ContentHost")!.Content = panel;
+        await (Task)Invoke(window, "InitializeKnowledgePanelAsync")!;
+        var delete = All<Button>(panel).Last(b => b.Tag is long);
+        Assert.Contains(All<TextBlock>(panel), t => t.Text == "notes.txt");
+
+        Click(delete);
+        await WaitUntil(() => window.OwnedWindows.Count == 1);
+        Click(ButtonWith((Control)window.OwnedWindows[0].Content!, "Да"));
+
+        await WaitUntil(() => All<Button>(panel).All(b => !Equals(b.Tag, delete.Tag)));
+        window.Close();
+    });
+
+    private static object? Invoke(SettingsWindow window, string method)
+        => typeof(SettingsWindow).GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(window, null);
+
+    [Fact]
     public Task SessionsOpenTheHistoryWindow() => HeadlessUi.Run(async () =>
     {
         var window = Open();
