@@ -19,6 +19,8 @@ internal static class HotkeyActionDefinitions
         ("ScreenshotBySelection", "Скриншот", "Снимок области экрана", "Ctrl+Shift+Z", "Cmd+Shift+Z"),
         ("CodeReview", "Скриншот", "Код-ревью с экрана", "Ctrl+Shift+R", "Cmd+Shift+R"),
         ("AddMultishot", "Скриншот", "Добавить снимок в мультишот", "Ctrl+Shift+M", "Cmd+Shift+M"),
+        ("BrowserText", "Скриншот", "Текст страницы из браузера", "Ctrl+Shift+B", "Cmd+Shift+B"),
+        ("BrowserCodeReview", "Скриншот", "Код-ревью страницы из браузера", "Ctrl+Shift+E", "Cmd+Shift+E"),
         ("ClearContext", "Чат", "Очистка контекста", "Ctrl+Shift+C", "Cmd+Shift+C"),
         ("ClearChat", "Чат", "Очистка чата", "Ctrl+Shift+D", "Cmd+Shift+D"),
         ("ScrollToBottom", "Чат", "Промотать в конец чата", "Ctrl+Shift+End", "Cmd+Shift+End"),

@@ -650,6 +650,12 @@ public partial class MainWindow
                 case "AddMultishot":
                     await RunHotkeyShotActionAsync(false, false, false, true);
                     break;
+                case "BrowserText":
+                    await RunHotkeyShotActionAsync(false, true, false, false);
+                    break;
+                case "BrowserCodeReview":
+                    await RunHotkeyShotActionAsync(false, true, true, false);
+                    break;
                 case "ClearContext":
                     ClearContextAndMultiShotBuffer();
                     break;
