@@ -52,7 +52,13 @@ internal class TeleprompterWindow : ProtectedWindow, ITeleprompterWindow
         PointerWheelChanged += (_, e) => _scroller.ScrollByWheel((int)Math.Round(e.Delta.Y * 120));
         PointerPressed += (_, e) =>
         {
-            if (e.GetCurrentPoint(this).Properties.IsLeftButtonPressed)
+            if (!e.GetCurrentPoint(this).Properties.IsLeftButtonPressed)
+                return;
+
+            // With resizing on, a press at an edge drags that edge; elsewhere it moves the window.
+            if (CanResize && GetResizeEdge(e.GetPosition(this)) is { } edge)
+                BeginResizeDrag(edge, e);
+            else
                 BeginMoveDrag(e);
         };
         Deactivated += (_, _) =>
@@ -76,6 +82,27 @@ internal class TeleprompterWindow : ProtectedWindow, ITeleprompterWindow
     }
 
     internal string PrompterText => _text.Text ?? string.Empty;
+
+    private WindowEdge? GetResizeEdge(Point point)
+    {
+        const double grip = 8;
+        var left = point.X < grip;
+        var right = point.X > Bounds.Width - grip;
+        var top = point.Y < grip;
+        var bottom = point.Y > Bounds.Height - grip;
+        return (left, right, top, bottom) switch
+        {
+            (true, _, true, _) => WindowEdge.NorthWest,
+            (_, true, true, _) => WindowEdge.NorthEast,
+            (true, _, _, true) => WindowEdge.SouthWest,
+            (_, true, _, true) => WindowEdge.SouthEast,
+            (true, _, _, _) => WindowEdge.West,
+            (_, true, _, _) => WindowEdge.East,
+            (_, _, true, _) => WindowEdge.North,
+            (_, _, _, true) => WindowEdge.South,
+            _ => null
+        };
+    }
 
     public void SetClickThrough(bool clickThrough)
     {
