@@ -1,0 +1,282 @@
+using System.Net.Http.Json;
+using System.Net.WebSockets;
+using System.Text;
+using System.Text.Json;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Input;
+using Avalonia.Input.Platform;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using ChatWindow.Localization;
+using Melvalin.Avalonia;
+using Melvalin.Avalonia.Chat;
+using Melvalin.Avalonia.Models;
+using Melvalin.Avalonia.Services;
+using Melvalin.Avalonia.Views;
+
+namespace Melvalin.Tests;
+
+/// <summary>
+/// The main window's recording, shot, hotkey and account jobs, from the program's start (App.StartAsync
+/// with a saved sign-in) through the stand-in server (stubs/start-server.sh). Each run registers its own
+/// account there, so balances and subscriptions set here touch no other test's user; only these tests'
+/// own calls to the stand-in's /stub endpoints give it a balance or a subscription.
+/// </summary>
+[Collection("UserData")]
+public sealed class MainWindowSessionTests
+{
+    private const string Host = "https://api.melvalin.com";
+    private static readonly HttpClient Http = new();
+    private static readonly string Email = $"jobs-{Guid.NewGuid():N}@example.com";
+    private static string? _userId;
+    private static string? _token;
+
+    [Fact]
+    public Task RecordingSendsStandInAudioShowsRecognisedLinesAndChargesTheBalance() => Run(async () =>
+    {
+        await SetBalanceAsync(600);
+        var window = await OpenMainWindowAsync(UseStandInMicrophone);
+
+        Click(window.MiniToggleStartButton);
+        await WaitUntilAsync(() => ChatText(window).Contains("байт аудио за 2,0 с"));
+        Assert.True(AppState.SessionInProgress);
+
+        Click(window.MiniToggleStartButton);
+        await WaitUntilAsync(() => !AppState.SessionInProgress);
+        await WaitUntilAsync(() => ChatText(window).Contains(TranslationManager.GetUiTranslation("session_closed_by_user")));
+        Assert.True(await BalanceService.Instance.GetBalanceSecondsAsync(_userId!) < 600);
+        // The billing session ends after the stop's message; its length is known once it has.
+        for (var tries = 0; await BilledSecondsAsync() < 1 && tries < 100; tries++)
+            await Task.Delay(100);
+        Assert.True(await BilledSecondsAsync() >= 1);
+    });
+
+    [Fact]
+    public Task RecordingWithZeroBalanceIsStoppedWithTheBalanceNotice() => Run(async () =>
+    {
+        await SetBalanceAsync(0);
+        var window = await OpenMainWindowAsync(UseStandInMicrophone);
+
+        Click(window.MiniToggleStartButton);
+        await WaitUntilAsync(() => ChatText(window).Contains(TranslationManager.GetUiTranslation("stt_closed_zero_balance")));
+        await WaitUntilAsync(() => !AppState.SessionInProgress);
+        Assert.DoesNotContain("байт аудио", ChatText(window));
+    });
+
+    [Fact]
+    public Task ScreenshotAndClipboardButtonsSendTheirContentAndShowTheReply() => Run(async () =>
+    {
+        await SetSubscriptionAsync(30);
+        var window = await OpenMainWindowAsync();
+
+        // The headless platform draws nothing, so its PNG of the screen is empty and goes uncounted;
+        // under X with real drawing the stand-in reports one shot and its size.
+        Click(window.MiniScreenshotButton);
+        await WaitUntilAsync(() => ChatText(window).Contains("Получено снимков экрана:"));
+
+        await TopLevel.GetTopLevel(window)!.Clipboard!.SetTextAsync("Что такое замыкание?");
+        Click(window.MiniPasteFromClipboardButton);
+        await WaitUntilAsync(() => ChatText(window).Contains("Вы спросили: «Что такое замыкание?»"));
+    });
+
+    [Fact]
+    public Task ShotAnswerWithoutSubscriptionIsRefused() => Run(async () =>
+    {
+        await SetSubscriptionAsync(0);
+        var window = await OpenMainWindowAsync();
+
+        Click(window.MiniScreenshotButton);
+        await WaitUntilAsync(() => ChatText(window).Contains(TranslationManager.GetUiTranslation("answer_impossible_no_subscription")));
+        Assert.DoesNotContain("Получено снимков экрана", ChatText(window));
+    });
+
+    [Fact]
+    public Task HotkeysRunTheirActionsBrowserTextGoesThroughTheLocalListener() => Run(async () =>
+    {
+        await SetSubscriptionAsync(30);
+        var window = await OpenMainWindowAsync(config => config.SetBool("TextChromePluginEnabled", true));
+        // The listener starts after the window opens.
+        for (var tries = 0; !await AnswersAsync("http://127.0.0.1:17866/health") && tries < 100; tries++)
+            await Task.Delay(100);
+        using var extension = new ClientWebSocket();
+        await extension.ConnectAsync(new Uri("ws://127.0.0.1:17866/"), CancellationToken.None);
+        var answering = AnswerAsBrowserExtensionAsync(extension, "function add(a, b) { return a + b; }");
+
+        var mode = AppState.RuntimeConfig.AiResponseMode;
+        PressKey(window, Key.F, KeyModifiers.Control | KeyModifiers.Shift);
+        await WaitUntilAsync(() => AppState.RuntimeConfig.AiResponseMode != mode);
+        var position = window.Position;
+        PressKey(window, Key.Left, KeyModifiers.Control | KeyModifiers.Alt);
+        await WaitUntilAsync(() => window.Position.X < position.X);
+
+        PressKey(window, Key.B, KeyModifiers.Control | KeyModifiers.Shift);
+        Assert.Equal("getText", (await answering).GetProperty("cmd").GetString());
+        await WaitUntilAsync(() => ChatText(window).Contains("Вы спросили: «function add(a, b) { return a + b; }»"));
+    });
+
+    [Fact]
+    public Task AccountStatusUpdateButtonAiModeAndTransparencyFollowTheServerAndAreSaved() => Run(async () =>
+    {
+        await SetBalanceAsync(3 * 3600 + 60);
+        var subscriptionEnd = await SetSubscriptionAsync(30);
+        await Http.PostAsJsonAsync($"{Host}/stub/versions", new[] { new { id = 9, versionId = "1000.0.0", description = "Новая версия стенда" } });
+        try
+        {
+            var window = await OpenMainWindowAsync(config =>
+            {
+                config.SetBool("ShowUpdates", true);
+                config.SetString("LastIgnoredUpdateVersion", string.Empty);
+            });
+
+            Assert.Equal(AudioBalanceTextFormatter.Format(3 * 3600 + 60, false, true), window.BalanceText.Text);
+            Assert.Contains(subscriptionEnd!.Value.ToLocalTime().ToString("dd.MM.yyyy"), window.ResetDateText.Text);
+            Assert.Contains("1000.0.0", ChatText(window));
+
+            await WaitUntilAsync(() => window.MiniUpdateButton.IsVisible);
+            Click(window.MiniUpdateButton);
+            var update = await WaitForAsync(() => window.OwnedWindows.OfType<UpdateInfoWindow>().FirstOrDefault());
+            update.Close();
+
+            var mode = AppState.RuntimeConfig.AiResponseMode;
+            Click(window.AiResponseModeButton);
+            Assert.NotEqual(mode.ToString(), JsonConfigStore.Load().GetString("AiResponseMode", mode.ToString()));
+
+            window.HeaderTransparencySlider.Value = 0.5;
+            Assert.Equal(0.5, JsonConfigStore.Load().GetDouble("WindowOpacity", 1));
+
+            Click(window.CloseButton);
+            Assert.False(window.IsVisible);
+        }
+        finally
+        {
+            await Http.DeleteAsync($"{Host}/stub/versions");
+        }
+    });
+
+    private static void UseStandInMicrophone(JsonConfigStore config)
+    {
+        config.Set("AudioSourceType", AudioSourceType.MICROPHONE);
+        config.SetString("MicrophoneSource", "standin-microphone");
+        config.SetString("MicrophoneSourceName", "Stand-in microphone");
+    }
+
+    /// <summary>
+    /// Signs the run's account in as a saved user and starts the program, which then opens the main
+    /// window straight away; the config is written first, as the start reads it from its file.
+    /// </summary>
+    private static async Task<MainWindow> OpenMainWindowAsync(Action<JsonConfigStore>? configure = null)
+    {
+        UserInfoStore.SaveUserInfo(new UserInfo { UserId = _userId!, Email = Email, Token = _token! });
+        var config = JsonConfigStore.Load();
+        config.SetBool("TextChromePluginEnabled", false);
+        configure?.Invoke(config);
+        config.Save();
+
+        var lifetime = new ClassicDesktopStyleApplicationLifetime();
+        await App.StartAsync(lifetime);
+        return Assert.IsType<MainWindow>(lifetime.MainWindow);
+    }
+
+    private static Task Run(Func<Task> test) => HeadlessUi.Run(async () =>
+    {
+        if (_userId == null)
+        {
+            var response = await Http.PostAsJsonAsync($"{Host}/api/auth/register", new { email = Email, password = "secret", confirmPassword = "secret" });
+            var account = await response.Content.ReadFromJsonAsync<JsonElement>();
+            _userId = account.GetProperty("userId").GetString();
+            _token = account.GetProperty("token").GetString();
+        }
+
+        try
+        {
+            await test();
+        }
+        finally
+        {
+            foreach (var window in WindowsOpened.Where(x => x.IsVisible).ToList())
+                window.Close();
+            await WaitUntilAsync(() => !AppState.SessionInProgress);
+            UserInfoStore.ClearUserInfo();
+            AppState.UserId = string.Empty;
+            AppState.Email = string.Empty;
+            await SetBalanceAsync(0);
+            await SetSubscriptionAsync(0);
+        }
+    });
+
+    private static readonly List<Window> WindowsOpened = WatchWindows();
+
+    private static List<Window> WatchWindows()
+    {
+        var opened = new List<Window>();
+        Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (sender, _) => opened.Add((Window)sender!), RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        return opened;
+    }
+
+    private static Task SetBalanceAsync(long seconds) =>
+        Http.PostAsJsonAsync($"{Host}/stub/balance", new { email = Email, voiceBalance = seconds });
+
+    private static async Task<DateTime?> SetSubscriptionAsync(int days)
+    {
+        var response = await Http.PostAsJsonAsync($"{Host}/stub/subscription", new { email = Email, days });
+        var body = await response.Content.ReadFromJsonAsync<JsonElement>();
+        return body.GetProperty("endDate").ValueKind == JsonValueKind.Null ? null : body.GetProperty("endDate").GetDateTime();
+    }
+
+    private static async Task<long> BilledSecondsAsync() =>
+        (await Http.GetFromJsonAsync<JsonElement>($"{Host}/billing/last_history?userId={_userId}")).GetProperty("billingSeconds").GetInt64();
+
+    private static async Task<bool> AnswersAsync(string url)
+    {
+        try
+        {
+            return (await Http.GetAsync(url)).IsSuccessStatusCode;
+        }
+        catch (HttpRequestException)
+        {
+            return false;
+        }
+    }
+
+    /// <summary>What the browser extension does: takes the program's request, acknowledges it and sends the page text.</summary>
+    private static async Task<JsonElement> AnswerAsBrowserExtensionAsync(ClientWebSocket socket, string pageText)
+    {
+        var buffer = new byte[4096];
+        var received = await socket.ReceiveAsync(buffer, CancellationToken.None);
+        var request = JsonDocument.Parse(Encoding.UTF8.GetString(buffer, 0, received.Count)).RootElement.Clone();
+        foreach (var reply in new object[] { new { cmd = "getTextAck" }, new { cmd = "getTextResult", ok = true, text = pageText, source = "page", url = "https://example.org/" } })
+            await socket.SendAsync(JsonSerializer.SerializeToUtf8Bytes(reply), WebSocketMessageType.Text, true, CancellationToken.None);
+        return request;
+    }
+
+    /// <summary>The text of the chat's messages: plain, inline-run and markdown views.</summary>
+    private static string ChatText(MainWindow window) => string.Join("\n", window.MessagesPanel.GetLogicalDescendants().Select(x => x switch
+    {
+        MarkdownChatMessageView markdown => markdown.RawText,
+        TextBlock { Inlines.Count: > 0 } text => string.Concat(text.Inlines.OfType<global::Avalonia.Controls.Documents.Run>().Select(r => r.Text)),
+        TextBlock text => text.Text,
+        _ => null
+    }).Where(x => !string.IsNullOrEmpty(x)));
+
+    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    private static void PressKey(Window window, Key key, KeyModifiers modifiers) =>
+        window.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key, KeyModifiers = modifiers });
+
+    private static async Task WaitUntilAsync(Func<bool> condition) => await WaitForAsync(() => condition() ? "" : null);
+
+    private static async Task<T> WaitForAsync<T>(Func<T?> probe) where T : class
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        while (DateTime.UtcNow < deadline)
+        {
+            if (probe() is { } value)
+                return value;
+            await Task.Delay(50);
+        }
+
+        throw new TimeoutException("Waited 30 s for " + typeof(T).Name);
+    }
+}
