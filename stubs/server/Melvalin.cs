@@ -86,12 +86,13 @@ static class MelvalinEndpoints
 		});
 
 		// --- settings and plain data ---
-		// The client's own fallback values (ServerConfig.CreateFallback and initialisers).
+		// The client's own fallback values (ServerConfig.CreateFallback and initialisers), except that
+		// the problem report button is shown, so that its window can be reached.
 		app.MapGet("/api/server-config", () => Results.Json(new
 		{
 			historySize = 10, multiLangHistorySize = 10, screenShotHistorySize = 10, multiLangScreenShotHistorySize = 10,
 			retryHistorySize = 11, maxTemplateLength = 200, throttleWPF = 50, throttleBrowser = 50, throttleRichText = 50,
-			questionInputMaxLength = 100, showSessionDurationInfo = false, showProblemReportButton = false
+			questionInputMaxLength = 100, showSessionDurationInfo = false, showProblemReportButton = true
 		}));
 		app.MapGet("/api/telegram/get", (string userId) =>
 		{

@@ -155,6 +155,20 @@ public sealed class MainWindowSessionTests
         }
     });
 
+    [Fact]
+    public Task ProblemReportWindowSendsTheDescription() => Run(async () =>
+    {
+        var window = await OpenMainWindowAsync();
+
+        Click(window.ProblemReportButton);
+        var report = await WaitForAsync(() => window.OwnedWindows.OfType<ProblemReportWindow>().FirstOrDefault());
+        report.GetLogicalDescendants().OfType<TextBox>().Single().Text = "Запись обрывается через минуту";
+        Click(report.GetLogicalDescendants().OfType<Button>().Single(x => Equals(x.Content, "Отправить")));
+
+        await WaitUntilAsync(() => ChatText(window).Contains(TranslationManager.GetUiTranslation("problem_report_sent")));
+        Assert.False(report.IsVisible);
+    });
+
     private static void UseStandInMicrophone(JsonConfigStore config)
     {
         config.Set("AudioSourceType", AudioSourceType.MICROPHONE);
