@@ -156,6 +156,26 @@ public sealed class MainWindowSessionTests
     });
 
     [Fact]
+    public Task AnswerToARecognisedPhraseIsShownOnTheTeleprompter() => Run(async () =>
+    {
+        await SetBalanceAsync(600);
+        await SetSubscriptionAsync(30);
+        // The other side's (speaker's) lines are questions the program answers by itself.
+        var window = await OpenMainWindowAsync(config =>
+        {
+            config.Set("AudioSourceType", AudioSourceType.SPEAKER);
+            config.SetString("SpeakerSource", "standin-speaker");
+            config.SetString("SpeakerSourceName", "Stand-in speaker");
+            config.SetBool("TelePrompterEnabled", true);
+        });
+
+        Click(window.MiniToggleStartButton);
+        await WaitForAsync(() => WindowsOpened.OfType<TeleprompterWindow>().FirstOrDefault(x => x.IsVisible && x.PrompterText.Contains("Вы спросили: «получено")));
+        Click(window.MiniToggleStartButton);
+        await WaitUntilAsync(() => !AppState.SessionInProgress);
+    });
+
+    [Fact]
     public Task ProblemReportWindowSendsTheDescription() => Run(async () =>
     {
         var window = await OpenMainWindowAsync();
@@ -185,6 +205,7 @@ public sealed class MainWindowSessionTests
         UserInfoStore.SaveUserInfo(new UserInfo { UserId = _userId!, Email = Email, Token = _token! });
         var config = JsonConfigStore.Load();
         config.SetBool("TextChromePluginEnabled", false);
+        config.SetBool("TelePrompterEnabled", false);
         configure?.Invoke(config);
         config.Save();
 
