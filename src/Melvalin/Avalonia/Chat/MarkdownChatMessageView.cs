@@ -18,6 +18,8 @@ internal sealed class MarkdownChatMessageView : Border
         @"```|~~~|\$\$|\\\[|\\\(|^\s{0,3}#{1,6}\s|^\s{0,3}>\s|^\s*[-*+]\s+\S|^\s*\d+[.)]\s+\S|^\s*\|.*\|\s*$",
         RegexOptions.Compiled | RegexOptions.Multiline);
 
+    private static readonly string[] FontSizeKeys = ["FontSizeS", "FontSizeM", "FontSizeL", "FontSizeXl", "FontSize2Xl", "FontSize3Xl"];
+
     private readonly MarkdownRenderer _renderer;
     private readonly ObservableStringBuilder _markdown = new();
 
@@ -74,6 +76,20 @@ internal sealed class MarkdownChatMessageView : Border
     public void UpdateFontSize(double fontSize)
     {
         TextElement.SetFontSize(_renderer, fontSize);
+        // The renderer's styles size text by these resources, so the chat font size scales them:
+        // the body text takes it, headings keep their ratio to the library's default body size.
+        if (global::Avalonia.Application.Current?.TryFindResource("FontSizeM", out var medium) != true || medium is not double defaultSize)
+        {
+            return;
+        }
+
+        foreach (var key in FontSizeKeys)
+        {
+            if (global::Avalonia.Application.Current.TryFindResource(key, out var value) && value is double size)
+            {
+                _renderer.Resources[key] = size * fontSize / defaultSize;
+            }
+        }
     }
 
     public void UpdateFontFamily(string fontFamily)
