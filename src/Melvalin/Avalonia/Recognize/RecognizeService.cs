@@ -791,9 +791,11 @@ internal sealed class RecognizeService : IDisposable
             _sendQueueLagMonitor.CheckDequeuedChunk(enqueuedAt, remainingAfterDequeueBytes);
             try
             {
-                if (!_isStopping && _recognizeClient?.IsConnected == true)
+                // One read of the field: a reconnect or stop may replace or clear it meanwhile.
+                var client = _recognizeClient;
+                if (!_isStopping && client?.IsConnected == true)
                 {
-                    await _recognizeClient.SendAudioAsync(data, token).ConfigureAwait(false);
+                    await client.SendAudioAsync(data, token).ConfigureAwait(false);
                 }
                 else if (!_isStopping)
                 {
