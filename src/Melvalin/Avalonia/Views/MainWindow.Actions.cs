@@ -204,8 +204,8 @@ namespace Melvalin.Avalonia.Views
 
         private void OnNotesEditorGotFocus(object? sender, RoutedEventArgs e)
         {
-            // Focus on the read-only notes editor is handed straight to the lost-focus handling,
-            // so the editor never keeps keyboard focus.
+            // The editor's LostFocus: leaving the editor ends editing and saves, except for the one
+            // focus loss a right-click context menu causes.
             NotesEditorOnLostFocus();
         }
 
