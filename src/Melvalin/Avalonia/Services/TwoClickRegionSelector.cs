@@ -41,8 +41,8 @@ internal static class TwoClickRegionSelector
             return MacVirtualCursorRegionSelector.SelectRegionAsync(left, top, width, height);
         }
 
-        // Windows below 6.1 and other platforms get a faulted task.
-        return OperatingSystem.IsWindowsVersionAtLeast(6, 1) 
+        // Windows below 6.1 and other platforms get a faulted task; Linux takes the Windows path.
+        return OperatingSystem.IsWindowsVersionAtLeast(6, 1) || OperatingSystem.IsLinux()
             ? WindowsTwoClickRegionSelector.SelectRegionAsync(left, top, width, height)
             : Task.FromException<Rectangle?>(
                 new PlatformNotSupportedException("Выбор области поддерживается только на Windows и macOS."));
