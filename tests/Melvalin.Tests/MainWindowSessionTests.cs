@@ -54,6 +54,29 @@ public sealed class MainWindowSessionTests
     });
 
     [Fact]
+    public Task AudioSourceToggleMovesARunningSessionToTheSpeakerAndSavesIt() => Run(async () =>
+    {
+        await SetBalanceAsync(600);
+        var window = await OpenMainWindowAsync(config =>
+        {
+            UseStandInMicrophone(config);
+            config.SetString("SpeakerSource", "standin-speaker");
+            config.SetString("SpeakerSourceName", "Stand-in speaker");
+        });
+        Click(window.MiniToggleStartButton);
+        await WaitUntilAsync(() => AppState.SessionInProgress);
+
+        Click(window.MiniToggleAudioSourceButton);
+        await WaitUntilAsync(() => JsonConfigStore.Load().GetInt("AudioSourceType", -1) == (int)AudioSourceType.SPEAKER);
+        Assert.Equal(AudioSourceType.SPEAKER, AppState.RuntimeConfig.AudioSourceType);
+        await WaitUntilAsync(() => ChatText(window).Contains("байт аудио за 2,0 с"));
+        Assert.True(AppState.SessionInProgress);
+
+        Click(window.MiniToggleStartButton);
+        await WaitUntilAsync(() => !AppState.SessionInProgress);
+    });
+
+    [Fact]
     public Task RecordingWithZeroBalanceIsStoppedWithTheBalanceNotice() => Run(async () =>
     {
         await SetBalanceAsync(0);
