@@ -199,6 +199,19 @@ public sealed class MainWindowSessionTests
     });
 
     [Fact]
+    public Task TrainingButtonRunsTheTourOverTheMainWindow() => Run(async () =>
+    {
+        var window = await OpenMainWindowAsync();
+
+        Click(window.TrainingButton);
+        var tour = await WaitForAsync(() => window.OwnedWindows.OfType<TrainingWindow>().FirstOrDefault(x => x.IsVisible));
+        var next = tour.GetLogicalDescendants().OfType<Button>().Last();
+        foreach (var _ in Melvalin.Avalonia.Training.TrainingSteps.GetSteps())
+            Click(next);
+        await WaitUntilAsync(() => !tour.IsVisible);
+    });
+
+    [Fact]
     public Task ProblemReportWindowSendsTheDescription() => Run(async () =>
     {
         var window = await OpenMainWindowAsync();
