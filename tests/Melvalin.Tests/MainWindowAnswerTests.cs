@@ -1,0 +1,313 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
+using ChatWindow.Localization;
+using Melvalin.Avalonia;
+using Melvalin.Avalonia.Chat;
+using Melvalin.Avalonia.Models;
+using Melvalin.Avalonia.Services;
+using Melvalin.Avalonia.Views;
+
+namespace Melvalin.Tests;
+
+/// <summary>
+/// The main window's answer jobs (typed question, knowledge and translate buttons, answer pages,
+/// clear and scroll, clarifications, templates, notes), from the program's start with a saved
+/// sign-in, through the stand-in server (stubs/start-server.sh). The run registers its own account
+/// there; only these tests' calls to the stand-in's /stub endpoints give it a subscription or a
+/// balance.
+/// </summary>
+[Collection("UserData")]
+public sealed class MainWindowAnswerTests
+{
+    private const string Host = "https://api.melvalin.com";
+    private static readonly HttpClient Http = new();
+    private static readonly string Email = $"answers-{Guid.NewGuid():N}@example.com";
+    private static readonly List<Window> WindowsOpened = WatchWindows();
+    private static string? _userId;
+    private static string? _token;
+
+    [Fact]
+    public Task TypedQuestionIsAnsweredFromTheStreamWithCodeAndDiagramViews() => Run(async () =>
+    {
+        var window = await OpenMainWindowAsync();
+
+        Ask(window, "Покажи код и диаграмма");
+
+        await WaitUntilAsync(() => Markdown(window).Any(x => x.Contains("Вы спросили: «Покажи код и диаграмма»")));
+        var code = await WaitForAsync(() => window.MessagesPanel.GetLogicalDescendants().OfType<CodeBlockView>().FirstOrDefault());
+        await WaitUntilAsync(() => code.RawText.Contains("question = \"Покажи код и диаграмма\""));
+        await WaitForAsync(() => window.MessagesPanel.GetLogicalDescendants().OfType<UmlDiagramBlockView>().FirstOrDefault());
+        Assert.Equal(string.Empty, window.QuestionInputTextBox.Text);
+    });
+
+    [Fact]
+    public Task KnowledgeAndTranslateButtonsAnswerAndTranslateDuringASession() => Run(async () =>
+    {
+        await Http.PostAsJsonAsync($"{Host}/stub/balance", new { email = Email, voiceBalance = 600 });
+        var window = await OpenMainWindowAsync(config =>
+        {
+            config.Set("AudioSourceType", AudioSourceType.MICROPHONE);
+            config.SetString("MicrophoneSource", "standin-microphone");
+            config.SetString("MicrophoneSourceName", "Stand-in microphone");
+            config.SetBool("KnowledgeEnabled", true);
+            config.SetBool("ShowKnowledgeButton", true);
+            config.Set("Templates", new[]
+            {
+                new TemplateModel { Name = "Перевод", Description = "Отвечай по-английски", RecognizedPhrasesTranslationLanguage = "Английский" }
+            });
+        });
+        Assert.True(window.KnowledgeActionButton.IsVisible);
+        Assert.False(window.KnowledgeActionButton.IsEnabled);
+
+        Click(window.MiniToggleStartButton);
+        await WaitUntilAsync(() => ChatText(window).Contains("байт аудио за 2,0 с"));
+        Assert.True(window.KnowledgeActionButton.IsEnabled && window.TranslateActionButton.IsEnabled);
+
+        Click(window.KnowledgeActionButton);
+        await WaitUntilAsync(() => Markdown(window).Any(x => x.Contains("Ответ по базе знаний.")));
+        Click(window.TranslateActionButton);
+        await WaitUntilAsync(() => ChatText(window).Contains("[Английский] получено"));
+
+        Click(window.MiniToggleStartButton);
+        await WaitUntilAsync(() => !AppState.SessionInProgress);
+    });
+
+    [Fact]
+    public Task AnswerPagesClarificationClearAndScrollButtons() => Run(async () =>
+    {
+        var window = await OpenMainWindowAsync(config =>
+        {
+            config.SetString("ChatDisplayDirection", "FROM_TOP");
+            config.Set("AnswerClarifications", new[] { new AnswerClarificationModel { Title = "Ещё", PromptText = "Расскажи подробнее" } });
+        });
+        Ask(window, "Первый вопрос");
+        var first = await WaitForAsync(() => AnswerBubble(window, "«Первый вопрос». Сообщений в истории: 0."));
+        await Task.Delay(500);
+        Ask(window, "Второй вопрос");
+        var second = await WaitForAsync(() => AnswerBubble(window, "«Второй вопрос». Сообщений в истории: 2."));
+        await Task.Delay(500);
+        await WaitUntilAsync(() => window.AnswerHistoryBackButton.IsEnabled);
+
+        Click(window.AnswerHistoryBackButton);
+        Assert.True(first.IsVisible);
+        Assert.False(second.IsVisible);
+        Assert.True(window.AnswerHistoryForwardButton.IsEnabled);
+        Click(window.AnswerHistoryForwardButton);
+        Assert.True(second.IsVisible);
+        Assert.False(first.IsVisible);
+
+        Click(Assert.Single(window.AnswerClarificationsPanel.Children.OfType<Button>()));
+        await WaitForAsync(() => AnswerBubble(window, "«Расскажи подробнее». Сообщений в истории: 4."));
+        // The answer joins the history just after its last words are shown.
+        await Task.Delay(500);
+
+        Click(window.ClearContextButton);
+        Ask(window, "После очистки");
+        await WaitForAsync(() => AnswerBubble(window, "«После очистки». Сообщений в истории: 0"));
+
+        window.ChatScrollViewer.Offset = default;
+        Click(window.ScrollToBottomButton);
+        await WaitUntilAsync(() => window.ChatScrollViewer.Offset.Y >= window.ChatScrollViewer.Extent.Height - window.ChatScrollViewer.Viewport.Height - 1);
+
+        Click(window.ClearChatButton);
+        Assert.DoesNotContain("Вы спросили", string.Concat(Markdown(window)));
+        Assert.False(window.AnswerHistoryBackButton.IsEnabled);
+    });
+
+    [Fact]
+    public Task TemplateListsShowTheConfigTemplatesAndTheChoiceGoesIntoTheNextRequest() => Run(async () =>
+    {
+        var window = await OpenMainWindowAsync(config =>
+        {
+            config.Set("Templates", new[]
+            {
+                new TemplateModel { Name = "Java", Description = "Отвечай как Java-разработчик" },
+                new TemplateModel { Name = "Python", Description = "Отвечай как Python-разработчик" }
+            });
+            config.SetInt("SelectedAssistantTemplateIndex", 0);
+        });
+        Assert.Equal(["Java", "Python"], window.MiniTemplateComboBox.Items.Cast<string>());
+        Assert.Equal(["Java", "Python"], window.TemplateComboBox.Items.Cast<string>());
+
+        window.MiniTemplateComboBox.SelectedIndex = 1;
+
+        Assert.Equal(1, window.TemplateComboBox.SelectedIndex);
+        Assert.Equal(1, JsonConfigStore.Load().GetInt("SelectedAssistantTemplateIndex", 0));
+        Ask(window, "Что такое GIL");
+        await WaitUntilAsync(() => Markdown(window).Any(x => x.Contains("Шаблон: «Отвечай как Python-разработчик»")));
+    });
+
+    [Fact]
+    public Task NotesTabTakesTypedTextAndKeepsItAfterRestart() => Run(async () =>
+    {
+        var window = await OpenMainWindowAsync();
+        NotesStore.Save(string.Empty);
+        var switchTab = OperatingSystem.IsMacOS() ? KeyModifiers.Meta : KeyModifiers.Control;
+
+        PressKey(window, Key.Tab, switchTab);
+        Assert.True(window.NotesPanel.IsVisible);
+        Assert.False(window.ChatDragPanel.IsVisible);
+        await WaitUntilAsync(() => window.NotesEditor.IsFocused);
+        window.KeyTextInput("Спросить про отпуск");
+        PressKey(window, Key.Tab, switchTab);
+        Assert.True(window.ChatDragPanel.IsVisible);
+        Assert.True(window.NotesEditor.IsReadOnly);
+        window.Close();
+
+        var restarted = await OpenMainWindowAsync();
+        PressKey(restarted, Key.Tab, switchTab);
+        Assert.Equal("Спросить про отпуск", restarted.NotesEditor.Text);
+    });
+
+    [Fact]
+    public void TemplateChoiceOutsideTheListIsIgnoredAndAStaleIndexFallsBackToTheFirst()
+    {
+        AppState.Config = JsonConfigStore.Load();
+        var config = new RuntimeConfiguration
+        {
+            Templates = [new TemplateModel { Name = "A" }, new TemplateModel { Name = "B" }],
+            SelectedAssistantTemplateIndex = 1
+        };
+        var provider = new RuntimeTemplateProvider(config);
+
+        provider.SelectTemplate(5);
+        Assert.Equal("B", provider.GetSelectedTemplateModel().Name);
+
+        config.SelectedAssistantTemplateIndex = 7;
+        Assert.Equal("A", provider.GetSelectedTemplateModel().Name);
+        Assert.Equal(string.Empty, new RuntimeTemplateProvider(new RuntimeConfiguration()).GetSelectedTemplateModel().Name);
+    }
+
+    [Fact]
+    public Task AnAutomaticAnswerWhileReadingAnOlderPageKeepsThatPageAndOffersTheLatest() => HeadlessUi.Run(async () =>
+    {
+        var messages = new StackPanel();
+        var scroll = new ScrollViewer { Content = messages };
+        var host = new Window { Content = scroll, Width = 600, Height = 400 };
+        host.Show();
+        var chat = new AvaloniaChatMessageHandler(messages, scroll, new RuntimeConfiguration { ChatDisplayDirection = ChatDisplayDirection.FROM_TOP });
+
+        var first = chat.BeginAnswerMessage(Const.REQUEST_ANSWER_PLACEHOLDER, manualRequest: true)!;
+        chat.BeginAnswerMessage(Const.REQUEST_ANSWER_PLACEHOLDER, manualRequest: true);
+        chat.ShowPreviousAnswerPage();
+        Assert.False(chat.GetAnswerPageNavigationState().CanGoLatest);
+
+        var automatic = chat.BeginAnswerMessage(Const.REQUEST_ANSWER_PLACEHOLDER, automaticRequest: true)!;
+        var state = chat.GetAnswerPageNavigationState();
+        Assert.Equal((1, 3, true), (state.PageNumber, state.PageCount, state.CanGoLatest));
+        Assert.True(first.IsVisible);
+        Assert.False(automatic.IsVisible);
+
+        chat.ShowLatestAnswerPage();
+        Assert.Equal(3, chat.GetAnswerPageNavigationState().PageNumber);
+        Assert.True(automatic.IsVisible);
+        host.Close();
+        await Task.CompletedTask;
+    });
+
+    /// <summary>Each test gets a subscription, and leaves no window open, no user signed in and nothing paid.</summary>
+    private static Task Run(Func<Task> test) => HeadlessUi.Run(async () =>
+    {
+        if (_userId == null)
+        {
+            var response = await Http.PostAsJsonAsync($"{Host}/api/auth/register", new { email = Email, password = "secret", confirmPassword = "secret" });
+            var account = await response.Content.ReadFromJsonAsync<JsonElement>();
+            _userId = account.GetProperty("userId").GetString();
+            _token = account.GetProperty("token").GetString();
+        }
+
+        (await Http.PostAsJsonAsync($"{Host}/stub/subscription", new { email = Email, days = 30 })).EnsureSuccessStatusCode();
+        try
+        {
+            await test();
+        }
+        finally
+        {
+            foreach (var window in WindowsOpened.Where(x => x.IsVisible).ToList())
+                window.Close();
+            await WaitUntilAsync(() => !AppState.SessionInProgress);
+            UserInfoStore.ClearUserInfo();
+            AppState.UserId = string.Empty;
+            AppState.Email = string.Empty;
+            await Http.PostAsJsonAsync($"{Host}/stub/balance", new { email = Email, voiceBalance = 0 });
+            await Http.PostAsJsonAsync($"{Host}/stub/subscription", new { email = Email, days = 0 });
+        }
+    });
+
+    private static List<Window> WatchWindows()
+    {
+        var opened = new List<Window>();
+        Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (sender, _) => opened.Add((Window)sender!), RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        return opened;
+    }
+
+    /// <summary>
+    /// Signs the run's account in as a saved user and starts the program, which opens the main window
+    /// straight away; the config is written first, as the start reads it from its file.
+    /// </summary>
+    private static async Task<MainWindow> OpenMainWindowAsync(Action<JsonConfigStore>? configure = null)
+    {
+        UserInfoStore.SaveUserInfo(new UserInfo { UserId = _userId!, Email = Email, Token = _token! });
+        var config = JsonConfigStore.Load();
+        config.SetBool("TextChromePluginEnabled", false);
+        config.SetBool("TelePrompterEnabled", false);
+        config.SetString("ChatDisplayDirection", "FROM_DOWN");
+        config.Set("SttModel", SttModel.MULTI_LANG_STREAM);
+        config.Set("Templates", Array.Empty<TemplateModel>());
+        config.Set("AnswerClarifications", Array.Empty<AnswerClarificationModel>());
+        configure?.Invoke(config);
+        config.Save();
+
+        var lifetime = new ClassicDesktopStyleApplicationLifetime();
+        await App.StartAsync(lifetime);
+        return Assert.IsType<MainWindow>(lifetime.MainWindow);
+    }
+
+    /// <summary>Types a question into the question line and sends it with Enter.</summary>
+    private static void Ask(MainWindow window, string question)
+    {
+        window.QuestionInputTextBox.Text = question;
+        window.QuestionInputTextBox.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+    }
+
+    private static IEnumerable<string> Markdown(MainWindow window) =>
+        window.MessagesPanel.GetLogicalDescendants().OfType<MarkdownChatMessageView>().Select(x => x.RawText).ToList();
+
+    private static Border? AnswerBubble(MainWindow window, string text) =>
+        window.MessagesPanel.Children.OfType<Border>().FirstOrDefault(x => x.Child is MarkdownChatMessageView view && view.RawText.Contains(text));
+
+    private static string ChatText(MainWindow window) => string.Join("\n", window.MessagesPanel.GetLogicalDescendants().Select(x => x switch
+    {
+        MarkdownChatMessageView markdown => markdown.RawText,
+        TextBlock { Inlines.Count: > 0 } text => string.Concat(text.Inlines.OfType<global::Avalonia.Controls.Documents.Run>().Select(r => r.Text)),
+        TextBlock text => text.Text,
+        _ => null
+    }).Where(x => !string.IsNullOrEmpty(x)));
+
+    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    private static void PressKey(Window window, Key key, KeyModifiers modifiers) =>
+        window.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key, KeyModifiers = modifiers });
+
+    private static async Task WaitUntilAsync(Func<bool> condition) => await WaitForAsync(() => condition() ? "" : null);
+
+    private static async Task<T> WaitForAsync<T>(Func<T?> probe) where T : class
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        while (DateTime.UtcNow < deadline)
+        {
+            if (probe() is { } value)
+                return value;
+            await Task.Delay(50);
+        }
+
+        throw new TimeoutException("Waited 30 s for " + typeof(T).Name);
+    }
+}
