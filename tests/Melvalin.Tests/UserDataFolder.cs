@@ -1,5 +1,8 @@
 using System.Runtime.CompilerServices;
 
+// The windows share one headless UI thread and the tests one stand-in server: they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Melvalin.Tests;
 
 /// <summary>
