@@ -14,6 +14,8 @@ using Melvalin.Avalonia.Models;
 using Melvalin.Avalonia.Services;
 using Melvalin.Avalonia.Views;
 
+using static Melvalin.Tests.HeadlessUi;
+
 namespace Melvalin.Tests;
 
 /// <summary>
@@ -282,32 +284,4 @@ public sealed class MainWindowAnswerTests
 
     private static Border? AnswerBubble(MainWindow window, string text) =>
         window.MessagesPanel.Children.OfType<Border>().FirstOrDefault(x => x.Child is MarkdownChatMessageView view && view.RawText.Contains(text));
-
-    private static string ChatText(MainWindow window) => string.Join("\n", window.MessagesPanel.GetLogicalDescendants().Select(x => x switch
-    {
-        MarkdownChatMessageView markdown => markdown.RawText,
-        TextBlock { Inlines.Count: > 0 } text => string.Concat(text.Inlines.OfType<global::Avalonia.Controls.Documents.Run>().Select(r => r.Text)),
-        TextBlock text => text.Text,
-        _ => null
-    }).Where(x => !string.IsNullOrEmpty(x)));
-
-    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
-    private static void PressKey(Window window, Key key, KeyModifiers modifiers) =>
-        window.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key, KeyModifiers = modifiers });
-
-    private static async Task WaitUntilAsync(Func<bool> condition) => await WaitForAsync(() => condition() ? "" : null);
-
-    private static async Task<T> WaitForAsync<T>(Func<T?> probe) where T : class
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (DateTime.UtcNow < deadline)
-        {
-            if (probe() is { } value)
-                return value;
-            await Task.Delay(50);
-        }
-
-        throw new TimeoutException("Waited 30 s for " + typeof(T).Name);
-    }
 }

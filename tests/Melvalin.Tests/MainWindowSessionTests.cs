@@ -16,6 +16,8 @@ using Melvalin.Avalonia.Models;
 using Melvalin.Avalonia.Services;
 using Melvalin.Avalonia.Views;
 
+using static Melvalin.Tests.HeadlessUi;
+
 namespace Melvalin.Tests;
 
 /// <summary>
@@ -320,34 +322,5 @@ public sealed class MainWindowSessionTests
         foreach (var reply in new object[] { new { cmd = "getTextAck" }, new { cmd = "getTextResult", ok = true, text = pageText, source = "page", url = "https://example.org/" } })
             await socket.SendAsync(JsonSerializer.SerializeToUtf8Bytes(reply), WebSocketMessageType.Text, true, CancellationToken.None);
         return request;
-    }
-
-    /// <summary>The text of the chat's messages: plain, inline-run and markdown views.</summary>
-    private static string ChatText(MainWindow window) => string.Join("\n", window.MessagesPanel.GetLogicalDescendants().Select(x => x switch
-    {
-        MarkdownChatMessageView markdown => markdown.RawText,
-        TextBlock { Inlines.Count: > 0 } text => string.Concat(text.Inlines.OfType<global::Avalonia.Controls.Documents.Run>().Select(r => r.Text)),
-        TextBlock text => text.Text,
-        _ => null
-    }).Where(x => !string.IsNullOrEmpty(x)));
-
-    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
-    private static void PressKey(Window window, Key key, KeyModifiers modifiers) =>
-        window.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key, KeyModifiers = modifiers });
-
-    private static async Task WaitUntilAsync(Func<bool> condition) => await WaitForAsync(() => condition() ? "" : null);
-
-    private static async Task<T> WaitForAsync<T>(Func<T?> probe) where T : class
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (DateTime.UtcNow < deadline)
-        {
-            if (probe() is { } value)
-                return value;
-            await Task.Delay(50);
-        }
-
-        throw new TimeoutException("Waited 30 s for " + typeof(T).Name);
     }
 }

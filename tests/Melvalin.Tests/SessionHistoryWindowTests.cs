@@ -6,16 +6,6 @@ using Melvalin.Avalonia.Views;
 
 namespace Melvalin.Tests;
 
-/// <summary>
-/// Runs window tests on the headless Avalonia platform, one UI thread for the whole test run.
-/// </summary>
-internal static class HeadlessUi
-{
-    public static Task Run(Func<Task> test)
-        => HeadlessUnitTestSession.GetOrStartForAssembly(typeof(HeadlessUi).Assembly)
-            .Dispatch(async () => { await test(); return true; }, CancellationToken.None);
-}
-
 [Collection("UserData")]
 public sealed class SessionHistoryWindowTests
 {

@@ -10,6 +10,8 @@ using Melvalin.Avalonia.Models;
 using Melvalin.Avalonia.Services;
 using Melvalin.Avalonia.Views;
 
+using static Melvalin.Tests.HeadlessUi;
+
 namespace Melvalin.Tests;
 
 /// <summary>
@@ -36,8 +38,6 @@ public sealed class SettingsWindowTests
         Click(window.FindControl<StackPanel>("NavPanel")!.Children.OfType<Button>().Single(b => Equals(b.Tag, tag)));
         return (Control)window.FindControl<ContentControl>("ContentHost")!.Content!;
     }
-
-    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     private static void Ok(SettingsWindow window) => Click(window.FindControl<Button>("OkButton")!);
 

@@ -8,6 +8,8 @@ using Melvalin.Avalonia;
 using Melvalin.Avalonia.Services;
 using Melvalin.Avalonia.Views;
 
+using static Melvalin.Tests.HeadlessUi;
+
 namespace Melvalin.Tests;
 
 /// <summary>
@@ -133,20 +135,6 @@ public sealed class StartupTests
         AppState.Email = string.Empty;
     }
 
-    private static async Task<T> WaitForAsync<T>(Func<T?> probe) where T : class
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (DateTime.UtcNow < deadline)
-        {
-            if (probe() is { } value)
-                return value;
-            await Task.Delay(50);
-        }
-
-        throw new TimeoutException("Waited 30 s for " + typeof(T).Name);
-    }
-
-    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     private static (string Email, string Password, string UserId) ReadStandInAccount()
     {
