@@ -15,6 +15,7 @@ using Melvalin.Avalonia.Services;
 using Melvalin.Avalonia.Views;
 
 using static Melvalin.Tests.HeadlessUi;
+using static Melvalin.Tests.StandInAccount;
 
 namespace Melvalin.Tests;
 
@@ -28,12 +29,7 @@ namespace Melvalin.Tests;
 [Collection("UserData")]
 public sealed class MainWindowAnswerTests
 {
-    private const string Host = "https://api.melvalin.com";
-    private static readonly HttpClient Http = new();
-    private static readonly string Email = $"answers-{Guid.NewGuid():N}@example.com";
-    private static readonly List<Window> WindowsOpened = WatchWindows();
-    private static string? _userId;
-    private static string? _token;
+    private static readonly StandInAccount Account = new("answers");
 
     [Fact]
     public Task TypedQuestionIsAnsweredFromTheStreamWithCodeAndDiagramViews() => Run(async () =>
@@ -52,7 +48,7 @@ public sealed class MainWindowAnswerTests
     [Fact]
     public Task KnowledgeAndTranslateButtonsAnswerAndTranslateDuringASession() => Run(async () =>
     {
-        await Http.PostAsJsonAsync($"{Host}/stub/balance", new { email = Email, voiceBalance = 600 });
+        await Account.SetBalanceAsync(600);
         var window = await OpenMainWindowAsync(config =>
         {
             config.Set("AudioSourceType", AudioSourceType.MICROPHONE);
@@ -215,62 +211,22 @@ public sealed class MainWindowAnswerTests
     });
 
     /// <summary>Each test gets a subscription, and leaves no window open, no user signed in and nothing paid.</summary>
-    private static Task Run(Func<Task> test) => HeadlessUi.Run(async () =>
+    /// <summary>Runs a test with the run's account holding a subscription.</summary>
+    private static Task Run(Func<Task> test) => Account.Run(async () =>
     {
-        if (_userId == null)
-        {
-            var response = await Http.PostAsJsonAsync($"{Host}/api/auth/register", new { email = Email, password = "secret", confirmPassword = "secret" });
-            var account = await response.Content.ReadFromJsonAsync<JsonElement>();
-            _userId = account.GetProperty("userId").GetString();
-            _token = account.GetProperty("token").GetString();
-        }
-
-        (await Http.PostAsJsonAsync($"{Host}/stub/subscription", new { email = Email, days = 30 })).EnsureSuccessStatusCode();
-        try
-        {
-            await test();
-        }
-        finally
-        {
-            foreach (var window in WindowsOpened.Where(x => x.IsVisible).ToList())
-                window.Close();
-            await WaitUntilAsync(() => !AppState.SessionInProgress);
-            UserInfoStore.ClearUserInfo();
-            AppState.UserId = string.Empty;
-            AppState.Email = string.Empty;
-            await Http.PostAsJsonAsync($"{Host}/stub/balance", new { email = Email, voiceBalance = 0 });
-            await Http.PostAsJsonAsync($"{Host}/stub/subscription", new { email = Email, days = 0 });
-        }
+        await Account.SetSubscriptionAsync(30);
+        await test();
     });
 
-    private static List<Window> WatchWindows()
+    /// <summary>Starts the program with the chat and templates these tests expect.</summary>
+    private static Task<MainWindow> OpenMainWindowAsync(Action<JsonConfigStore>? configure = null) => Account.OpenMainWindowAsync(config =>
     {
-        var opened = new List<Window>();
-        Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (sender, _) => opened.Add((Window)sender!), RoutingStrategies.Direct | RoutingStrategies.Bubble);
-        return opened;
-    }
-
-    /// <summary>
-    /// Signs the run's account in as a saved user and starts the program, which opens the main window
-    /// straight away; the config is written first, as the start reads it from its file.
-    /// </summary>
-    private static async Task<MainWindow> OpenMainWindowAsync(Action<JsonConfigStore>? configure = null)
-    {
-        UserInfoStore.SaveUserInfo(new UserInfo { UserId = _userId!, Email = Email, Token = _token! });
-        var config = JsonConfigStore.Load();
-        config.SetBool("TextChromePluginEnabled", false);
-        config.SetBool("TelePrompterEnabled", false);
         config.SetString("ChatDisplayDirection", "FROM_DOWN");
         config.Set("SttModel", SttModel.MULTI_LANG_STREAM);
         config.Set("Templates", Array.Empty<TemplateModel>());
         config.Set("AnswerClarifications", Array.Empty<AnswerClarificationModel>());
         configure?.Invoke(config);
-        config.Save();
-
-        var lifetime = new ClassicDesktopStyleApplicationLifetime();
-        await App.StartAsync(lifetime);
-        return Assert.IsType<MainWindow>(lifetime.MainWindow);
-    }
+    });
 
     /// <summary>Types a question into the question line and sends it with Enter.</summary>
     private static void Ask(MainWindow window, string question)

@@ -17,6 +17,7 @@ using Melvalin.Avalonia.Services;
 using Melvalin.Avalonia.Views;
 
 using static Melvalin.Tests.HeadlessUi;
+using static Melvalin.Tests.StandInAccount;
 
 namespace Melvalin.Tests;
 
@@ -29,17 +30,13 @@ namespace Melvalin.Tests;
 [Collection("UserData")]
 public sealed class MainWindowSessionTests
 {
-    private const string Host = "https://api.melvalin.com";
-    private static readonly HttpClient Http = new();
-    private static readonly string Email = $"jobs-{Guid.NewGuid():N}@example.com";
-    private static string? _userId;
-    private static string? _token;
+    private static readonly StandInAccount Account = new("jobs");
 
     [Fact]
-    public Task RecordingSendsStandInAudioShowsRecognisedLinesAndChargesTheBalance() => Run(async () =>
+    public Task RecordingSendsStandInAudioShowsRecognisedLinesAndChargesTheBalance() => Account.Run(async () =>
     {
-        await SetBalanceAsync(600);
-        var window = await OpenMainWindowAsync(UseStandInMicrophone);
+        await Account.SetBalanceAsync(600);
+        var window = await Account.OpenMainWindowAsync(UseStandInMicrophone);
 
         Click(window.MiniToggleStartButton);
         await WaitUntilAsync(() => ChatText(window).Contains("байт аудио за 2,0 с"));
@@ -48,7 +45,7 @@ public sealed class MainWindowSessionTests
         Click(window.MiniToggleStartButton);
         await WaitUntilAsync(() => !AppState.SessionInProgress);
         await WaitUntilAsync(() => ChatText(window).Contains(TranslationManager.GetUiTranslation("session_closed_by_user")));
-        Assert.True(await BalanceService.Instance.GetBalanceSecondsAsync(_userId!) < 600);
+        Assert.True(await BalanceService.Instance.GetBalanceSecondsAsync(Account.UserId!) < 600);
         // The billing session ends after the stop's message; its length is known once it has.
         for (var tries = 0; await BilledSecondsAsync() < 1 && tries < 100; tries++)
             await Task.Delay(100);
@@ -56,10 +53,10 @@ public sealed class MainWindowSessionTests
     });
 
     [Fact]
-    public Task AudioSourceToggleMovesARunningSessionToTheSpeakerAndSavesIt() => Run(async () =>
+    public Task AudioSourceToggleMovesARunningSessionToTheSpeakerAndSavesIt() => Account.Run(async () =>
     {
-        await SetBalanceAsync(600);
-        var window = await OpenMainWindowAsync(config =>
+        await Account.SetBalanceAsync(600);
+        var window = await Account.OpenMainWindowAsync(config =>
         {
             UseStandInMicrophone(config);
             config.SetString("SpeakerSource", "standin-speaker");
@@ -79,10 +76,10 @@ public sealed class MainWindowSessionTests
     });
 
     [Fact]
-    public Task RecordingWithZeroBalanceIsStoppedWithTheBalanceNotice() => Run(async () =>
+    public Task RecordingWithZeroBalanceIsStoppedWithTheBalanceNotice() => Account.Run(async () =>
     {
-        await SetBalanceAsync(0);
-        var window = await OpenMainWindowAsync(UseStandInMicrophone);
+        await Account.SetBalanceAsync(0);
+        var window = await Account.OpenMainWindowAsync(UseStandInMicrophone);
 
         Click(window.MiniToggleStartButton);
         await WaitUntilAsync(() => ChatText(window).Contains(TranslationManager.GetUiTranslation("stt_closed_zero_balance")));
@@ -91,10 +88,10 @@ public sealed class MainWindowSessionTests
     });
 
     [Fact]
-    public Task ScreenshotAndClipboardButtonsSendTheirContentAndShowTheReply() => Run(async () =>
+    public Task ScreenshotAndClipboardButtonsSendTheirContentAndShowTheReply() => Account.Run(async () =>
     {
-        await SetSubscriptionAsync(30);
-        var window = await OpenMainWindowAsync();
+        await Account.SetSubscriptionAsync(30);
+        var window = await Account.OpenMainWindowAsync();
 
         // The headless platform draws nothing, so its PNG of the screen is empty and goes uncounted;
         // under X with real drawing the stand-in reports one shot and its size.
@@ -107,10 +104,10 @@ public sealed class MainWindowSessionTests
     });
 
     [Fact]
-    public Task ShotAnswerWithoutSubscriptionIsRefused() => Run(async () =>
+    public Task ShotAnswerWithoutSubscriptionIsRefused() => Account.Run(async () =>
     {
-        await SetSubscriptionAsync(0);
-        var window = await OpenMainWindowAsync();
+        await Account.SetSubscriptionAsync(0);
+        var window = await Account.OpenMainWindowAsync();
 
         Click(window.MiniScreenshotButton);
         await WaitUntilAsync(() => ChatText(window).Contains(TranslationManager.GetUiTranslation("answer_impossible_no_subscription")));
@@ -118,10 +115,10 @@ public sealed class MainWindowSessionTests
     });
 
     [Fact]
-    public Task HotkeysRunTheirActionsBrowserTextGoesThroughTheLocalListener() => Run(async () =>
+    public Task HotkeysRunTheirActionsBrowserTextGoesThroughTheLocalListener() => Account.Run(async () =>
     {
-        await SetSubscriptionAsync(30);
-        var window = await OpenMainWindowAsync(config => config.SetBool("TextChromePluginEnabled", true));
+        await Account.SetSubscriptionAsync(30);
+        var window = await Account.OpenMainWindowAsync(config => config.SetBool("TextChromePluginEnabled", true));
         // The listener starts after the window opens.
         for (var tries = 0; !await AnswersAsync("http://127.0.0.1:17866/health") && tries < 100; tries++)
             await Task.Delay(100);
@@ -142,14 +139,14 @@ public sealed class MainWindowSessionTests
     });
 
     [Fact]
-    public Task AccountStatusUpdateButtonAiModeAndTransparencyFollowTheServerAndAreSaved() => Run(async () =>
+    public Task AccountStatusUpdateButtonAiModeAndTransparencyFollowTheServerAndAreSaved() => Account.Run(async () =>
     {
-        await SetBalanceAsync(3 * 3600 + 60);
-        var subscriptionEnd = await SetSubscriptionAsync(30);
+        await Account.SetBalanceAsync(3 * 3600 + 60);
+        var subscriptionEnd = await Account.SetSubscriptionAsync(30);
         await Http.PostAsJsonAsync($"{Host}/stub/versions", new[] { new { id = 9, versionId = "1000.0.0", description = "Новая версия стенда" } });
         try
         {
-            var window = await OpenMainWindowAsync(config =>
+            var window = await Account.OpenMainWindowAsync(config =>
             {
                 config.SetBool("ShowUpdates", true);
                 config.SetString("LastIgnoredUpdateVersion", string.Empty);
@@ -181,12 +178,12 @@ public sealed class MainWindowSessionTests
     });
 
     [Fact]
-    public Task AnswerToARecognisedPhraseIsShownOnTheTeleprompter() => Run(async () =>
+    public Task AnswerToARecognisedPhraseIsShownOnTheTeleprompter() => Account.Run(async () =>
     {
-        await SetBalanceAsync(600);
-        await SetSubscriptionAsync(30);
+        await Account.SetBalanceAsync(600);
+        await Account.SetSubscriptionAsync(30);
         // The other side's (speaker's) lines are questions the program answers by itself.
-        var window = await OpenMainWindowAsync(config =>
+        var window = await Account.OpenMainWindowAsync(config =>
         {
             config.Set("AudioSourceType", AudioSourceType.SPEAKER);
             config.SetString("SpeakerSource", "standin-speaker");
@@ -201,9 +198,9 @@ public sealed class MainWindowSessionTests
     });
 
     [Fact]
-    public Task TrainingButtonRunsTheTourOverTheMainWindow() => Run(async () =>
+    public Task TrainingButtonRunsTheTourOverTheMainWindow() => Account.Run(async () =>
     {
-        var window = await OpenMainWindowAsync();
+        var window = await Account.OpenMainWindowAsync();
 
         Click(window.TrainingButton);
         var tour = await WaitForAsync(() => window.OwnedWindows.OfType<TrainingWindow>().FirstOrDefault(x => x.IsVisible));
@@ -214,9 +211,9 @@ public sealed class MainWindowSessionTests
     });
 
     [Fact]
-    public Task ProblemReportWindowSendsTheDescription() => Run(async () =>
+    public Task ProblemReportWindowSendsTheDescription() => Account.Run(async () =>
     {
-        var window = await OpenMainWindowAsync();
+        var window = await Account.OpenMainWindowAsync();
 
         Click(window.ProblemReportButton);
         var report = await WaitForAsync(() => window.OwnedWindows.OfType<ProblemReportWindow>().FirstOrDefault());
@@ -234,72 +231,8 @@ public sealed class MainWindowSessionTests
         config.SetString("MicrophoneSourceName", "Stand-in microphone");
     }
 
-    /// <summary>
-    /// Signs the run's account in as a saved user and starts the program, which then opens the main
-    /// window straight away; the config is written first, as the start reads it from its file.
-    /// </summary>
-    private static async Task<MainWindow> OpenMainWindowAsync(Action<JsonConfigStore>? configure = null)
-    {
-        UserInfoStore.SaveUserInfo(new UserInfo { UserId = _userId!, Email = Email, Token = _token! });
-        var config = JsonConfigStore.Load();
-        config.SetBool("TextChromePluginEnabled", false);
-        config.SetBool("TelePrompterEnabled", false);
-        configure?.Invoke(config);
-        config.Save();
-
-        var lifetime = new ClassicDesktopStyleApplicationLifetime();
-        await App.StartAsync(lifetime);
-        return Assert.IsType<MainWindow>(lifetime.MainWindow);
-    }
-
-    private static Task Run(Func<Task> test) => HeadlessUi.Run(async () =>
-    {
-        if (_userId == null)
-        {
-            var response = await Http.PostAsJsonAsync($"{Host}/api/auth/register", new { email = Email, password = "secret", confirmPassword = "secret" });
-            var account = await response.Content.ReadFromJsonAsync<JsonElement>();
-            _userId = account.GetProperty("userId").GetString();
-            _token = account.GetProperty("token").GetString();
-        }
-
-        try
-        {
-            await test();
-        }
-        finally
-        {
-            foreach (var window in WindowsOpened.Where(x => x.IsVisible).ToList())
-                window.Close();
-            await WaitUntilAsync(() => !AppState.SessionInProgress);
-            UserInfoStore.ClearUserInfo();
-            AppState.UserId = string.Empty;
-            AppState.Email = string.Empty;
-            await SetBalanceAsync(0);
-            await SetSubscriptionAsync(0);
-        }
-    });
-
-    private static readonly List<Window> WindowsOpened = WatchWindows();
-
-    private static List<Window> WatchWindows()
-    {
-        var opened = new List<Window>();
-        Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (sender, _) => opened.Add((Window)sender!), RoutingStrategies.Direct | RoutingStrategies.Bubble);
-        return opened;
-    }
-
-    private static Task SetBalanceAsync(long seconds) =>
-        Http.PostAsJsonAsync($"{Host}/stub/balance", new { email = Email, voiceBalance = seconds });
-
-    private static async Task<DateTime?> SetSubscriptionAsync(int days)
-    {
-        var response = await Http.PostAsJsonAsync($"{Host}/stub/subscription", new { email = Email, days });
-        var body = await response.Content.ReadFromJsonAsync<JsonElement>();
-        return body.GetProperty("endDate").ValueKind == JsonValueKind.Null ? null : body.GetProperty("endDate").GetDateTime();
-    }
-
     private static async Task<long> BilledSecondsAsync() =>
-        (await Http.GetFromJsonAsync<JsonElement>($"{Host}/billing/last_history?userId={_userId}")).GetProperty("billingSeconds").GetInt64();
+        (await Http.GetFromJsonAsync<JsonElement>($"{Host}/billing/last_history?userId={Account.UserId}")).GetProperty("billingSeconds").GetInt64();
 
     private static async Task<bool> AnswersAsync(string url)
     {
