@@ -36,7 +36,7 @@ public static class ProtectedData
 
 	private static byte[] LoadKey()
 	{
-		var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "dpapi-standin");
+		var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "dpapi-standin");
 		var path = Path.Combine(dir, "user.key");
 		if (File.Exists(path))
 			return File.ReadAllBytes(path);

@@ -5,6 +5,9 @@ using Avalonia.Threading;
 using CyroBex.Services;
 
 [assembly: AvaloniaTestApplication(typeof(CyroBex.Tests.TestSetup))]
+// One application for the run: resetting the UI thread between tests races with the program's
+// timers and sockets that post to it, and a post that lands in the gap hangs the next test.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace CyroBex.Tests;
