@@ -80,7 +80,7 @@ public class MainWindowTests
 		Assert.True(ChatShows("Конфигурация на сервере обновлена"));
 		await TestSetup.StubAsync("/stub/answer-push", new { message = "[BALANCE_ZERO]" });
 		Assert.True(ChatShows("Баланс равен 0"));
-		Assert.False(TestSetup.WaitFor(ChatConnected, 1));
+		Assert.True(TestSetup.WaitFor(() => !ChatConnected()));
 	}
 
 	[AvaloniaFact]
