@@ -81,6 +81,7 @@ public class MainWindowTests
 		await TestSetup.StubAsync("/stub/answer-push", new { message = "[BALANCE_ZERO]" });
 		Assert.True(ChatShows("Баланс равен 0"));
 		Assert.True(TestSetup.WaitFor(() => !ChatConnected()));
+		Assert.False(TestSetup.WaitFor(ChatConnected, 1));
 	}
 
 	[AvaloniaFact]
