@@ -1,8 +1,8 @@
 // Local stand-in (part of stubs/server): the REST calls src/Melvalin makes to its servers
 // (api.melvalin.com, api1.melvalin.com). Accounts are those of users.json plus any registered here;
 // billing answers from the same balances as CyroBex (zero until POST /stub/balance) and has no
-// subscription until a test grants one (POST /stub/subscription); answers are streamed UTF-8 text
-// computed from the question received; manual recognition reports how much audio arrived. Login, updates and the /stt socket are shared with CyroBex in Program.cs.
+// subscription until a test grants one (POST /stub/subscription); answers, only for a user with a
+// subscription, are streamed UTF-8 text computed from the question received; manual recognition reports how much audio arrived. Login, updates and the /stt socket are shared with CyroBex in Program.cs.
 using System.Collections.Concurrent;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -13,6 +13,10 @@ static class MelvalinEndpoints
 	static readonly ConcurrentDictionary<string, long> LastSessionSeconds = new();
 	// userId -> end date of the COMPLEX subscription a test granted.
 	static readonly ConcurrentDictionary<string, DateTime> Subscriptions = new();
+
+	/// <summary>Whether the user holds a subscription that has not ended.</summary>
+	public static bool HasSubscription(string? userId) =>
+		userId != null && Subscriptions.TryGetValue(userId, out var end) && end > DateTime.UtcNow;
 
 	public static void MapMelvalin(this WebApplication app, Store store)
 	{
@@ -184,19 +188,19 @@ static class MelvalinEndpoints
 		app.MapPost("/getAnswerStream2", async (HttpRequest req, HttpResponse res) =>
 		{
 			var body = await JsonNode.ParseAsync(req.Body);
-			await StreamAsync(res, Reply(body, null));
+			await AnswerAsync(res, body, null);
 		});
 		app.MapPost("/getAnswerStreamByClipboardText", async (HttpRequest req, HttpResponse res) =>
 		{
 			var body = await JsonNode.ParseAsync(req.Body);
-			await StreamAsync(res, Reply(body, null));
+			await AnswerAsync(res, body, null);
 		});
 		app.MapPost("/getAnswerStreamByScreenShotWithImage", async (HttpRequest req, HttpResponse res) =>
 		{
 			var form = await req.ReadFormAsync();
 			var body = JsonNode.Parse(form["requestDto"].ToString());
 			var shots = form.Files.GetFiles("screenshots");
-			await StreamAsync(res, Reply(body, $" Получено снимков экрана: {shots.Count}, {shots.Sum(f => f.Length)} байт."));
+			await AnswerAsync(res, body, $" Получено снимков экрана: {shots.Count}, {shots.Sum(f => f.Length)} байт.");
 		});
 		app.MapPost("/translateRecognizedText", async (HttpRequest req) =>
 		{
@@ -267,6 +271,18 @@ static class MelvalinEndpoints
 			reply += "\n\n```mermaid\nflowchart TD\n" + string.Join("\n", nodes.Concat(edges)) + "\n```\n";
 		}
 		return reply;
+	}
+
+	/// <summary>Streams the reply to a user with a subscription (the body's userId); others get 402, which the client shows as a failed answer.</summary>
+	static async Task AnswerAsync(HttpResponse res, JsonNode? body, string? extra)
+	{
+		if (!HasSubscription((string?)body?["userId"]))
+		{
+			res.StatusCode = StatusCodes.Status402PaymentRequired;
+			await res.WriteAsJsonAsync(new { message = "Нет активной подписки" });
+			return;
+		}
+		await StreamAsync(res, Reply(body, extra));
 	}
 
 	static async Task StreamAsync(HttpResponse res, string reply)

@@ -4,8 +4,9 @@
 // Melvalin.cs adds what src/Melvalin calls on api.melvalin.com / api1.melvalin.com.
 // stubs/setup.sh points those hosts at this machine and makes the certificate; stubs/start-server.sh
 // runs setup and this program. Sign-in reads stubs/server/users.json; user config and prompts are
-// stored in data/state.json; balance is zero until a test sets it through POST /stub/balance;
-// speech recognition and answers are computed from what arrives (byte counts, the last question).
+// stored in data/state.json; balance is zero until a test sets it through POST /stub/balance, and an
+// answer needs tokens (a screenshot answer also takes a shot); speech recognition and answers are
+// computed from what arrives (byte counts, the last question, the chosen prompt).
 // Environment: STUB_PORT (443), STUB_CERT / STUB_KEY (PEM, from setup.sh), STUB_DATA_DIR (data/).
 using System.Collections.Concurrent;
 using System.Net;
@@ -106,7 +107,7 @@ app.Map("/answer", async ctx =>
 {
 	if (!ctx.WebSockets.IsWebSocketRequest) { ctx.Response.StatusCode = 400; return; }
 	using var ws = await ctx.WebSockets.AcceptWebSocketAsync();
-	await Answers.RunAsync(ws, ctx.Request.Query["userId"].ToString(), answers, ctx.RequestAborted);
+	await Answers.RunAsync(ws, ctx.Request.Query["userId"].ToString(), answers, store, ctx.RequestAborted);
 });
 
 app.MapMelvalin(store);
@@ -337,6 +338,17 @@ class Store
 		return GetBalance(user.UserId);
 	}
 
+	/// <summary>Whether an answer is paid: the user has tokens and, for a screenshot, a shot, which it takes.</summary>
+	public bool ChargeAnswer(string userId, bool screenshot)
+	{
+		lock (_gate)
+		{
+			if (!_balances.TryGetValue(userId, out var b) || b.Tokens <= 0 || screenshot && b.Shots <= 0) return false;
+			if (screenshot) b.Shots--;
+			return true;
+		}
+	}
+
 	/// <summary>Takes recognised audio seconds off the voice balance, not below zero.</summary>
 	public void ChargeVoice(string userId, long seconds)
 	{
@@ -376,6 +388,17 @@ class Store
 	public List<PromptItem> GetPrompts(string userId)
 	{
 		lock (_gate) return PromptsOf(userId).ToList();
+	}
+
+	/// <summary>The title of the prompt chosen in the user's stored config (selectedPromptId), if it exists.</summary>
+	public string? SelectedPromptTitle(string userId)
+	{
+		lock (_gate)
+		{
+			if (_state.Configs.GetValueOrDefault(userId)?["selectedPromptId"] is not JsonValue value || !value.TryGetValue<long>(out var id))
+				return null;
+			return PromptsOf(userId).FirstOrDefault(x => x.Id == id)?.Title;
+		}
 	}
 
 	public PromptItem CreatePrompt(string userId, PromptBody body)
@@ -452,7 +475,8 @@ class Store
 /// of audio, and after two seconds (or on Melvalin's FINISH_MANUAL_RECOGNIZE) FINAL_REFINEMENT (the final
 /// type both clients take) and FINISH_RECOGNIZE close it and its seconds are taken off the voice balance. With a zero voice
 /// balance the audio is refused with [BALANCE_ZERO] (CyroBex's {"type":"CONFIG"} handshake) or
-/// [ZERO_BALANCE] (Melvalin's {"requestType":"CONFIG"}).
+/// [ZERO_BALANCE] (Melvalin's {"requestType":"CONFIG"}). A Melvalin user without a subscription
+/// gets [NO_SUBSCRIPTION] in place of the handshake.
 /// </summary>
 static class Stt
 {
@@ -478,7 +502,14 @@ static class Stt
 			await ws.CloseAsync(WebSocketCloseStatus.PolicyViolation, "CONFIG expected", ct);
 			return;
 		}
-		var zeroBalance = kind == "CONFIG" && IsCyroBex(first!.Value.Data) ? "[BALANCE_ZERO]" : "[ZERO_BALANCE]";
+		var cyroBex = kind == "CONFIG" && IsCyroBex(first!.Value.Data);
+		if (!cyroBex && !MelvalinEndpoints.HasSubscription(userId))
+		{
+			await Stub.SendTextAsync(ws, "[NO_SUBSCRIPTION]", ct);
+			await ws.CloseAsync(WebSocketCloseStatus.PolicyViolation, "no subscription", ct);
+			return;
+		}
+		var zeroBalance = cyroBex ? "[BALANCE_ZERO]" : "[ZERO_BALANCE]";
 		await Stub.SendTextAsync(ws, "HANDSHAKE_SUCCESS", ct);
 
 		long phrase = 0, partials = 0;
@@ -636,14 +667,15 @@ class AnswerConnection(string userId, WebSocket ws)
 
 /// <summary>
 /// Answer socket: GET_ANSWER / GET_ANSWER_BY_SCREENSHOT carry {history:[{role,text}], imageBase64};
-/// the reply repeats the last question and tells what else arrived, streamed word by word as
-/// cumulative [TEXT] frames and closed with [STREAM_END].
+/// the reply repeats the last question, names the chosen prompt and tells what else arrived, streamed
+/// word by word as cumulative [TEXT] frames and closed with [STREAM_END]. Without tokens (or, for a
+/// screenshot, a shot, which each screenshot answer takes) the answer is [BALANCE_ZERO].
 /// </summary>
 static class Answers
 {
 	const int MaxQuestionChars = 500;
 
-	public static async Task RunAsync(WebSocket ws, string userId, AnswerSockets sockets, CancellationToken ct)
+	public static async Task RunAsync(WebSocket ws, string userId, AnswerSockets sockets, Store store, CancellationToken ct)
 	{
 		var conn = sockets.Add(userId, ws);
 		try
@@ -651,12 +683,17 @@ static class Answers
 			while (await Stub.ReceiveAsync(ws, ct) is { } msg)
 			{
 				if (msg.Type != WebSocketMessageType.Text) continue;
-				if (Reply(msg.Data) is not { } reply)
+				if (Reply(msg.Data, store.SelectedPromptTitle(userId)) is not { } reply)
 				{
 					await conn.SendAsync("[ERROR] Неверный запрос", ct);
 					continue;
 				}
-				var words = reply.Split(' ');
+				if (!store.ChargeAnswer(userId, reply.Screenshot))
+				{
+					await conn.SendAsync("[BALANCE_ZERO]", ct);
+					continue;
+				}
+				var words = reply.Text.Split(' ');
 				for (var i = 1; i <= words.Length; i++)
 				{
 					await conn.SendAsync("[TEXT] " + string.Join(' ', words.Take(i)), ct);
@@ -675,7 +712,7 @@ static class Answers
 		}
 	}
 
-	static string? Reply(byte[] data)
+	static (string Text, bool Screenshot)? Reply(byte[] data, string? prompt)
 	{
 		try
 		{
@@ -690,13 +727,15 @@ static class Answers
 			var reply = text.Length > 0
 				? $"Вы спросили: «{text}». Сообщений в истории: {history.Count}."
 				: "Вопрос не получен: история пуста.";
+			if (prompt != null)
+				reply += $" Промпт: «{prompt}».";
 			if (type == "GET_ANSWER_BY_SCREENSHOT")
 			{
 				var image = (string?)request?["imageBase64"] ?? "";
 				var base64 = image[(image.IndexOf(',') + 1)..];
 				reply += $" Снимок экрана получен: {Convert.FromBase64String(base64).Length} байт.";
 			}
-			return reply;
+			return (reply, type == "GET_ANSWER_BY_SCREENSHOT");
 		}
 		catch (Exception e) when (e is JsonException or FormatException or InvalidOperationException)
 		{

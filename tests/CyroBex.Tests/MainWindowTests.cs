@@ -59,12 +59,28 @@ public class MainWindowTests
 	}
 
 	[AvaloniaFact]
-	public async Task GetAnswerStreamsTheReplyToTheHistory()
+	public async Task GetAnswerStreamsTheReplyToTheHistoryWithTheChosenPrompt()
+	{
+		await OpenAsync();
+		await TestSetup.StubAsync("/stub/balance", new { tokens = 5 });
+		_vm.SelectedPrompt = _vm.Prompts.Last();
+		Assert.True(TestSetup.WaitFor(() => ConfigManager.Current?.SelectedPromptId == _vm.Prompts.Last().Id));
+		_vm.InputText = "Как дела?";
+		_vm.GetAnswerCommand.Execute(null);
+		Assert.True(ChatShows("Как дела?»"));
+		Assert.True(ChatShows($"Промпт: «{_vm.Prompts.Last().Title}»"));
+	}
+
+	[AvaloniaFact]
+	public async Task GetAnswerWithoutTokensGetsTheZeroBalanceRefusal()
 	{
 		await OpenAsync();
 		_vm.InputText = "Как дела?";
 		_vm.GetAnswerCommand.Execute(null);
-		Assert.True(ChatShows("Как дела?»"));
+		Assert.True(ChatShows("Баланс равен 0"));
+		Assert.True(TestSetup.WaitFor(() => !ChatConnected()));
+		Assert.False(TestSetup.WaitFor(ChatConnected, 1));
+		Assert.DoesNotContain(ChatLines(), l => l.Contains("Вы спросили"));
 	}
 
 	[AvaloniaFact]
@@ -78,22 +94,18 @@ public class MainWindowTests
 		Assert.True(ChatShows("сбой сервера"));
 		await TestSetup.StubAsync("/stub/answer-push", new { message = "[REFRESH_CONFIG]" });
 		Assert.True(ChatShows("Конфигурация на сервере обновлена"));
-		await TestSetup.StubAsync("/stub/answer-push", new { message = "[BALANCE_ZERO]" });
-		Assert.True(ChatShows("Баланс равен 0"));
-		Assert.True(TestSetup.WaitFor(() => !ChatConnected()));
-		Assert.False(TestSetup.WaitFor(ChatConnected, 1));
 	}
 
 	[AvaloniaFact]
-	public async Task ScreenshotIsRefusedWithoutShotsAndAnsweredWithThem()
+	public async Task ScreenshotAnswerTakesAShotAndIsRefusedWithoutOne()
 	{
 		await OpenAsync();
-		_vm.TakeScreenshotCommand.Execute(null);
-		Assert.True(ChatShows("Баланс снимков равен 0"));
-
 		await TestSetup.StubAsync("/stub/balance", new { voiceBalance = 0, tokens = 5, shots = 1 });
 		_vm.TakeScreenshotCommand.Execute(null);
 		Assert.True(ChatShows("Снимок экрана получен"));
+
+		_vm.TakeScreenshotCommand.Execute(null);
+		Assert.True(ChatShows("Баланс снимков равен 0"));
 	}
 
 	[AvaloniaFact]

@@ -36,6 +36,7 @@ public sealed class MainWindowSessionTests
     public Task RecordingSendsStandInAudioShowsRecognisedLinesAndChargesTheBalance() => Account.Run(async () =>
     {
         await Account.SetBalanceAsync(600);
+        await Account.SetSubscriptionAsync(30);
         var window = await Account.OpenMainWindowAsync(UseStandInMicrophone);
 
         Click(window.MiniToggleStartButton);
@@ -56,6 +57,7 @@ public sealed class MainWindowSessionTests
     public Task AudioSourceToggleMovesARunningSessionToTheSpeakerAndSavesIt() => Account.Run(async () =>
     {
         await Account.SetBalanceAsync(600);
+        await Account.SetSubscriptionAsync(30);
         var window = await Account.OpenMainWindowAsync(config =>
         {
             UseStandInMicrophone(config);
@@ -79,6 +81,7 @@ public sealed class MainWindowSessionTests
     public Task RecordingWithZeroBalanceIsStoppedWithTheBalanceNotice() => Account.Run(async () =>
     {
         await Account.SetBalanceAsync(0);
+        await Account.SetSubscriptionAsync(30);
         var window = await Account.OpenMainWindowAsync(UseStandInMicrophone);
 
         Click(window.MiniToggleStartButton);

@@ -2,6 +2,7 @@ using System.IO.Compression;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using ChatWindow.Localization;
 using Melvalin.Avalonia.Models;
 using Melvalin.Avalonia.Services;
 using Melvalin.Avalonia.Views;
@@ -11,6 +12,8 @@ namespace Melvalin.Tests;
 [Collection("UserData")]
 public sealed class TemplateEditorTests
 {
+    private static readonly StandInAccount Account = new("templates");
+
     [Fact]
     public Task TemplateAddedInTheEditorIsSavedToTheConfig() => HeadlessUi.Run(async () =>
     {
@@ -52,20 +55,29 @@ public sealed class TemplateEditorTests
     });
 
     [Fact]
-    public Task CvDescriptionComesFromTheAnswerServer() => HeadlessUi.Run(async () =>
+    public Task CvDescriptionComesFromTheAnswerServerOnlyWithASubscription() => Account.Run(async () =>
     {
-        ServerUriManager.SetCurrentHost("https://api.melvalin.com");
+        ServerUriManager.SetCurrentHost(StandInAccount.Host);
+        AppState.UserId = Account.UserId!;
         var editor = new TemplateEditorWindow();
-        using var cv = new MemoryStream();
+        await SubscriptionService.RefreshSubscriptionsAsync(AppState.UserId);
+        var refusal = await Assert.ThrowsAsync<InvalidOperationException>(() => editor.GenerateCvDescriptionAsync(Cv(), "cv.docx"));
+        Assert.Equal(TranslationManager.GetUiTranslation("answer_impossible_no_subscription"), refusal.Message);
+
+        await Account.SetSubscriptionAsync(30);
+        await SubscriptionService.RefreshSubscriptionsAsync(AppState.UserId);
+        Assert.Contains("Опыт: 5 лет Kotlin", await editor.GenerateCvDescriptionAsync(Cv(), "cv.docx"));
+    });
+
+    private static MemoryStream Cv()
+    {
+        var cv = new MemoryStream();
         using (var zip = new ZipArchive(cv, ZipArchiveMode.Create, true))
         using (var writer = new StreamWriter(zip.CreateEntry("word/document.xml").Open()))
             writer.Write("""<w:document xmlns:w="http://schemas.openxmlformats.org/wordprocessingml/2006/main"><w:body><w:p><w:r><w:t>Опыт: 5 лет Kotlin</w:t></w:r></w:p></w:body></w:document>""");
         cv.Position = 0;
-
-        var description = await editor.GenerateCvDescriptionAsync(cv, "cv.docx");
-
-        Assert.Contains("Опыт: 5 лет Kotlin", description);
-    });
+        return cv;
+    }
 
     private static void Click(Window window, string text)
     {

@@ -278,10 +278,13 @@ internal partial class TemplateEditorWindow : ProtectedWindow
 
     /// <summary>
     /// Reads the CV's text and asks the answer server for a candidate description of the chosen
-    /// share of the template size.
+    /// share of the template size; like the other answer requests, only with a subscription.
     /// </summary>
     internal async Task<string> GenerateCvDescriptionAsync(Stream cvStream, string fileName)
     {
+        if (!SubscriptionService.IsSubscriptionExists(AppState.UserId, SubscriptionType.COMPLEX))
+            throw new InvalidOperationException(Tr("answer_impossible_no_subscription"));
+
         var cvText = await ReadCvTextAsync(cvStream, fileName);
         if (string.IsNullOrWhiteSpace(cvText))
             throw new InvalidOperationException(T("В файле нет текста"));
