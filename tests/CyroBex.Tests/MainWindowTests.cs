@@ -9,8 +9,9 @@ namespace CyroBex.Tests;
 
 /// <summary>
 /// The main window's jobs as App joins them after sign-in: config, then MainWindow with its view model.
+/// Each test starts from the stand-in's zero balance and puts it back after setting one.
 /// </summary>
-public class MainWindowTests
+public class MainWindowTests : IAsyncLifetime
 {
 	private static MainWindow? _previous;
 	private MainWindow _window = null!;
@@ -28,6 +29,10 @@ public class MainWindowTests
 		_previous = _window;
 		Assert.True(TestSetup.WaitFor(() => _vm.Prompts.Count > 0 && ChatConnected()));
 	}
+
+	public Task InitializeAsync() => Task.CompletedTask;
+
+	public Task DisposeAsync() => TestSetup.StubAsync("/stub/balance", new { voiceBalance = 0, tokens = 0, shots = 0 });
 
 	private bool ChatConnected() => _vm.GetType().GetField("_answerProcessor", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
 		.GetValue(_vm) is CyroBex.ViewModels.MainWindow.AnswerStreamProcessor { IsConnected: true };
