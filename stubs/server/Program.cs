@@ -475,8 +475,8 @@ class Store
 /// of audio, and after two seconds (or on Melvalin's FINISH_MANUAL_RECOGNIZE) FINAL_REFINEMENT (the final
 /// type both clients take) and FINISH_RECOGNIZE close it and its seconds are taken off the voice balance. With a zero voice
 /// balance the audio is refused with [BALANCE_ZERO] (CyroBex's {"type":"CONFIG"} handshake) or
-/// [ZERO_BALANCE] (Melvalin's {"requestType":"CONFIG"}). A Melvalin user without a subscription
-/// gets [NO_SUBSCRIPTION] in place of the handshake.
+/// [ZERO_BALANCE] (Melvalin's {"requestType":"CONFIG"}), and a Melvalin user's audio without a
+/// subscription with [NO_SUBSCRIPTION].
 /// </summary>
 static class Stt
 {
@@ -503,17 +503,11 @@ static class Stt
 			return;
 		}
 		var cyroBex = kind == "CONFIG" && IsCyroBex(first!.Value.Data);
-		if (!cyroBex && !MelvalinEndpoints.HasSubscription(userId))
-		{
-			await Stub.SendTextAsync(ws, "[NO_SUBSCRIPTION]", ct);
-			await ws.CloseAsync(WebSocketCloseStatus.PolicyViolation, "no subscription", ct);
-			return;
-		}
 		var zeroBalance = cyroBex ? "[BALANCE_ZERO]" : "[ZERO_BALANCE]";
 		await Stub.SendTextAsync(ws, "HANDSHAKE_SUCCESS", ct);
 
 		long phrase = 0, partials = 0;
-		var zeroSent = false;
+		var refusalSent = false;
 		var gate = new SemaphoreSlim(1, 1);
 		Func<Task> finish = async () =>
 		{
@@ -551,10 +545,12 @@ static class Stt
 				if (RequestOf(msg.Data) is "FINISH_MANUAL_RECOGNIZE" or "1") await EndPhrase();
 				return;
 			}
-			if (store.GetBalance(userId).VoiceBalance <= 0)
+			var refusal = !cyroBex && !MelvalinEndpoints.HasSubscription(userId) ? "[NO_SUBSCRIPTION]"
+				: store.GetBalance(userId).VoiceBalance <= 0 ? zeroBalance : null;
+			if (refusal != null)
 			{
-				if (!zeroSent) await Stub.SendTextAsync(ws, zeroBalance, ct);
-				zeroSent = true;
+				if (!refusalSent) await Stub.SendTextAsync(ws, refusal, ct);
+				refusalSent = true;
 				return;
 			}
 			if (phrase == 0) await Stub.SendTextAsync(ws, "[START_RECOGNIZE]", ct);
