@@ -9,8 +9,9 @@ namespace CyroBex.Tests;
 
 /// <summary>
 /// The main window's jobs as App joins them after sign-in: config, then MainWindow with its view model.
+/// Each test starts from the stand-in's zero balance and puts it back after setting one.
 /// </summary>
-public class MainWindowTests
+public class MainWindowTests : IAsyncLifetime
 {
 	private static MainWindow? _previous;
 	private MainWindow _window = null!;
@@ -28,6 +29,10 @@ public class MainWindowTests
 		_previous = _window;
 		Assert.True(TestSetup.WaitFor(() => _vm.Prompts.Count > 0 && ChatConnected()));
 	}
+
+	public Task InitializeAsync() => Task.CompletedTask;
+
+	public Task DisposeAsync() => TestSetup.StubAsync("/stub/balance", new { voiceBalance = 0, tokens = 0, shots = 0 });
 
 	private bool ChatConnected() => _vm.GetType().GetField("_answerProcessor", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
 		.GetValue(_vm) is CyroBex.ViewModels.MainWindow.AnswerStreamProcessor { IsConnected: true };
@@ -59,12 +64,28 @@ public class MainWindowTests
 	}
 
 	[AvaloniaFact]
-	public async Task GetAnswerStreamsTheReplyToTheHistory()
+	public async Task GetAnswerStreamsTheReplyToTheHistoryWithTheChosenPrompt()
+	{
+		await OpenAsync();
+		await TestSetup.StubAsync("/stub/balance", new { tokens = 5 });
+		_vm.SelectedPrompt = _vm.Prompts.Last();
+		Assert.True(TestSetup.WaitFor(() => ConfigManager.Current?.SelectedPromptId == _vm.Prompts.Last().Id));
+		_vm.InputText = "Как дела?";
+		_vm.GetAnswerCommand.Execute(null);
+		Assert.True(ChatShows("Как дела?»"));
+		Assert.True(ChatShows($"Промпт: «{_vm.Prompts.Last().Title}»"));
+	}
+
+	[AvaloniaFact]
+	public async Task GetAnswerWithoutTokensGetsTheZeroBalanceRefusal()
 	{
 		await OpenAsync();
 		_vm.InputText = "Как дела?";
 		_vm.GetAnswerCommand.Execute(null);
-		Assert.True(ChatShows("Как дела?»"));
+		Assert.True(ChatShows("Баланс равен 0"));
+		Assert.True(TestSetup.WaitFor(() => !ChatConnected()));
+		Assert.False(TestSetup.WaitFor(ChatConnected, 1));
+		Assert.DoesNotContain(ChatLines(), l => l.Contains("Вы спросили"));
 	}
 
 	[AvaloniaFact]
@@ -78,22 +99,18 @@ public class MainWindowTests
 		Assert.True(ChatShows("сбой сервера"));
 		await TestSetup.StubAsync("/stub/answer-push", new { message = "[REFRESH_CONFIG]" });
 		Assert.True(ChatShows("Конфигурация на сервере обновлена"));
-		await TestSetup.StubAsync("/stub/answer-push", new { message = "[BALANCE_ZERO]" });
-		Assert.True(ChatShows("Баланс равен 0"));
-		Assert.True(TestSetup.WaitFor(() => !ChatConnected()));
-		Assert.False(TestSetup.WaitFor(ChatConnected, 1));
 	}
 
 	[AvaloniaFact]
-	public async Task ScreenshotIsRefusedWithoutShotsAndAnsweredWithThem()
+	public async Task ScreenshotAnswerTakesAShotAndIsRefusedWithoutOne()
 	{
 		await OpenAsync();
-		_vm.TakeScreenshotCommand.Execute(null);
-		Assert.True(ChatShows("Баланс снимков равен 0"));
-
 		await TestSetup.StubAsync("/stub/balance", new { voiceBalance = 0, tokens = 5, shots = 1 });
 		_vm.TakeScreenshotCommand.Execute(null);
 		Assert.True(ChatShows("Снимок экрана получен"));
+
+		_vm.TakeScreenshotCommand.Execute(null);
+		Assert.True(ChatShows("Баланс снимков равен 0"));
 	}
 
 	[AvaloniaFact]
