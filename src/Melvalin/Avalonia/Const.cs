@@ -17,6 +17,6 @@ internal static class Const
     public const string REQUEST_ANSWER_THINKING_PLACEHOLDER = "Генерация ответа (модель думает)...";
     public const string REQUEST_SHOT_PLACEHOLDER = "Обработка скриншота...";
     public const string REQUEST_NO_QUESTION = "[NO_QUESTION]";
-    public const string CONTEXT_CLEARED_MESSAGE = "Контекст очищен";
+    public const string CONTEXT_CLEARED_MESSAGE = "Контекст очищен.";
     public const string PREFIX_ANSWER_ERROR = "[ANSWER_ERROR]";
 }
