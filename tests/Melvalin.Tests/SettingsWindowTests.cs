@@ -134,6 +134,8 @@ public sealed class SettingsWindowTests
 
         var saved = HotkeysConfigStore.Load().Single(a => a.Gesture == "Ctrl+F7");
         Assert.True(AiModelHotkeyActions.IsActionId(saved.Id));
+        Assert.Contains("Спросить модель 1", All<TextBlock>(dialog).Select(t => t.Text));
+        Assert.Contains("Удалить", All<TextBlock>(dialog).Select(t => t.Text));
         window.OwnedWindows[0].Close();
         window.Close();
     });

@@ -52,11 +52,14 @@ internal static class TranslationManager
     }
 
     /// <summary>
-    /// Translates UI text written in Russian: in Russian, or when no translation exists, the text
-    /// comes back as it is.
+    /// Translates UI text written in Russian, or gives a key's text when the text is a key: in
+    /// Russian, or when no translation exists, the text comes back as it is.
     /// </summary>
     public static string TranslateUiText(string text)
     {
+        if (!string.IsNullOrEmpty(text) && (TryGet(_currentLanguage, text, out var keyText) || TryGet(DefaultLanguage, text, out keyText)))
+            return keyText;
+
         if (string.IsNullOrEmpty(text) || _currentLanguage == DefaultLanguage ||
             !Translations.Value.TryGetValue(DefaultLanguage, out var russian))
             return text;
