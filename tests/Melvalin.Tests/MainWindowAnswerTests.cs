@@ -1,7 +1,10 @@
 using System.Net.Http.Json;
 using System.Text.Json;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Controls.Presenters;
+using Avalonia.Controls.Templates;
 using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -208,6 +211,33 @@ public sealed class MainWindowAnswerTests
         Assert.True(automatic.IsVisible);
         host.Close();
         await Task.CompletedTask;
+    });
+
+    [Fact]
+    public Task TheChatKeepsFollowingLongAnswersPlacedByItsOwnScrolling() => HeadlessUi.Run(async () =>
+    {
+        var messages = new StackPanel();
+        // The tests' application has no theme: the viewer gets the presenter that scrolls.
+        var scroll = new ScrollViewer { Content = messages, Template = new FuncControlTemplate<ScrollViewer>((viewer, scope) => new ScrollContentPresenter { Name = "PART_ContentPresenter", [!ContentPresenter.ContentProperty] = viewer[!ContentControl.ContentProperty] }.RegisterInNameScope(scope)) };
+        var host = new Window { Content = scroll, Width = 600, Height = 400 };
+        host.Show();
+        var chat = new AvaloniaChatMessageHandler(messages, scroll, new RuntimeConfiguration());
+
+        Border? answer = null;
+        for (var number = 1; number <= 4; number++)
+        {
+            answer = chat.BeginAnswerMessage(Const.REQUEST_ANSWER_PLACEHOLDER)!;
+            chat.UpdateMessage(answer, string.Join("\n\n", Enumerable.Range(1, 20).Select(line => $"Ответ {number}, абзац {line}.")), false, ChatRole.ASSISTANT);
+            for (var frame = 0; frame < 10; frame++)
+            {
+                AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+                await Task.Delay(20);
+            }
+        }
+
+        // The newest answer is placed in the view (its start at the configured height), not left below it.
+        Assert.InRange(answer!.TranslatePoint(default, scroll)!.Value.Y, 0, scroll.Viewport.Height);
+        host.Close();
     });
 
     /// <summary>Each test gets a subscription, and leaves no window open, no user signed in and nothing paid.</summary>

@@ -1,14 +1,18 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.VisualTree;
 
 namespace Melvalin.Avalonia.Chat;
 
 /// <summary>
 /// Tells the chat whether to follow new messages. Scrolling by the user (wheel, scroll bar, or
 /// a reported intent) away from the end pauses following; coming back to the end resumes it when
-/// the chat allows. Offsets set through SetScrollOffset never count as the user's.
+/// the chat allows. The viewer reports offset changes after layout, so an offset change counts as
+/// the user's only after such input: offsets the chat sets and a child bringing itself into view
+/// never do.
 /// </summary>
 internal sealed class ChatScrollPositionController
 {
@@ -16,6 +20,7 @@ internal sealed class ChatScrollPositionController
     private readonly Func<double> _getLineHeight;
     private readonly Func<bool> _canResumeAutoScroll;
     private bool _userScrollPending;
+    private bool _scrollBarPressed;
     private bool _settingOffset;
 
     public ChatScrollPositionController(
@@ -28,6 +33,8 @@ internal sealed class ChatScrollPositionController
         _canResumeAutoScroll = canResumeAutoScroll;
         _scrollViewer.ScrollChanged += OnScrollChanged;
         _scrollViewer.AddHandler(InputElement.PointerWheelChangedEvent, (_, _) => NotifyUserScrollIntent(), RoutingStrategies.Tunnel, handledEventsToo: true);
+        _scrollViewer.AddHandler(InputElement.PointerPressedEvent, (_, e) => _scrollBarPressed = (e.Source as Visual)?.FindAncestorOfType<ScrollBar>(includeSelf: true)?.TemplatedParent == _scrollViewer, RoutingStrategies.Tunnel, handledEventsToo: true);
+        _scrollViewer.AddHandler(InputElement.PointerReleasedEvent, (_, _) => _scrollBarPressed = false, RoutingStrategies.Tunnel, handledEventsToo: true);
     }
 
     public bool IsAutoScrollPaused { get; private set; }
@@ -77,11 +84,11 @@ internal sealed class ChatScrollPositionController
 
     private void OnScrollChanged(object? sender, ScrollChangedEventArgs e)
     {
-        // Offsets moved by content growth or a resize are not the user's unless a wheel or
-        // reported intent came just before.
+        // Offsets moved by content growth, a resize, the chat or a child's bring-into-view are not
+        // the user's unless a wheel, a reported intent or a press on the scroll bar came before.
         if (_settingOffset
             || e.OffsetDelta.Y == 0
-            || (!_userScrollPending && (e.ExtentDelta.Y != 0 || e.ViewportDelta.Y != 0)))
+            || !(_userScrollPending || _scrollBarPressed))
         {
             return;
         }
