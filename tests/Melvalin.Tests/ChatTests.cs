@@ -1,3 +1,9 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Media;
+using Avalonia.VisualTree;
 using Melvalin.Avalonia.Chat;
 using Melvalin.Avalonia.Models;
 using Melvalin.Avalonia.Services;
@@ -72,4 +78,29 @@ public sealed class CommonChatHistoryTests
         Assert.Equal(["first", "second", "third"], all);
         Assert.Equal(["second", "third"], lastTwo);
     }
+}
+
+public sealed class UmlDiagramBlockViewTests
+{
+    [Fact]
+    public Task DiagramZoomsWithCtrlWheelPansWithADragAndShowsTheHover() => HeadlessUi.Run(() =>
+    {
+        var block = new UmlDiagramBlockView("flowchart TD\n    A[Старт] --> B[Финиш]", "mermaid", 14, 0);
+        var window = new Window { Content = block, Width = 500, Height = 400 };
+        window.Show();
+        var diagram = block.GetVisualDescendants().OfType<FlowchartGraphView>().Single();
+
+        window.MouseWheel(new Point(100, 100), new Vector(0, 1), RawInputModifiers.Control);
+        var zoomed = diagram.RenderTransform!.Value;
+        Assert.Equal(1.2, zoomed.M11, 3);
+        window.MouseDown(new Point(100, 100), MouseButton.Left);
+        window.MouseMove(new Point(140, 120), RawInputModifiers.LeftMouseButton);
+        window.MouseUp(new Point(140, 120), MouseButton.Left);
+        Assert.Equal((zoomed.M31 + 40, zoomed.M32 + 20), (diagram.RenderTransform.Value.M31, diagram.RenderTransform.Value.M32));
+
+        window.MouseMove(new Point(150, 120));
+        Assert.Equal(((ISolidColorBrush)CodeThemePalette.Get(0).HeaderForeground).Color, ((ISolidColorBrush)block.BorderBrush!).Color);
+        window.Close();
+        return Task.CompletedTask;
+    });
 }
