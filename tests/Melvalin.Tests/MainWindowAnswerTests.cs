@@ -214,6 +214,39 @@ public sealed class MainWindowAnswerTests
     });
 
     [Fact]
+    public Task AiModelAndKeyProtectionHotkeysChooseTheModelAndToggleTheProtection() => Run(async () =>
+    {
+        var saved = HotkeysConfigStore.Load();
+        var protection = SettingsWindow.ModifierProtectionHotkeys[0];
+        HotkeysConfigStore.Save([.. saved,
+            new HotkeyActionConfig(AiModelHotkeyActions.CreateActionId("GPT_5_4", "medium"), AiModelHotkeyActions.Category, "GPT_5_4", "Ctrl+F11"),
+            new HotkeyActionConfig(protection.HotkeyActionId, protection.Category, protection.DisplayName, "Ctrl+F12")]);
+        try
+        {
+            var window = await OpenMainWindowAsync(config =>
+            {
+                config.SetBool("ShowAnswerModelChangeToast", true);
+                config.SetBool(protection.ConfigKey, false);
+            });
+
+            // The hotkeys are loaded just after the window opens; choosing the model again changes nothing.
+            await WaitUntilAsync(() =>
+            {
+                PressKey(window, Key.F11, KeyModifiers.Control);
+                return AppState.RuntimeConfig.AiModel == "GPT_5_4";
+            });
+            Assert.Equal(("GPT_5_4", "medium"), (JsonConfigStore.Load().GetString("AiModel", ""), AppState.RuntimeConfig.AiModelEffort));
+            Assert.Equal("Модель ИИ: GPT_5_4 / medium", window.ClipboardToast.GetLogicalDescendants().OfType<TextBlock>().Single().Text);
+            PressKey(window, Key.F12, KeyModifiers.Control);
+            await WaitUntilAsync(() => JsonConfigStore.Load().GetBool(protection.ConfigKey, false));
+        }
+        finally
+        {
+            HotkeysConfigStore.Save(saved);
+        }
+    });
+
+    [Fact]
     public Task TheChatKeepsFollowingLongAnswersPlacedByItsOwnScrolling() => HeadlessUi.Run(async () =>
     {
         var messages = new StackPanel();

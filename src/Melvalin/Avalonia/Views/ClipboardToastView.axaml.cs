@@ -61,6 +61,11 @@ public sealed class ClipboardToastView : Border
         Show("Изображение скопировано в буфер обмена");
     }
 
+    public void ShowModelChanged(string aiModel, string aiModelEffort)
+    {
+        Show("Модель ИИ: " + aiModel + (string.IsNullOrWhiteSpace(aiModelEffort) ? string.Empty : " / " + aiModelEffort));
+    }
+
     private void Show(string message)
     {
         UiSafe.Do(this, () =>

@@ -693,11 +693,38 @@ public partial class MainWindow
                 default:
                     if (actionId.StartsWith(AnswerClarificationHotkeyActions.ActionIdPrefix, StringComparison.OrdinalIgnoreCase))
                         await RunAnswerClarificationHotkeyAsync(actionId[AnswerClarificationHotkeyActions.ActionIdPrefix.Length..]);
+                    else if (AiModelHotkeyActions.TryGetSelection(actionId, out var selection))
+                        SelectAiModel(selection);
+                    else if (SettingsWindow.ModifierProtectionHotkeys.FirstOrDefault(x => string.Equals(x.HotkeyActionId, actionId, StringComparison.OrdinalIgnoreCase)) is { } protection)
+                        ToggleModifierProtection(protection.ConfigKey);
                     else
                         LogHelper.Log("[Hotkeys] Unknown hotkey action: " + actionId);
                     break;
             }
         });
+    }
+
+    /// <summary>
+    /// An AI-model hotkey chooses its model and effort for answers, as the settings' model choice
+    /// does, and tells so when the model-change notice is on.
+    /// </summary>
+    private void SelectAiModel(AiModelHotkeySelection selection)
+    {
+        AppState.Config.SetString(nameof(RuntimeConfiguration.AiModel), selection.AiModel);
+        AppState.Config.SetString(nameof(RuntimeConfiguration.AiModelEffort), selection.AiModelEffort);
+        AppState.Config.Save();
+        LogHelper.Log($"[UserAction] AI model selected by hotkey: {selection.AiModel} {selection.AiModelEffort}");
+        ReloadRuntimeSettings();
+        if (AppState.Config.GetBool("ShowAnswerModelChangeToast", false))
+            UiSafe.Do(ClipboardToast, () => ClipboardToast.ShowModelChanged(selection.AiModel, selection.AiModelEffort));
+    }
+
+    private void ToggleModifierProtection(string configKey)
+    {
+        var blocked = !AppState.Config.GetBool(configKey, false);
+        AppState.Config.SetBool(configKey, blocked);
+        AppState.Config.Save();
+        LogHelper.Log($"[UserAction] Key protection toggled by hotkey: {configKey}={blocked}");
     }
 
     #endregion

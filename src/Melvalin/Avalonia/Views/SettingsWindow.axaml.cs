@@ -21,7 +21,7 @@ public partial class SettingsWindow : ProtectedWindow
     private static readonly IBrush StatusPendingBrush = new SolidColorBrush(Color.FromRgb(150, 85, 0));
     private static readonly IBrush StatusErrorBrush = new SolidColorBrush(Color.FromRgb(120, 0, 0));
     private static readonly bool IsHideInTaskManagerSettingVisible = false;
-    private static readonly ModifierProtectionHotkeyBinding[] ModifierProtectionHotkeys = OperatingSystem.IsMacOS()
+    internal static readonly ModifierProtectionHotkeyBinding[] ModifierProtectionHotkeys = OperatingSystem.IsMacOS()
         ? new[]
         {
             new ModifierProtectionHotkeyBinding("BlockMacCommandKey", "ToggleBlockMacCommandKey", "block_mac_command", "Toggle Command key protection", "Key protection"),
