@@ -247,6 +247,21 @@ public sealed class MainWindowAnswerTests
     });
 
     [Fact]
+    public Task AScreenshotSentForAnAnswerIsSavedAndShowsInTheSessionHistory() => Run(async () =>
+    {
+        var window = await OpenMainWindowAsync();
+
+        Click(window.MiniScreenshotButton);
+        await WaitUntilAsync(() => ChatText(window).Contains("Получено снимков экрана:"));
+        // The history file is written once the answer has joined the history.
+        await WaitUntilAsync(() => Directory.Exists(UserDataPaths.ChatHistoryDirectory) && Directory.GetFiles(UserDataPaths.ChatHistoryDirectory).Any(file => File.ReadAllText(file).Contains(UserDataPaths.ScreenshotsDirectory)));
+
+        await SessionHistoryWindowService.OpenAsync(window, sessionDate: DateOnly.FromDateTime(DateTime.Now));
+        var history = Assert.Single(window.OwnedWindows.OfType<SessionHistoryWindow>());
+        await WaitForAsync(() => history.GetVisualDescendants().OfType<SessionHistoryScreenshotView>().FirstOrDefault());
+    });
+
+    [Fact]
     public Task TheChatKeepsFollowingLongAnswersPlacedByItsOwnScrolling() => HeadlessUi.Run(async () =>
     {
         var messages = new StackPanel();

@@ -8,6 +8,7 @@ using Avalonia.Input.Platform;
 using Melvalin.Avalonia.Chat;
 using Melvalin.Avalonia.Models;
 using Melvalin.Avalonia.ScreenShot;
+using Melvalin.Avalonia.Views;
 
 namespace Melvalin.Avalonia.Services;
 
@@ -85,6 +86,7 @@ internal sealed class ScreenShotService : IMultiShotRequestState
             AppState.LastScreenShotBytesBatch.Clear();
             AppState.LastScreenShotBytes = image;
             LogHelper.Log($"[ScreenShot] Captured. bytes={image.Length}, bySelection={bySelection}, reviewCode={reviewCode}");
+            SaveToSessionHistory(image);
             await SendAsync(ScreenshotQuestion, reviewCode);
         });
     }
@@ -168,6 +170,29 @@ internal sealed class ScreenShotService : IMultiShotRequestState
         var runtimeConfig = AppState.RuntimeConfig ?? AppState.ReloadRuntimeConfig();
         var history = _chatMessageHandler.GetLastChatHistory(GlobalServerConfig.Instance.GetScreenShotHistorySize(runtimeConfig.SttModel));
         await Task.Run(() => _answerProcessor.ProcessAnswerStreamAsync(history, question, manualRequest: true, screenShot: true, reviewCode: reviewCode));
+    }
+
+    /// <summary>
+    /// With "Сохранять скриншоты" on, the shot is saved in the screenshot folder and joins the
+    /// session history.
+    /// </summary>
+    private void SaveToSessionHistory(byte[] image)
+    {
+        if (!AppState.Config.GetBool("SaveScreenShots", true))
+            return;
+
+        try
+        {
+            var directory = ScreenshotDirectoryService.ResolveDirectory(AppState.Config);
+            UserDataPaths.CreateDirectory(directory);
+            var path = Path.Combine(directory, $"{DateTime.Now:yyyy-MM-dd_HH-mm-ss-fff}.png");
+            File.WriteAllBytes(path, image);
+            _chatMessageHandler.AddScreenshotToHistoryOnly(path);
+        }
+        catch (Exception ex)
+        {
+            LogHelper.Log("[ScreenShot] Не удалось сохранить снимок экрана: " + ex.Message, ex);
+        }
     }
 
     /// <summary>
