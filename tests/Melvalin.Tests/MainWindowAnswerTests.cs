@@ -262,6 +262,25 @@ public sealed class MainWindowAnswerTests
     });
 
     [Fact]
+    public Task AnswersGoToTelegramAlwaysOrOnlyWhileTheWindowIsHidden() => HeadlessUi.Run(() =>
+    {
+        AppState.Config = JsonConfigStore.Load();
+        AppState.RuntimeConfig = new RuntimeConfiguration();
+        AppState.Config.SetBool("SendAnswersToTelegram", true);
+        bool SentToTelegram(string mode)
+        {
+            AppState.Config.SetString("SendAnswersToTelegramMode", mode);
+            var payload = AnswerRequestPayloadBuilder.BuildPayload(new RuntimeTemplateProvider(AppState.RuntimeConfig), "Вопрос", true, false, [], false, false, false, null, true, false);
+            return JsonDocument.Parse(payload).RootElement.GetProperty("sendToTelegram").GetBoolean();
+        }
+
+        Assert.True(SentToTelegram("ALWAYS"));
+        // The tests' application has no main window that could be hidden.
+        Assert.False(SentToTelegram("WHEN_HIDDEN"));
+        return Task.CompletedTask;
+    });
+
+    [Fact]
     public Task TheChatKeepsFollowingLongAnswersPlacedByItsOwnScrolling() => HeadlessUi.Run(async () =>
     {
         var messages = new StackPanel();

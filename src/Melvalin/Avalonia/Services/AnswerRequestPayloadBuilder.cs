@@ -1,4 +1,8 @@
 using System.Text.Json;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Threading;
 using ChatWindow.Localization;
 using Melvalin.Avalonia.Models;
 
@@ -46,7 +50,7 @@ internal static class AnswerRequestPayloadBuilder
             ShotAiModelEffort = config.ShotAiModelEffort,
             ManualRequest = manualRequest,
             RetryQuestion = retryQuestion,
-            SendToTelegram = AppState.Config.GetBool("SendAnswersToTelegram", false),
+            SendToTelegram = ShouldSendToTelegram(),
             ReviewCode = reviewCode,
             ShowAiReasoning = AppState.Config.GetBool("ShowAiReasoning", false),
             UseKnowledge = useKnowledge == true,
@@ -78,6 +82,20 @@ internal static class AnswerRequestPayloadBuilder
         }
 
         return JsonSerializer.Serialize(request);
+    }
+
+    /// <summary>
+    /// With sending on, answers go to Telegram always, or in the WHEN_HIDDEN mode only while the
+    /// main window is hidden or minimized.
+    /// </summary>
+    private static bool ShouldSendToTelegram()
+    {
+        if (!AppState.Config.GetBool("SendAnswersToTelegram", false))
+            return false;
+
+        return string.Equals(AppState.Config.GetString("SendAnswersToTelegramMode", nameof(SendAnswersToTelegramMode.WHEN_HIDDEN)), nameof(SendAnswersToTelegramMode.ALWAYS), StringComparison.OrdinalIgnoreCase)
+            || Dispatcher.UIThread.Invoke(() => Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime { MainWindow: { } window }
+                && (!window.IsVisible || window.WindowState == WindowState.Minimized));
     }
 
     private static string? ToDisplayName(string? language)
