@@ -25,7 +25,7 @@ public sealed class ConfigStoreTests
 
         var runtime = AppState.ReloadRuntimeConfig();
         Assert.Equal(SttModel.RU, runtime.SttModel);
-        Assert.Equal(AudioSourceType.MICROPHONE, runtime.AudioSourceType);
+        Assert.Equal(AudioSourceType.SPEAKER, runtime.AudioSourceType);
         Assert.True(runtime.SaveRequestHistory);
         Assert.Equal(0.25, runtime.ScreenCenterRatio);
     }

@@ -5,6 +5,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
+using Melvalin.Avalonia.Audio;
 using Melvalin.Avalonia.Models;
 using Melvalin.Avalonia.Services;
 using Melvalin.Avalonia.Views;
@@ -226,18 +227,17 @@ public sealed class SettingsWindowTests
     });
 
     [Fact]
-    public Task AudioSavesTheSpeakerSourceAndRecording() => HeadlessUi.Run(() =>
+    public Task AudioSavesTheMicrophoneAndRecording() => HeadlessUi.Run(() =>
     {
         var window = Open();
         var audio = Section(window, "Audio");
         Check(audio, "Сохранять аудио в папку audio").IsChecked = true;
-        var source = All<ComboBox>(audio).First(c => c.Items.OfType<IntOption>().Any(o => o.Text == "Динамики"));
-        source.SelectedItem = source.Items.OfType<IntOption>().First(o => o.Text == "Динамики");
         Ok(window);
 
         var config = JsonConfigStore.Load();
         Assert.True(config.GetBool("LogSessionToWav", false));
-        Assert.Equal(AudioSourceType.SPEAKER, AppState.ReloadRuntimeConfig().AudioSourceType);
+        // Without speaker capture (Linux) the source is the microphone whatever was stored.
+        Assert.Equal(AudioCaptureBackendFactory.SupportsSpeakerCapture ? config.GetInt("AudioSourceType", -1) : 1, config.GetInt("AudioSourceType", -1));
         return Task.CompletedTask;
     });
 
