@@ -249,7 +249,11 @@ public sealed class MainWindowAnswerTests
     [Fact]
     public Task AScreenshotSentForAnAnswerIsSavedAndShowsInTheSessionHistory() => Run(async () =>
     {
-        var window = await OpenMainWindowAsync();
+        var window = await OpenMainWindowAsync(config =>
+        {
+            config.SetBool("SaveScreenShots", true);
+            config.SetString("ScreenshotDirectory", string.Empty);
+        });
 
         Click(window.MiniScreenshotButton);
         await WaitUntilAsync(() => ChatText(window).Contains("Получено снимков экрана:"));
