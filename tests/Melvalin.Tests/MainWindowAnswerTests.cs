@@ -218,7 +218,7 @@ public sealed class MainWindowAnswerTests
     {
         var saved = HotkeysConfigStore.Load();
         var protection = SettingsWindow.ModifierProtectionHotkeys[0];
-        HotkeysConfigStore.Save([.. saved,
+        HotkeysConfigStore.Save([.. saved.Where(x => x.Id != protection.HotkeyActionId),
             new HotkeyActionConfig(AiModelHotkeyActions.CreateActionId("GPT_5_4", "medium"), AiModelHotkeyActions.Category, "GPT_5_4", "Ctrl+F11"),
             new HotkeyActionConfig(protection.HotkeyActionId, protection.Category, protection.DisplayName, "Ctrl+F12")]);
         try
