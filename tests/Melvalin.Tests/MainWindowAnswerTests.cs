@@ -1,7 +1,10 @@
 using System.Net.Http.Json;
 using System.Text.Json;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Controls.Presenters;
+using Avalonia.Controls.Templates;
 using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -208,6 +211,104 @@ public sealed class MainWindowAnswerTests
         Assert.True(automatic.IsVisible);
         host.Close();
         await Task.CompletedTask;
+    });
+
+    [Fact]
+    public Task AiModelAndKeyProtectionHotkeysChooseTheModelAndToggleTheProtection() => Run(async () =>
+    {
+        var saved = HotkeysConfigStore.Load();
+        var protection = SettingsWindow.ModifierProtectionHotkeys[0];
+        HotkeysConfigStore.Save([.. saved.Where(x => x.Id != protection.HotkeyActionId),
+            new HotkeyActionConfig(AiModelHotkeyActions.CreateActionId("GPT_5_4", "medium"), AiModelHotkeyActions.Category, "GPT_5_4", "Ctrl+F11"),
+            new HotkeyActionConfig(protection.HotkeyActionId, protection.Category, protection.DisplayName, "Ctrl+F12")]);
+        try
+        {
+            var window = await OpenMainWindowAsync(config =>
+            {
+                config.SetBool("ShowAnswerModelChangeToast", true);
+                config.SetBool(protection.ConfigKey, false);
+            });
+
+            // The hotkeys are loaded just after the window opens; choosing the model again changes nothing.
+            await WaitUntilAsync(() =>
+            {
+                PressKey(window, Key.F11, KeyModifiers.Control);
+                return AppState.RuntimeConfig.AiModel == "GPT_5_4";
+            });
+            Assert.Equal(("GPT_5_4", "medium"), (JsonConfigStore.Load().GetString("AiModel", ""), AppState.RuntimeConfig.AiModelEffort));
+            Assert.Equal("Модель ИИ: GPT_5_4 / medium", window.ClipboardToast.GetLogicalDescendants().OfType<TextBlock>().Single().Text);
+            PressKey(window, Key.F12, KeyModifiers.Control);
+            await WaitUntilAsync(() => JsonConfigStore.Load().GetBool(protection.ConfigKey, false));
+        }
+        finally
+        {
+            HotkeysConfigStore.Save(saved);
+        }
+    });
+
+    [Fact]
+    public Task AScreenshotSentForAnAnswerIsSavedAndShowsInTheSessionHistory() => Run(async () =>
+    {
+        var window = await OpenMainWindowAsync(config =>
+        {
+            config.SetBool("SaveScreenShots", true);
+            config.SetString("ScreenshotDirectory", string.Empty);
+        });
+
+        Click(window.MiniScreenshotButton);
+        await WaitUntilAsync(() => ChatText(window).Contains("Получено снимков экрана:"));
+        // The history file is written once the answer has joined the history.
+        await WaitUntilAsync(() => Directory.Exists(UserDataPaths.ChatHistoryDirectory) && Directory.GetFiles(UserDataPaths.ChatHistoryDirectory).Any(file => File.ReadAllText(file).Contains(UserDataPaths.ScreenshotsDirectory)));
+
+        await SessionHistoryWindowService.OpenAsync(window, sessionDate: DateOnly.FromDateTime(DateTime.Now));
+        var history = Assert.Single(window.OwnedWindows.OfType<SessionHistoryWindow>());
+        await WaitForAsync(() => history.GetVisualDescendants().OfType<SessionHistoryScreenshotView>().FirstOrDefault());
+    });
+
+    [Fact]
+    public Task AnswersGoToTelegramAlwaysOrOnlyWhileTheWindowIsHidden() => HeadlessUi.Run(() =>
+    {
+        AppState.Config = JsonConfigStore.Load();
+        AppState.RuntimeConfig = new RuntimeConfiguration();
+        AppState.Config.SetBool("SendAnswersToTelegram", true);
+        bool SentToTelegram(string mode)
+        {
+            AppState.Config.SetString("SendAnswersToTelegramMode", mode);
+            var payload = AnswerRequestPayloadBuilder.BuildPayload(new RuntimeTemplateProvider(AppState.RuntimeConfig), "Вопрос", true, false, [], false, false, false, null, true, false);
+            return JsonDocument.Parse(payload).RootElement.GetProperty("sendToTelegram").GetBoolean();
+        }
+
+        Assert.True(SentToTelegram("ALWAYS"));
+        // The tests' application has no main window that could be hidden.
+        Assert.False(SentToTelegram("WHEN_HIDDEN"));
+        return Task.CompletedTask;
+    });
+
+    [Fact]
+    public Task TheChatKeepsFollowingLongAnswersPlacedByItsOwnScrolling() => HeadlessUi.Run(async () =>
+    {
+        var messages = new StackPanel();
+        // The tests' application has no theme: the viewer gets the presenter that scrolls.
+        var scroll = new ScrollViewer { Content = messages, Template = new FuncControlTemplate<ScrollViewer>((viewer, scope) => new ScrollContentPresenter { Name = "PART_ContentPresenter", [!ContentPresenter.ContentProperty] = viewer[!ContentControl.ContentProperty] }.RegisterInNameScope(scope)) };
+        var host = new Window { Content = scroll, Width = 600, Height = 400 };
+        host.Show();
+        var chat = new AvaloniaChatMessageHandler(messages, scroll, new RuntimeConfiguration());
+
+        Border? answer = null;
+        for (var number = 1; number <= 4; number++)
+        {
+            answer = chat.BeginAnswerMessage(Const.REQUEST_ANSWER_PLACEHOLDER)!;
+            chat.UpdateMessage(answer, string.Join("\n\n", Enumerable.Range(1, 20).Select(line => $"Ответ {number}, абзац {line}.")), false, ChatRole.ASSISTANT);
+            for (var frame = 0; frame < 10; frame++)
+            {
+                AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+                await Task.Delay(20);
+            }
+        }
+
+        // The newest answer is placed in the view (its start at the configured height), not left below it.
+        Assert.InRange(answer!.TranslatePoint(default, scroll)!.Value.Y, 0, scroll.Viewport.Height);
+        host.Close();
     });
 
     /// <summary>Each test gets a subscription, and leaves no window open, no user signed in and nothing paid.</summary>
