@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Input;
@@ -5,6 +6,8 @@ using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Melvalin.Avalonia.Chat;
 using Melvalin.Avalonia.Views;
+
+[assembly: AvaloniaTestApplication(typeof(Melvalin.Tests.HeadlessUi))]
 
 namespace Melvalin.Tests;
 
@@ -14,6 +17,10 @@ namespace Melvalin.Tests;
 /// </summary>
 internal static class HeadlessUi
 {
+    /// <summary>Skia draws, so the images the program encodes (screenshots) hold real pixels.</summary>
+    public static AppBuilder BuildAvaloniaApp()
+        => AppBuilder.Configure<Application>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+
     public static Task Run(Func<Task> test)
         => HeadlessUnitTestSession.GetOrStartForAssembly(typeof(HeadlessUi).Assembly)
             .Dispatch(async () => { await test(); return true; }, CancellationToken.None);

@@ -2,6 +2,7 @@ using System.Net.Http.Json;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -93,10 +94,9 @@ public sealed class MainWindowSessionTests
         await Account.SetSubscriptionAsync(30);
         var window = await Account.OpenMainWindowAsync();
 
-        // The headless platform draws nothing, so its PNG of the screen is empty and goes uncounted;
-        // under X with real drawing the stand-in reports one shot and its size.
+        // The stand-in reports how many shots arrived and their size: one PNG of the X screen.
         Click(window.MiniScreenshotButton);
-        await WaitUntilAsync(() => ChatText(window).Contains("Получено снимков экрана:"));
+        await WaitUntilAsync(() => Regex.IsMatch(ChatText(window), @"Получено снимков экрана: 1, [1-9]\d* байт\."));
 
         await TopLevel.GetTopLevel(window)!.Clipboard!.SetTextAsync("Что такое замыкание?");
         Click(window.MiniPasteFromClipboardButton);
