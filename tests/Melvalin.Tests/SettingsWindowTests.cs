@@ -175,20 +175,24 @@ public sealed class SettingsWindowTests
         var window = Open();
         var appearance = Section(window, "Appearance");
         Select(ComboWith(appearance, "Light"), "Light");
+        var font = ComboWith(appearance, ApplicationFontFamilySettings.DefaultFontFamilyName);
+        var pickedFont = font.Items.OfType<Option>().Last().Value;
+        Assert.NotEqual(ApplicationFontFamilySettings.DefaultFontFamilyName, pickedFont);
+        Select(font, pickedFont);
+        // The font is saved at once, before OK.
+        Assert.Equal(pickedFont, JsonConfigStore.Load().GetString("FontFamily", ""));
+        // The half-typed "#12ab3" is refused: the border keeps the last colour that parsed.
         var border = All<TextBox>(appearance).First(t => t.Width == 68);
-        border.Text = "#12ab3";
-        Dispatcher.UIThread.RunJobs();
-        var savedBorder = JsonConfigStore.Load().GetString("InterfaceBorderColor", "");
         border.Text = "#12ab34";
+        Dispatcher.UIThread.RunJobs();
+        border.Text = "#12ab3";
         All<TextBox>(appearance).First(t => t.Width == 78).Text = "#101010";
         Dispatcher.UIThread.RunJobs();
         Ok(window);
 
         var config = JsonConfigStore.Load();
-        Assert.Equal("Light", config.GetString("Theme", ""));
-        Assert.Equal("#12AB34", config.GetString("InterfaceBorderColor", "").ToUpperInvariant());
-        Assert.NotEqual("#12ab3", savedBorder);
-        Assert.Equal("#101010", config.GetString("VoiceMessageBackgroundColor", ""));
+        Assert.Equal(("Light", pickedFont, "#12AB34", "#101010"), (config.GetString("Theme", ""), config.GetString("FontFamily", ""),
+            config.GetString("InterfaceBorderColor", "").ToUpperInvariant(), config.GetString("VoiceMessageBackgroundColor", "")));
         Assert.Equal("Light", AppState.Config.GetString("Theme", ""));
         return Task.CompletedTask;
     });
