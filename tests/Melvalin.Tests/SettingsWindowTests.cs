@@ -5,7 +5,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
-using Melvalin.Avalonia.Audio;
 using Melvalin.Avalonia.Models;
 using Melvalin.Avalonia.Services;
 using Melvalin.Avalonia.Views;
@@ -233,13 +232,13 @@ public sealed class SettingsWindowTests
     {
         var window = Open();
         var audio = Section(window, "Audio");
+        var source = All<ComboBox>(audio).First(c => c.Items.OfType<IntOption>().Any());
+        source.SelectedItem = source.Items.OfType<IntOption>().Single(o => o.Text == "Микрофон");
         Check(audio, "Сохранять аудио в папку audio").IsChecked = true;
         Ok(window);
 
-        var config = JsonConfigStore.Load();
-        Assert.True(config.GetBool("LogSessionToWav", false));
-        // Without speaker capture (Linux) the source is the microphone whatever was stored.
-        Assert.Equal(AudioCaptureBackendFactory.SupportsSpeakerCapture ? config.GetInt("AudioSourceType", -1) : 1, config.GetInt("AudioSourceType", -1));
+        var config = RuntimeConfiguration.Load(JsonConfigStore.Load());
+        Assert.Equal((AudioSourceType.MICROPHONE, true), (config.AudioSourceType, config.LogSessionToWav));
         return Task.CompletedTask;
     });
 
