@@ -192,7 +192,7 @@ public sealed class MainWindowSessionTests
         });
 
         Click(window.MiniToggleStartButton);
-        await WaitForAsync(() => WindowsOpened.OfType<TeleprompterWindow>().FirstOrDefault(x => x.IsVisible && x.PrompterText.Contains("Вы спросили: «получено")));
+        await WaitForAsync(() => WindowsOpened.OfType<TeleprompterWindow>().FirstOrDefault(x => x.IsVisible && x.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text?.Contains("Вы спросили: «получено") == true)));
         Click(window.MiniToggleStartButton);
         await WaitUntilAsync(() => !AppState.SessionInProgress);
     });

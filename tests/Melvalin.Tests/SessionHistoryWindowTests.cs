@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.LogicalTree;
 using Melvalin.Avalonia.Services;
 using Melvalin.Avalonia.Views;
 
@@ -40,7 +41,7 @@ public sealed class SessionHistoryWindowTests
             Assert.Equal("2026-03-04.txt", Assert.Single(zip.Entries).Name);
 
         await window.ShowStatisticsAsync();
-        Assert.Contains("words: 7", window.StatusText);
+        Assert.Contains(window.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text?.Contains("words: 7") == true);
         window.Close();
         owner.Close();
     });

@@ -148,7 +148,7 @@ public sealed class SettingsWindowTests
 
         var templates = All<AssistantTemplatesSettingsControl>(Section(window, "Templates")).Single();
 
-        Assert.Equal(["Собеседование"], templates.TemplateNames);
+        Assert.Equal(["Собеседование"], All<ListBox>(templates).Single().Items.OfType<string>());
         window.Close();
         return Task.CompletedTask;
     });

@@ -24,7 +24,7 @@ public sealed class TeleprompterAndTrainingWindowTests
 
         var reopened = new TeleprompterWindow(false);
 
-        Assert.Equal("Индекс ускоряет поиск", window.PrompterText);
+        Assert.Contains(window.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "Индекс ускоряет поиск");
         Assert.Equal(new PixelPoint(120, 80), reopened.Position);
         return Task.CompletedTask;
     });
@@ -38,7 +38,7 @@ public sealed class TeleprompterAndTrainingWindowTests
         var tour = new TrainingWindow(steps, owner);
 
         var result = tour.ShowDialog<bool>(owner);
-        Assert.Equal(ChatWindow.Localization.TranslationManager.GetUiTranslation(steps[0].TextKey), tour.StepText);
+        Assert.Contains(tour.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == ChatWindow.Localization.TranslationManager.GetUiTranslation(steps[0].TextKey));
         var next = tour.GetLogicalDescendants().OfType<Button>().Last();
         for (var i = 0; i < steps.Count; i++)
             next.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));

@@ -31,7 +31,7 @@ public sealed class TemplateEditorTests
         var saved = Assert.Single(config.GetList<TemplateModel>("Templates"));
         Assert.Equal(("Собеседование Java", "Я Java-разработчик", "Английский"),
             (saved.Name, saved.Description, saved.RecognizedPhrasesTranslationLanguage));
-        Assert.Equal(["Собеседование Java"], control.TemplateNames);
+        Assert.Equal(["Собеседование Java"], control.GetLogicalDescendants().OfType<ListBox>().Single().Items.OfType<string>());
         owner.Close();
     });
 

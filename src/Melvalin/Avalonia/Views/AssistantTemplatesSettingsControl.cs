@@ -42,8 +42,6 @@ internal sealed class AssistantTemplatesSettingsControl : StackPanel
         Refresh();
     }
 
-    internal IReadOnlyList<string> TemplateNames => _list.Items.OfType<string>().ToList();
-
     /// <summary>
     /// Opens the editor for the template at index, or for a new one when index is null; a save
     /// replaces or appends it, a delete removes it.

@@ -108,10 +108,6 @@ internal sealed class SessionHistoryWindow : ProtectedWindow
 
     internal DateOnly? ShownDate { get; private set; }
 
-    internal string StatusText => _statusText.Text ?? string.Empty;
-
-    internal int FontSizeValue => _fontSize;
-
     internal void ShowDay(DateOnly date, int? sessionIndex)
     {
         var day = _document.Days.FirstOrDefault(d => d.Date == date);

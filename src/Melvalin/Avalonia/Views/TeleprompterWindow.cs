@@ -81,8 +81,6 @@ internal class TeleprompterWindow : ProtectedWindow, ITeleprompterWindow
         };
     }
 
-    internal string PrompterText => _text.Text ?? string.Empty;
-
     private WindowEdge? GetResizeEdge(Point point)
     {
         const double grip = 8;

@@ -63,8 +63,6 @@ internal sealed class TrainingWindow : ProtectedWindow
 
     internal int StepIndex { get; private set; }
 
-    internal string StepText => _text.Text ?? string.Empty;
-
     private void ShowStep(int index)
     {
         if (index < 0 || index >= _steps.Count)
