@@ -5,7 +5,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
-using Melvalin.Avalonia.Audio;
 using Melvalin.Avalonia.Models;
 using Melvalin.Avalonia.Services;
 using Melvalin.Avalonia.Views;
@@ -151,7 +150,7 @@ public sealed class SettingsWindowTests
 
         var templates = All<AssistantTemplatesSettingsControl>(Section(window, "Templates")).Single();
 
-        Assert.Equal(["Собеседование"], templates.TemplateNames);
+        Assert.Equal(["Собеседование"], All<ListBox>(templates).Single().Items.OfType<string>());
         window.Close();
         return Task.CompletedTask;
     });
@@ -177,20 +176,24 @@ public sealed class SettingsWindowTests
         var window = Open();
         var appearance = Section(window, "Appearance");
         Select(ComboWith(appearance, "Light"), "Light");
+        var font = ComboWith(appearance, ApplicationFontFamilySettings.DefaultFontFamilyName);
+        var pickedFont = font.Items.OfType<Option>().Last().Value;
+        Assert.NotEqual(ApplicationFontFamilySettings.DefaultFontFamilyName, pickedFont);
+        Select(font, pickedFont);
+        // The font is saved at once, before OK.
+        Assert.Equal(pickedFont, JsonConfigStore.Load().GetString("FontFamily", ""));
+        // The half-typed "#12ab3" is refused: the border keeps the last colour that parsed.
         var border = All<TextBox>(appearance).First(t => t.Width == 68);
-        border.Text = "#12ab3";
-        Dispatcher.UIThread.RunJobs();
-        var savedBorder = JsonConfigStore.Load().GetString("InterfaceBorderColor", "");
         border.Text = "#12ab34";
+        Dispatcher.UIThread.RunJobs();
+        border.Text = "#12ab3";
         All<TextBox>(appearance).First(t => t.Width == 78).Text = "#101010";
         Dispatcher.UIThread.RunJobs();
         Ok(window);
 
         var config = JsonConfigStore.Load();
-        Assert.Equal("Light", config.GetString("Theme", ""));
-        Assert.Equal("#12AB34", config.GetString("InterfaceBorderColor", "").ToUpperInvariant());
-        Assert.NotEqual("#12ab3", savedBorder);
-        Assert.Equal("#101010", config.GetString("VoiceMessageBackgroundColor", ""));
+        Assert.Equal(("Light", pickedFont, "#12AB34", "#101010"), (config.GetString("Theme", ""), config.GetString("FontFamily", ""),
+            config.GetString("InterfaceBorderColor", "").ToUpperInvariant(), config.GetString("VoiceMessageBackgroundColor", "")));
         Assert.Equal("Light", AppState.Config.GetString("Theme", ""));
         return Task.CompletedTask;
     });
@@ -231,13 +234,13 @@ public sealed class SettingsWindowTests
     {
         var window = Open();
         var audio = Section(window, "Audio");
+        var source = All<ComboBox>(audio).First(c => c.Items.OfType<IntOption>().Any());
+        source.SelectedItem = source.Items.OfType<IntOption>().Single(o => o.Text == "Микрофон");
         Check(audio, "Сохранять аудио в папку audio").IsChecked = true;
         Ok(window);
 
-        var config = JsonConfigStore.Load();
-        Assert.True(config.GetBool("LogSessionToWav", false));
-        // Without speaker capture (Linux) the source is the microphone whatever was stored.
-        Assert.Equal(AudioCaptureBackendFactory.SupportsSpeakerCapture ? config.GetInt("AudioSourceType", -1) : 1, config.GetInt("AudioSourceType", -1));
+        var config = RuntimeConfiguration.Load(JsonConfigStore.Load());
+        Assert.Equal((AudioSourceType.MICROPHONE, true), (config.AudioSourceType, config.LogSessionToWav));
         return Task.CompletedTask;
     });
 
