@@ -75,8 +75,9 @@ public partial class App : Application
 				{
 					Logger.Info("Инициализация конфигурации пользователя при старте приложения (валидный токен)");
 					// This blocks the UI thread until the user's config has loaded, so the main
-					// window below can read the saved size and position.
+					// window below can read the saved size and position and opens in the stored theme.
 					ConfigManager.InitializeAsync().GetAwaiter().GetResult();
+					ApplyThemeFromConfig();
 					// ✅ ОТЛОЖЕННАЯ ПРОВЕРКА ОБНОВЛЕНИЙ: запускаем после создания главного окна
 					// НЕ блокируем Avalonia инициализацию - выполняем в фоновом потоке
 					_ = Task.Run(async () =>
