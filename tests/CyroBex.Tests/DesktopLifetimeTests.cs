@@ -10,7 +10,7 @@ using CyroBex.Views;
 namespace CyroBex.Tests;
 
 /// <summary>
-/// App's start from the stored token, under the desktop lifetime the program runs in.
+/// App's start from the stored token and the main window's log-out, under the desktop lifetime the program runs in.
 /// </summary>
 public class DesktopLifetimeTests
 {
@@ -71,5 +71,34 @@ public class DesktopLifetimeTests
 		{
 			changed.SetValue(null, listeners);
 		}
+	}
+
+	[AvaloniaFact]
+	public async Task LogOutSavesTheWindowWhileSignedInAndTheNextSignInLoadsTheConfig()
+	{
+		await TestSetup.StubAsync("/stub/reset", new { });
+		var userId = await TestSetup.SignInAsync();
+		await ConfigManager.InitializeAsync();
+		var auth = new AuthService(new WindowsTokenStorage());
+
+		await RunAsync(async desktop =>
+		{
+			var vm = new MainWindowViewModel(userId);
+			desktop.MainWindow = new MainWindow { DataContext = vm, Width = 700 };
+			desktop.MainWindow.Show();
+			vm.LogoutCommand.Execute(null);
+			Assert.True(TestSetup.WaitFor(() => desktop.MainWindow is LoginWindow && auth.GetStoredToken() == null));
+
+			await TestSetup.SignInAsync();
+			Assert.Equal(700, (await _configs.GetConfigAsync()).WindowWidth);
+			await StoreDarkThemeAsync();
+			var login = (LoginWindowViewModel)desktop.MainWindow.DataContext!;
+			login.Email = TestSetup.Email;
+			login.Password = TestSetup.Password;
+			await login.LoginCommand.ExecuteAsync(null);
+			Assert.IsType<MainWindow>(desktop.MainWindow);
+			Assert.Equal("dark", ConfigManager.Current!.Theme);
+			Assert.True(TestSetup.WaitFor(() => Application.Current!.ActualThemeVariant == ThemeVariant.Dark));
+		});
 	}
 }

@@ -981,20 +981,19 @@ namespace CyroBex.ViewModels
                 // Stop the answer stream before leaving, because it is bound to this user.
                 _answerProcessor?.Stop();
 
-                // 2. Выход из API
                 CyroBex.Services.AuthService auth = new CyroBex.Services.AuthService(new CyroBex.Services.WindowsTokenStorage());
-                await auth.LogoutAsync();
-                _chat?.AddMessage("Вы вышли из системы", ChatRole.System);
 
-                // 3. Переключаем окна
+                // 2. Переключаем окна: the main window closes, and saves its size and position,
+                // while the user is still signed in
                 if (Avalonia.Application.Current?.ApplicationLifetime is Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime desktop)
                 {
                     var loginWindow = new CyroBex.Views.LoginWindow();
-                    // After the next login, a fresh view model is built for the new user. The
-                    // window takes no focus when activated unless PreventFocus is explicitly
-                    // false.
+                    // After the next login, the user's config is loaded and a fresh view model is
+                    // built for the new user. The window takes no focus when activated unless
+                    // PreventFocus is explicitly false.
                     var loginViewModel = new LoginWindowViewModel(auth, async (userId) =>
                     {
+                        await CyroBex.Services.ConfigManager.InitializeAsync();
                         var mainWindow = new CyroBex.Views.MainWindow
                         {
                             DataContext = new MainWindowViewModel(userId),
@@ -1026,6 +1025,10 @@ namespace CyroBex.ViewModels
                         oldWindow.Close();
                     }
                 }
+
+                // 3. Выход из API
+                await auth.LogoutAsync();
+                _chat?.AddMessage("Вы вышли из системы", ChatRole.System);
             }
             catch (Exception ex)
             {
