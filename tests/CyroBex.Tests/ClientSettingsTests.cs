@@ -31,6 +31,9 @@ public class ClientSettingsTests
 		vm.PromptContent = "текст";
 		await ((IAsyncRelayCommand)vm.SavePromptCommand).ExecuteAsync(null);
 		Assert.Contains(await prompts.GetPromptsAsync(), p => p.Title == "Новый" && p.Content == "текст");
+		Assert.True(TestSetup.WaitFor(() => configs.GetConfigAsync().Result.SelectedPromptId == vm.SelectedPrompt!.Id));
+		vm.SelectedPrompt = vm.Prompts.Last();
+		Assert.True(TestSetup.WaitFor(() => configs.GetConfigAsync().Result.SelectedPromptId == vm.Prompts.Last().Id));
 
 		vm.SelectedPrompt = vm.Prompts.Single(p => p.Title == "Новый");
 		vm.EditSelectedPromptCommand.Execute(null);

@@ -480,6 +480,7 @@ public partial class ClientSettingsViewModel : ObservableObject
             config.ShowInTaskbar = ShowInTaskbar;
             config.AlwaysOnTop = AlwaysOnTop;
             config.PreventFocus = PreventFocus;
+            config.SelectedPromptId = SelectedPrompt?.Id;
 
             // Сохраняем настройки STT
             if (config.Stt == null)
@@ -761,6 +762,10 @@ public partial class ClientSettingsViewModel : ObservableObject
         EditSelectedPromptCommand.NotifyCanExecuteChanged();
         DeleteSelectedPromptCommand.NotifyCanExecuteChanged();
         OnPropertyChanged(nameof(IsPromptReadOnlyVisible));
+        if (!_isInitializing)
+        {
+            _ = SaveConfigAsync();
+        }
     }
 
     /// <summary>
