@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using CommunityToolkit.Mvvm.Input;
 using CyroBex.Services;
 using CyroBex.ViewModels;
@@ -43,6 +44,11 @@ public class ClientSettingsTests
 
 		await ((IAsyncRelayCommand)vm.RefreshDevicesCommand).ExecuteAsync(null);
 		Assert.Contains("Stand-in speaker", vm.SpeakerDevices);
+
+		vm.NewPromptCommand.Execute(null);
+		await ((IAsyncRelayCommand)vm.SavePromptCommand).ExecuteAsync(null);
+		Assert.True(TestSetup.WaitFor(() => window.GetVisualDescendants().OfType<TextBlock>()
+			.Any(t => t.Text == "Заполните все поля промпта" && t.IsEffectivelyVisible)));
 		window.Close();
 	}
 
