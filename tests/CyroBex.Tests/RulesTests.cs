@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using CyroBex.Handlers;
 using CyroBex.Models;
 using CyroBex.Services;
 using CyroBex.ViewModels;
@@ -31,6 +32,19 @@ public class RulesTests
 		Assert.Equal(new[] { "привет", "как дела", "Баланс равен 0" }, history.Select(m => m.Text));
 		Assert.True(history[0].IsFinal && history[1].IsFinal);
 		Assert.Equal(ChatRole.SystemError, history[2].Role);
+	}
+
+	[AvaloniaFact]
+	public async Task ASecondStopOfTheSpeechSocketDoesNothing()
+	{
+		var chat = new PanelChatService(new StackPanel());
+		var socket = new WebSocketClient(new AppConfiguration { WebSocketServerUri = "wss://api.velbedex.ru/stt", UserId = await TestSetup.SignInAsync() });
+		Assert.True(await socket.ConnectAsync());
+
+		var handler = new StartRecordHandler();
+		await handler.StopRecordingAsync(null, chat, socket, null);
+		await handler.StopRecordingAsync(null, chat, socket, null);
+		Assert.Equal(new[] { "Запись остановлена", "Запись остановлена" }, chat.GetHistory().Select(m => m.Text));
 	}
 
 	[AvaloniaFact]

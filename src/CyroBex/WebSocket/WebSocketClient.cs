@@ -224,6 +224,8 @@ namespace CyroBex.WebSocket
             _receiveCts?.Cancel();
             _webSocket?.Dispose();
             _receiveCts?.Dispose();
+            // A later CloseAsync (a second stop) then finds nothing left to cancel.
+            _receiveCts = null;
         }
     }
 }
