@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
 using CyroBex.Models;
 using CyroBex.Services;
 using CyroBex.ViewModels;
@@ -122,8 +123,11 @@ public class MainWindowTests
 	public async Task AudioSourceToggleIsSaved()
 	{
 		await OpenAsync();
+		var button = _window.GetLogicalDescendants().OfType<Button>().Single(b => b.Command == _vm.ToggleAudioSourceCommand);
+		Assert.Equal("Динамики", button.Content);
 		_vm.ToggleAudioSourceCommand.Execute(null);
 		Assert.Equal(AudioSourceType.MICROPHONE, _vm.AudioSourceType);
+		Assert.True(TestSetup.WaitFor(() => "Микрофон".Equals(button.Content)));
 		Assert.True(TestSetup.WaitFor(() => ConfigManager.Current?.AudioSourceType == "MICROPHONE"));
 	}
 
