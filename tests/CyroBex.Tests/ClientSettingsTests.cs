@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using CommunityToolkit.Mvvm.Input;
 using CyroBex.Services;
 using CyroBex.ViewModels;
@@ -31,6 +32,9 @@ public class ClientSettingsTests
 		vm.PromptContent = "текст";
 		await ((IAsyncRelayCommand)vm.SavePromptCommand).ExecuteAsync(null);
 		Assert.Contains(await prompts.GetPromptsAsync(), p => p.Title == "Новый" && p.Content == "текст");
+		Assert.True(TestSetup.WaitFor(() => configs.GetConfigAsync().Result.SelectedPromptId == vm.SelectedPrompt!.Id));
+		vm.SelectedPrompt = vm.Prompts.Last();
+		Assert.True(TestSetup.WaitFor(() => configs.GetConfigAsync().Result.SelectedPromptId == vm.Prompts.Last().Id));
 
 		vm.SelectedPrompt = vm.Prompts.Single(p => p.Title == "Новый");
 		vm.EditSelectedPromptCommand.Execute(null);
@@ -40,6 +44,11 @@ public class ClientSettingsTests
 
 		await ((IAsyncRelayCommand)vm.RefreshDevicesCommand).ExecuteAsync(null);
 		Assert.Contains("Stand-in speaker", vm.SpeakerDevices);
+
+		vm.NewPromptCommand.Execute(null);
+		await ((IAsyncRelayCommand)vm.SavePromptCommand).ExecuteAsync(null);
+		Assert.True(TestSetup.WaitFor(() => window.GetVisualDescendants().OfType<TextBlock>()
+			.Any(t => t.Text == "Заполните все поля промпта" && t.IsEffectivelyVisible)));
 		window.Close();
 	}
 
