@@ -55,22 +55,14 @@ public class MainWindowTests : IAsyncLifetime
 	}
 
 	[AvaloniaFact]
-	public async Task ChosenPromptIsSaved()
-	{
-		await OpenAsync();
-		_vm.SelectedPrompt = _vm.Prompts.Last();
-		Assert.True(TestSetup.WaitFor(() => ConfigManager.Current?.SelectedPromptId == _vm.Prompts.Last().Id));
-		var saved = await new UserConfigService(new WindowsTokenStorage()).GetConfigAsync();
-		Assert.Equal(_vm.Prompts.Last().Id, saved.SelectedPromptId);
-	}
-
-	[AvaloniaFact]
 	public async Task GetAnswerStreamsTheReplyToTheHistoryWithTheChosenPrompt()
 	{
 		await OpenAsync();
 		await TestSetup.StubAsync("/stub/balance", new { tokens = 5 });
 		_vm.SelectedPrompt = _vm.Prompts.Last();
 		Assert.True(TestSetup.WaitFor(() => ConfigManager.Current?.SelectedPromptId == _vm.Prompts.Last().Id));
+		var saved = await new UserConfigService(new WindowsTokenStorage()).GetConfigAsync();
+		Assert.Equal(_vm.Prompts.Last().Id, saved.SelectedPromptId);
 		_vm.InputText = "Как дела?";
 		_vm.GetAnswerCommand.Execute(null);
 		Assert.True(ChatShows("Как дела?»"));
@@ -120,7 +112,9 @@ public class MainWindowTests : IAsyncLifetime
 		await OpenAsync();
 		_vm.ToggleRecordingCommand.Execute(null);
 		Assert.True(ChatShows("Баланс равен 0"));
-		Assert.True(TestSetup.WaitFor(() => !_vm.IsRecording || StopRecording()));
+		Assert.True(TestSetup.WaitFor(() => !_vm.IsRecording));
+		// The speech socket's own refusal comes too; the start's balance check alone reports it.
+		Assert.False(TestSetup.WaitFor(() => ChatLines().Count(l => l.Contains("Баланс равен 0")) > 1 || ChatLines().Any(l => l.Contains("Ошибка")), 2));
 
 		await TestSetup.StubAsync("/stub/balance", new { voiceBalance = 600, tokens = 5, shots = 0 });
 		_vm.ToggleRecordingCommand.Execute(null);
@@ -128,12 +122,6 @@ public class MainWindowTests : IAsyncLifetime
 		Assert.True(ChatShows("байт аудио"));
 		_vm.ToggleRecordingCommand.Execute(null);
 		Assert.True(TestSetup.WaitFor(() => !_vm.IsRecording));
-	}
-
-	private bool StopRecording()
-	{
-		_vm.ToggleRecordingCommand.Execute(null);
-		return true;
 	}
 
 	[AvaloniaFact]

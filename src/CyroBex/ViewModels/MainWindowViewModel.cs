@@ -729,6 +729,11 @@ namespace CyroBex.ViewModels
             }
         }
 
+        /// <summary>
+        /// True once the session's balance check has passed and its updater runs.
+        /// </summary>
+        public bool IsBalanceChecked => _balanceUpdater != null;
+
         private async Task<bool> StartBalanceUpdaterAsync()
         {
             // Calling this again while an updater is running is a no-op and counts as success, so

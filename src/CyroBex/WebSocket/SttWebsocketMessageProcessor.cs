@@ -65,6 +65,13 @@ namespace CyroBex.WebSocket
                     return;
                 }
                 
+                // Until the session's own balance check has passed, that check reports a zero
+                // balance and cancels the start, so the refusal is shown once.
+                if (trimmed is "[BALANCE_ZERO]" or "[ZERO_BALANCE]" && _viewModel?.IsBalanceChecked == false)
+                {
+                    return;
+                }
+
                 // Нулевой баланс: сообщаем об ошибке и останавливаем запись
                 if (trimmed == "[BALANCE_ZERO]")
                 {
