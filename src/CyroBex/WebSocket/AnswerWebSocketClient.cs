@@ -76,7 +76,7 @@ namespace CyroBex.WebSocket
             // the close.
             _shouldReconnect = false;
             _reconnectCts?.Cancel();
-            await CloseAsync(CancellationToken.None);
+            await CloseAsync(CancellationToken.None).ConfigureAwait(false);
         }
 
         private async Task ConnectionLoop(CancellationToken cancellationToken)
@@ -267,13 +267,13 @@ namespace CyroBex.WebSocket
                 {
                     case WebSocketState.Open:
                         Logger.Debug($"Закрытие AnswerWebSocket (NormalClosure)");
-                        await _webSocket.CloseAsync(WebSocketCloseStatus.NormalClosure, "Client closing", cancellationToken);
+                        await _webSocket.CloseAsync(WebSocketCloseStatus.NormalClosure, "Client closing", cancellationToken).ConfigureAwait(false);
                         break;
                     case WebSocketState.CloseReceived:
                         Logger.Debug($"Ответ на CloseReceived (CloseOutputAsync)");
                         // The server has already sent its close, so only the client's half of the
                         // close handshake is sent.
-                        await _webSocket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "Ack server close", cancellationToken);
+                        await _webSocket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "Ack server close", cancellationToken).ConfigureAwait(false);
                         break;
                     default:
                         break;

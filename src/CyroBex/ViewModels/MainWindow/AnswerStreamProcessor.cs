@@ -113,8 +113,8 @@ public class AnswerStreamProcessor : IDisposable
 
         try
         {
-            // Blocks until the socket closes. If called on a thread that the stop itself waits on,
-            // this can deadlock.
+            // Blocks until the socket closes. The client's close goes on off the calling thread, so
+            // the UI thread (the window's Cleanup) can wait here.
             _client.StopAsync().GetAwaiter().GetResult();
         }
         catch (Exception ex)
