@@ -100,6 +100,8 @@ public sealed class MainWindowSessionTests
         // The stand-in reports how many shots arrived and their size: one PNG of the X screen.
         Click(window.MiniScreenshotButton);
         await WaitUntilAsync(() => Regex.IsMatch(ChatText(window), @"Получено снимков экрана: 1, [1-9]\d* байт\."));
+        // The shot's answer has ended once its button is enabled again; the clipboard answer would cancel it.
+        await WaitUntilAsync(() => window.MiniScreenshotButton.IsEnabled);
 
         await TopLevel.GetTopLevel(window)!.Clipboard!.SetTextAsync("Что такое замыкание?");
         Click(window.MiniPasteFromClipboardButton);
