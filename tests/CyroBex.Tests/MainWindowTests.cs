@@ -125,6 +125,18 @@ public class MainWindowTests : IAsyncLifetime
 	}
 
 	[AvaloniaFact]
+	public async Task ClosingTheWindowDuringARecordingStopsIt()
+	{
+		await OpenAsync();
+		await TestSetup.StubAsync("/stub/balance", new { voiceBalance = 600, tokens = 5, shots = 0 });
+		_vm.ToggleRecordingCommand.Execute(null);
+		Assert.True(TestSetup.WaitFor(() => _vm.IsRecording && _vm.IsBalanceChecked));
+		_window.Close();
+		Assert.False(_vm.IsRecording);
+		Assert.False(_vm.IsBalanceChecked);
+	}
+
+	[AvaloniaFact]
 	public async Task AudioSourceToggleIsSaved()
 	{
 		await OpenAsync();

@@ -1224,7 +1224,9 @@ namespace CyroBex.ViewModels
                 if (_balanceUpdater != null)
                 {
                     Logger.Debug("Cleanup: остановка BalanceUpdater");
-                    _balanceUpdater.StopAsync().GetAwaiter().GetResult();
+                    // Stopped off the UI thread: its last balance refresh resumes on the thread it
+                    // started on, and this one is blocked waiting for it.
+                    Task.Run(_balanceUpdater.StopAsync).GetAwaiter().GetResult();
                     _balanceUpdater.Dispose();
                     _balanceUpdater = null;
                 }
