@@ -35,6 +35,12 @@ public class ClientSettingsTests
 		Assert.True(TestSetup.WaitFor(() => configs.GetConfigAsync().Result.SelectedPromptId == vm.SelectedPrompt!.Id));
 		vm.SelectedPrompt = vm.Prompts.Last();
 		Assert.True(TestSetup.WaitFor(() => configs.GetConfigAsync().Result.SelectedPromptId == vm.Prompts.Last().Id));
+		// The empty create form is no choice, even when another setting is saved while it is open.
+		vm.NewPromptCommand.Execute(null);
+		vm.MessageHistorySize = 9;
+		vm.CancelPromptEditCommand.Execute(null);
+		Assert.True(TestSetup.WaitFor(() => configs.GetConfigAsync().Result.MessageHistorySize == 9));
+		Assert.Equal(vm.Prompts.Last().Id, (await configs.GetConfigAsync()).SelectedPromptId);
 
 		vm.SelectedPrompt = vm.Prompts.Single(p => p.Title == "Новый");
 		vm.EditSelectedPromptCommand.Execute(null);

@@ -480,7 +480,7 @@ public partial class ClientSettingsViewModel : ObservableObject
             config.ShowInTaskbar = ShowInTaskbar;
             config.AlwaysOnTop = AlwaysOnTop;
             config.PreventFocus = PreventFocus;
-            config.SelectedPromptId = SelectedPrompt?.Id;
+            config.SelectedPromptId = SelectedPrompt?.Id ?? config.SelectedPromptId;
 
             // Сохраняем настройки STT
             if (config.Stt == null)
@@ -762,7 +762,7 @@ public partial class ClientSettingsViewModel : ObservableObject
         EditSelectedPromptCommand.NotifyCanExecuteChanged();
         DeleteSelectedPromptCommand.NotifyCanExecuteChanged();
         OnPropertyChanged(nameof(IsPromptReadOnlyVisible));
-        if (!_isInitializing)
+        if (!_isInitializing && value != null)
         {
             _ = SaveConfigAsync();
         }
