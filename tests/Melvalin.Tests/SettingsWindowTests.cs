@@ -232,9 +232,14 @@ public sealed class SettingsWindowTests
     [Fact]
     public Task AudioSavesTheMicrophoneAndRecording() => HeadlessUi.Run(() =>
     {
+        // Nothing saved for the source: the section shows the source the program uses.
+        var stored = JsonConfigStore.Load();
+        stored.TrySetRawJson("AudioSourceType", null, out _);
+        stored.Save();
         var window = Open();
         var audio = Section(window, "Audio");
         var source = All<ComboBox>(audio).First(c => c.Items.OfType<IntOption>().Any());
+        Assert.Equal((int)RuntimeConfiguration.Load(AppState.Config).AudioSourceType, ((IntOption)source.SelectedItem!).Value);
         source.SelectedItem = source.Items.OfType<IntOption>().Single(o => o.Text == "Микрофон");
         Check(audio, "Сохранять аудио в папку audio").IsChecked = true;
         Ok(window);

@@ -83,7 +83,9 @@ internal sealed class RecognizeClient : IDisposable
 
             _handshakeCompleted = true;
             _receiveCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-            _ = Task.Run(() => ReceiveLoopAsync(_webSocket, _receiveCts.Token), CancellationToken.None);
+            var socket = _webSocket;
+            var receiveToken = _receiveCts.Token;
+            _ = Task.Run(() => ReceiveLoopAsync(socket, receiveToken), CancellationToken.None);
             LogHelper.Log("[RecognizeClient] Соединение установлено, handshake подтверждён");
             return true;
         }

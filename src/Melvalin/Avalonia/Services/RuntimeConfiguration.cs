@@ -22,7 +22,7 @@ internal sealed class RuntimeConfiguration
     public MultilLangModelMode MultiLangModelMode { get; set; } = MultilLangModelMode.BY_SILENCE;
     public int MultiLangManualMaxRecordTimeSec { get; set; } = 60;
     public RecognizeMode RecognizeMode { get; set; } = RecognizeMode.AUTO;
-    public AudioSourceType AudioSourceType { get; set; } = AudioSourceType.SPEAKER;
+    public AudioSourceType AudioSourceType { get; set; } = AudioSourceType.SPEAKER_AND_MICROPHONE;
     public string MicrophoneSource { get; set; } = string.Empty;
     public string MicrophoneSourceName { get; set; } = string.Empty;
     public string SpeakerSource { get; set; } = string.Empty;
