@@ -153,17 +153,28 @@ namespace CyroBex.Handlers
             
             try
             {
-                if (recordingService != null)
+                try
                 {
-                    await recordingService.StopRecordingAsync();
-                    recordingService.Dispose();
-                    Logger.Debug($"RecordingService остановлен и освобожден");
+                    if (recordingService != null)
+                    {
+                        await recordingService.StopRecordingAsync();
+                        recordingService.Dispose();
+                        Logger.Debug($"RecordingService остановлен и освобожден");
+                    }
                 }
-                
-                if (wsClient != null)
+                finally
                 {
-                    await wsClient.CloseAsync();
-                    wsClient.Dispose();
+                    if (wsClient != null)
+                    {
+                        try
+                        {
+                            await wsClient.CloseAsync();
+                        }
+                        finally
+                        {
+                            wsClient.Dispose();
+                        }
+                    }
                 }
                 
                 chat?.AddMessage("Запись остановлена", ChatRole.System);
