@@ -15,7 +15,7 @@ namespace CyroBex.Models
         /// Query parameters are appended to this value, so it must not already contain a query
         /// string.
         /// </summary>
-        public string WebSocketServerUri { get; set; } = "ws://api.speechhub.example/stt";
+        public string WebSocketServerUri { get; set; } = "wss://api.speechhub.example/stt";
         public string UserId { get; set; } = "";
     }
 }
