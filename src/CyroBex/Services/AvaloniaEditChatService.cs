@@ -21,7 +21,7 @@ public class AvaloniaEditChatService : IChatService
     private readonly List<ChatMessage> _history = new();
     /// <summary>
     /// _visual is filled inside the deferred UI callback while _history is filled at once, so for a
-    /// moment _visual can be shorter. IsValidIndex checks both counts.
+    /// moment _visual can be shorter. IsValidIndex checks _history; the UI callbacks check _visual.
     /// </summary>
     private readonly List<ChatVisualEntry> _visual = new(); // одно сообщение = одна визуальная строка
 
@@ -46,12 +46,12 @@ public class AvaloniaEditChatService : IChatService
     {
         Logger.Debug($"AvaloniaEditChatService: добавление сообщения (role={role}, длина={text.Length})");
 
-        // The index is returned before the line is on screen. A caller that uses it right away may
-        // be ignored by IsValidIndex until the UI callback runs.
+        // The index is returned before the line is on screen. Callbacks queued by a caller that uses
+        // it right away run after this UI callback.
         var index = AddHistoryEntry(text, role, isFinal: false);
         var msg = _history[index];
 
-        var line = FormatLine(msg);
+        var line = FormatLine(msg).Replace("\r", " ").Replace("\n", " ");
 
         UiSafe.DoAsync(() =>
         {
@@ -92,9 +92,12 @@ public class AvaloniaEditChatService : IChatService
     {
         Logger.Debug("AvaloniaEditChatService: очистка чата");
         _history.Clear();
-        _visual.Clear();
 
-        UiSafe.DoAsync(() => _editor.Text = string.Empty);
+        UiSafe.DoAsync(() =>
+        {
+            _visual.Clear();
+            _editor.Text = string.Empty;
+        });
     }
 
     public void UpdatePartial(int index, string text)
@@ -115,15 +118,19 @@ public class AvaloniaEditChatService : IChatService
             return;
         }
 
-        // The IsFinal flag is set on the calling thread, while the brush change waits for the UI
-        // thread.
-        _visual[index].IsFinal = true;
+        // The history flag is set on the calling thread, while the visual IsFinal flag and the brush
+        // change wait for the UI thread.
         UpdateHistoryEntry(index, _history[index].Text, isFinal: true);
         
         // Применяем фон AI сообщения для финализированной строки
         UiSafe.DoAsync(() =>
         {
+            if (index >= _visual.Count)
+            {
+                return;
+            }
             var visual = _visual[index];
+            visual.IsFinal = true;
             var document = _editor.Document;
             var lineNumber = visual.LineNumber;
             
@@ -139,7 +146,7 @@ public class AvaloniaEditChatService : IChatService
 
     private bool IsValidIndex(int index)
     {
-        return index >= 0 && index < _visual.Count && index < _history.Count;
+        return index >= 0 && index < _history.Count;
     }
 
     private int AddHistoryEntry(string text, ChatRole role, bool isFinal)
@@ -171,6 +178,10 @@ public class AvaloniaEditChatService : IChatService
         UiSafe.DoAsync(() =>
         {
             var document = _editor.Document;
+            if (index >= _visual.Count)
+            {
+                return;
+            }
             var visual = _visual[index];
             var lineNumber = visual.LineNumber;
             if (lineNumber > 0 && lineNumber <= document.LineCount)
@@ -178,7 +189,7 @@ public class AvaloniaEditChatService : IChatService
                 var line = document.GetLineByNumber(lineNumber);
                 // TotalLength includes the line break, and one "\n" is put back, so the line count
                 // and the stored line numbers of other messages stay the same.
-                document.Replace(line.Offset, line.TotalLength, newLine + "\n");
+                document.Replace(line.Offset, line.TotalLength, newLine.Replace("\r", " ").Replace("\n", " ") + "\n");
                 _editor.CaretOffset = document.TextLength;
             }
         });
@@ -204,11 +215,15 @@ public class AvaloniaEditChatService : IChatService
         }
 
         // This is a soft delete in history, but the document line is actually removed. Later lines
-        // shift up by one while their stored LineNumber values do not.
+        // shift up by one, and their stored LineNumber values are shifted with them.
         _history[index].IsDeleted = true;
 
         UiSafe.DoAsync(() =>
         {
+            if (index >= _visual.Count)
+            {
+                return;
+            }
             var lineNumber = _visual[index].LineNumber;
             var doc = _editor.Document;
             if (lineNumber > 0 && lineNumber <= doc.LineCount)
@@ -217,6 +232,16 @@ public class AvaloniaEditChatService : IChatService
                 {
                     var docLine = doc.GetLineByNumber(lineNumber);
                     doc.Remove(docLine.Offset, docLine.TotalLength);
+                    _visual[index].LineNumber = 0;
+                    for (int i = index + 1; i < _visual.Count; i++)
+                    {
+                        if (_visual[i].LineNumber > lineNumber)
+                        {
+                            _visual[i].LineNumber--;
+                        }
+                    }
+                    _bgRenderer?.SetLineBrush(doc.LineCount, null);
+                    RefreshTheme();
                 }
                 catch
                 {
@@ -244,9 +269,10 @@ public class AvaloniaEditChatService : IChatService
                 if (visual.LineNumber > 0 && visual.LineNumber <= _editor.Document.LineCount)
                 {
                     var message = _history[i];
-                    Avalonia.Media.SolidColorBrush brush = message.Role switch
+                    Avalonia.Media.SolidColorBrush brush = visual.IsFinal ? GetAiMessageBrush(isDark) : message.Role switch
                     {
                         ChatRole.System => GetSystemMessageBrush(),
+                        ChatRole.SystemError => GetErrorMessageBrush(),
                         ChatRole.AI => GetAiMessageBrush(isDark),
                         _ => GetUserMessageBrush(isDark)
                     };
