@@ -35,6 +35,26 @@ public class RulesTests
 	}
 
 	[AvaloniaFact]
+	public void SpeechFramesOnTheSocketThreadUpdateALineNotYetShown()
+	{
+		var panel = new StackPanel();
+		var chat = new PanelChatService(panel);
+		var processor = new SttWebsocketMessageProcessor(chat);
+
+		// The socket's frames arrive on a pool thread, here before the UI thread has built the line.
+		Task.Run(() =>
+		{
+			processor.Process("type=PARTIAL, alternatives=[при]");
+			processor.Process("type=FINAL_RECOGNIZE, alternatives=[привет]");
+		}).Wait();
+
+		var message = Assert.Single(chat.GetHistory());
+		Assert.Equal("привет", message.Text);
+		Assert.True(message.IsFinal);
+		Assert.True(TestSetup.WaitFor(() => panel.Children.OfType<Border>().Any(b => (b.Child as TextBlock)?.Text?.Contains("привет") == true)));
+	}
+
+	[AvaloniaFact]
 	public async Task ASecondStopOfTheSpeechSocketDoesNothing()
 	{
 		var chat = new PanelChatService(new StackPanel());

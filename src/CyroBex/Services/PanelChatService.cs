@@ -51,14 +51,16 @@ namespace CyroBex.Services
 		public int AddMessage(string text, ChatRole role = ChatRole.User)
 		{
 			// The history index is assigned at once, but the control is added later on the UI
-			// thread. Until then IsValidIndex rejects this index, so an immediate UpdatePartial is
-			// dropped.
+			// thread. An immediate UpdatePartial changes the history at once, and its posted
+			// action runs after this one.
 			var index = AddHistoryEntry(text, role, isFinal: false);
+			var msg = _history[index];
 
 			// Построение визуального элемента выполняется в UI-потоке
 			UiSafe.DoAsync(() =>
 			{
-				var border = CreateMessageBorder(_history[index]);
+				if (index >= _history.Count || !ReferenceEquals(_history[index], msg)) return;
+				var border = CreateMessageBorder(msg);
 				_visual.Add(border);
 				_panel.Children.Add(border);
 			});
@@ -78,6 +80,7 @@ namespace CyroBex.Services
 			{
 				// Reads _history inside the posted action, so several rapid updates render only
 				// the latest text.
+				if (index >= _visual.Count) return;
 				if (_visual[index].Child is TextBlock tb)
 					tb.Text = FormatText(_history[index]);
 				// Для пользовательских сообщений обновляем цвет фона
@@ -95,6 +98,7 @@ namespace CyroBex.Services
 			_history[index].IsFinal = true;
 			UiSafe.DoAsync(() =>
 			{
+				if (index >= _visual.Count) return;
 				var isDark = Application.Current?.ActualThemeVariant == ThemeVariant.Dark;
 				// Switches to the AI colour on finalize whatever the message role, and any
 				// timestamp prefix stays as first formatted.
@@ -113,7 +117,7 @@ namespace CyroBex.Services
 		public void Clear()
 		{
 			// The lists are cleared immediately and the panel later; a posted AddMessage still
-			// pending may then read a missing index.
+			// pending then finds its message gone and skips it.
 			_history.Clear();
 			_visual.Clear();
 			UiSafe.DoAsync(() => _panel.Children.Clear());
@@ -168,7 +172,7 @@ namespace CyroBex.Services
 
 		#region Helpers
 
-		private bool IsValidIndex(int index) => index >= 0 && index < _history.Count && index < _visual.Count;
+		private bool IsValidIndex(int index) => index >= 0 && index < _history.Count;
 
 		private int AddHistoryEntry(string text, ChatRole role, bool isFinal)
 		{
