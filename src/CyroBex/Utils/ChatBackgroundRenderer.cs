@@ -68,7 +68,7 @@ public class ChatBackgroundRenderer : IBackgroundRenderer
             var size = textView.Bounds;
             // Fills the full view width rather than the text width, so the color spans the whole
             // row.
-            var rect = new Rect(size.X, visualLine.VisualTop, size.Width, visualLine.Height);
+            var rect = new Rect(size.X, visualLine.VisualTop - textView.VerticalOffset, size.Width, visualLine.Height);
             drawingContext.FillRectangle(brushEntry.Brush, rect);
         }
     }
