@@ -232,22 +232,14 @@ public static class WindowCaptureProtectionHelper
             {
                 ApplyProtectionToPopup(popup);
             }
-            else
+
+            // Ждем событие Opened и применяем защиту к плавающему окну. The handler stays
+            // subscribed, so protection is applied on every opening, each with a new host window.
+            popup.Opened += (sender, args) =>
             {
-                // Ждем событие Opened и применяем защиту к плавающему окну
-                EventHandler? openedHandler = null;
-                openedHandler = (sender, args) =>
-                {
-                    // The handler removes itself, so protection is applied on the first opening
-                    // only.
-                    if (sender is Popup p)
-                        p.Opened -= openedHandler;
-                        
-                    // Применяем защиту с небольшой задержкой, чтобы дать время для визуализации
-                    Dispatcher.UIThread.Post(() => ApplyProtectionToPopup(popup), DispatcherPriority.Loaded);
-                };
-                popup.Opened += openedHandler;
-            }
+                // Применяем защиту с небольшой задержкой, чтобы дать время для визуализации
+                Dispatcher.UIThread.Post(() => ApplyProtectionToPopup(popup), DispatcherPriority.Loaded);
+            };
         }
         catch (Exception ex)
         {
@@ -488,11 +480,14 @@ public static class WindowCaptureProtectionHelper
             var hWnd = GetWindowHandle(window);
             if (hWnd == IntPtr.Zero)
             {
-                // Если handle еще не готов, пробуем через некоторое время
-                Dispatcher.UIThread.Post(() =>
+                // Если handle еще не готов, пробуем снова после открытия окна
+                EventHandler? openedHandler = null;
+                openedHandler = (s, e) =>
                 {
+                    window.Opened -= openedHandler;
                     TrySetNoActivate(window);
-                }, DispatcherPriority.Loaded);
+                };
+                window.Opened += openedHandler;
                 return false;
             }
 
