@@ -318,7 +318,7 @@ namespace CyroBex.ViewModels
             ToggleAudioSourceCommand = new RelayCommand(async () => await ToggleAudioSourceAsync());
 
             // 1. Подписываемся на изменения баланса
-            BalanceManager.Changed += b => UiSafe.DoAsync(() => UpdateBalanceText(b));
+            BalanceManager.Changed += HandleBalanceChanged;
 
             // 2. Инициализируем процессоры с их собственными сервисами
             _answerProcessor = new AnswerStreamProcessor(userId, "wss://api.velbedex.ru/answer");
@@ -330,6 +330,11 @@ namespace CyroBex.ViewModels
 
             // Timer init
             InitializeRecordingStatusTimer();
+        }
+
+        private void HandleBalanceChanged(Balance? b)
+        {
+            UiSafe.DoAsync(() => UpdateBalanceText(b));
         }
 
         // Применяет изменённую конфигурацию без повторного сохранения
@@ -1195,6 +1200,9 @@ namespace CyroBex.ViewModels
             
             try
             {
+                ConfigManager.Changed -= HandleConfigChanged;
+                BalanceManager.Changed -= HandleBalanceChanged;
+
                 // Останавливаем таймер записи статуса
                 _recordingStatusTimer?.Stop();
                 
