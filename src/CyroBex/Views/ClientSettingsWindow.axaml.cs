@@ -220,7 +220,7 @@ namespace CyroBex.Views
                     var brush = border.Background as global::Avalonia.Media.SolidColorBrush;
                     if (brush != null)
                     {
-                        var color = brush.Color.ToString();
+                        var color = brush.Color.ToUInt32().ToString("X8");
                         // Background colors are matched by substring of the color's text form, so
                         // only borders still carrying the light-theme colors set in the markup are
                         // recolored. After the first pass they hold palette colors, so a later
