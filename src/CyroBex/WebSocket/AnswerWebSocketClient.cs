@@ -201,6 +201,7 @@ namespace CyroBex.WebSocket
                     // below.
                     var buffer = new byte[4096];
                     var messageBuilder = new System.Text.StringBuilder();
+                    var decoder = System.Text.Encoding.UTF8.GetDecoder();
                     
                     // Читаем сообщение полностью (может быть фрагментированным)
                     WebSocketReceiveResult result;
@@ -219,9 +220,10 @@ namespace CyroBex.WebSocket
 
                         if (result.MessageType == WebSocketMessageType.Text)
                         {
-                            // Each frame is decoded on its own, so a multi-byte UTF-8 character
-                            // split across frames decodes to replacement characters.
-                            var chunk = System.Text.Encoding.UTF8.GetString(buffer, 0, result.Count);
+                            // One decoder per message keeps a multi-byte UTF-8 character that is
+                            // split across frames intact.
+                            var chunk = new char[decoder.GetCharCount(buffer, 0, result.Count, result.EndOfMessage)];
+                            decoder.GetChars(buffer, 0, result.Count, chunk, 0, result.EndOfMessage);
                             messageBuilder.Append(chunk);
                         }
                     }
