@@ -712,15 +712,16 @@ internal sealed class AnswerProcessor : IDisposable
     }
 
     /// <summary>
-    /// Any remaining backtick run is emitted literally. A code block still open at the end of the
-    /// stream is shown as closed.
+    /// Any remaining backtick run is emitted literally, unless it closes an open code block. A code
+    /// block still open at the end of the stream is shown as closed.
     /// </summary>
     private void FlushPending(AnswerState state)
     {
         if (state.BacktickRun > 0)
         {
-            for (var i = 0; i < state.BacktickRun; i++)
-                AppendCharToCurrent(state, '`');
+            if (state.CurrentKind != SegmentKind.Code || state.BacktickRun < 3)
+                for (var i = 0; i < state.BacktickRun; i++)
+                    AppendCharToCurrent(state, '`');
             state.BacktickRun = 0;
         }
 
