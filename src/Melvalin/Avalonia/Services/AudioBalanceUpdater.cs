@@ -23,6 +23,7 @@ internal sealed class AudioBalanceUpdater : IDisposable
     private bool _colonVisible = true;
     private bool _running;
     private bool _disposed;
+    private bool _fetchFailed;
 
     public AudioBalanceUpdater(TextBlock balanceTextBlock, string userId)
     {
@@ -50,6 +51,13 @@ internal sealed class AudioBalanceUpdater : IDisposable
         // The first fetch completes before the blink timer starts, so the first ticks render
         // fetched values rather than zeros.
         await RefreshBalanceFromServerAsync().ConfigureAwait(false);
+        lock (_stateLock)
+        {
+            if (_disposed || !_running)
+            {
+                return;
+            }
+        }
 
         // Timer callbacks run on pool threads; shared fields are read and written only under
         // _stateLock.
@@ -89,6 +97,7 @@ internal sealed class AudioBalanceUpdater : IDisposable
                 // them, dropping any leftover seconds.
                 _lastHours = seconds / 3600;
                 _lastMinutes = (seconds % 3600) / 60;
+                _fetchFailed = false;
             }
 
             UpdateBlinkingBalanceDisplay();
@@ -97,6 +106,11 @@ internal sealed class AudioBalanceUpdater : IDisposable
         {
             // On any fetch failure the display switches to the plain error text until a later
             // refresh succeeds.
+            lock (_stateLock)
+            {
+                _fetchFailed = true;
+            }
+
             TryUpdatePlainText(AudioBalanceTextFormatter.FormatError());
         }
     }
@@ -160,7 +174,7 @@ internal sealed class AudioBalanceUpdater : IDisposable
         bool colonVisible;
         lock (_stateLock)
         {
-            if (!_running)
+            if (!_running || _fetchFailed)
             {
                 return;
             }
