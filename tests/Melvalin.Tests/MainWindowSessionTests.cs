@@ -127,8 +127,13 @@ public sealed class MainWindowSessionTests
         // The listener starts after the window opens.
         for (var tries = 0; !await AnswersAsync("http://127.0.0.1:17866/health") && tries < 100; tries++)
             await Task.Delay(100);
+        // A reconnecting extension takes the place of one still connected, and the listener still answers.
+        using var replaced = new ClientWebSocket();
+        await replaced.ConnectAsync(new Uri("ws://127.0.0.1:17866/"), CancellationToken.None);
         using var extension = new ClientWebSocket();
-        await extension.ConnectAsync(new Uri("ws://127.0.0.1:17866/"), CancellationToken.None);
+        using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
+            await extension.ConnectAsync(new Uri("ws://127.0.0.1:17866/"), timeout.Token);
+        Assert.True(await AnswersAsync("http://127.0.0.1:17866/health"));
         var answering = AnswerAsBrowserExtensionAsync(extension, "function add(a, b) { return a + b; }");
 
         var mode = AppState.RuntimeConfig.AiResponseMode;

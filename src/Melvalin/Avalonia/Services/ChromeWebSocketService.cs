@@ -25,7 +25,7 @@ namespace Melvalin.Avalonia.Services
         private WebSocket? _webSocket;
         private bool _isRunning;
         private readonly object _lock = new();
-        private readonly CancellationTokenSource _cts = new();
+        private CancellationTokenSource _cts = new();
         /// <summary>
         /// Allows one getText request at a time, so a reply cannot be taken by the wrong waiter.
         /// </summary>
@@ -56,6 +56,9 @@ namespace Melvalin.Avalonia.Services
             // A second call does nothing while the listener runs.
             if (_isRunning)
                 return;
+
+            if (_cts.IsCancellationRequested)
+                _cts = new CancellationTokenSource();
 
             _listener = new HttpListener();
             _listener.Prefixes.Add(_url);
@@ -288,8 +291,9 @@ namespace Melvalin.Avalonia.Services
 
                     OnClientConnected?.Invoke();
 
-                    // Awaited inline, so no new connection is accepted until this one closes.
-                    await HandleWebSocketConnectionAsync(wsContext.WebSocket, cancellationToken).ConfigureAwait(false);
+                    // Handled on its own task, so the loop keeps accepting new connections.
+                    var connectedSocket = wsContext.WebSocket;
+                    SafeTask.Run(() => HandleWebSocketConnectionAsync(connectedSocket, cancellationToken), "ChromeWebSocketService.Connection");
                 }
                 catch (Exception ex)
                 {
