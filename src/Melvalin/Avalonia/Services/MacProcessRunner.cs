@@ -26,10 +26,11 @@ internal static class MacProcessRunner
         }
 
         process.Start();
-        // Stdout is read to its end before stderr is read. A child that fills the stderr pipe
-        // while stdout is still open can block both processes.
+        // Stderr is read in the background while stdout is read to its end, so neither pipe
+        // can fill up and block both processes.
+        var stderrTask = process.StandardError.ReadToEndAsync();
         var stdout = process.StandardOutput.ReadToEnd();
-        var stderr = process.StandardError.ReadToEnd();
+        var stderr = stderrTask.Result;
         process.WaitForExit();
 
         if (process.ExitCode == 0)
