@@ -34,4 +34,17 @@ public sealed class SessionHistoryReaderTests
             entry => Assert.Equal(screenshot, entry.ScreenshotPath),
             entry => Assert.Equal((SessionHistorySpeaker.Ai, "Я разработчик"), (entry.Speaker, entry.Text)));
     }
+
+    [Fact]
+    public async Task ATimeWithoutSecondsTakesTheDateOfItsFile()
+    {
+        var folder = Directory.CreateTempSubdirectory("melvalin-history-").FullName;
+        var historyFile = Path.Combine(folder, "2024-03-01.txt");
+        await File.WriteAllLinesAsync(historyFile, ["Старт сессии: 10:15", "", "Интервьюер: Расскажите о себе", ""]);
+
+        var day = Assert.Single((await SessionHistoryReader.ReadAsync([historyFile])).Days);
+
+        var reference = new SessionHistorySessionReference(day.Date, 0, Assert.Single(day.Sessions));
+        Assert.Equal("01.03.2024 10:15:00", SessionHistorySessionTimeFormatter.Format(reference));
+    }
 }

@@ -77,10 +77,20 @@ internal static class SessionHistorySessionTimeFormatter
         }
 
         // The last fallback accepts any invariant-culture date or time form.
-        return DateTime.TryParse(
+        if (DateTime.TryParse(
             trimmed,
             CultureInfo.InvariantCulture,
-            DateTimeStyles.AllowWhiteSpaces,
-            out timestamp);
+            DateTimeStyles.AllowWhiteSpaces | DateTimeStyles.NoCurrentDateDefault,
+            out timestamp))
+        {
+            if (timestamp.Date == DateTime.MinValue.Date)
+            {
+                timestamp = date.ToDateTime(TimeOnly.FromDateTime(timestamp));
+            }
+
+            return true;
+        }
+
+        return false;
     }
 }
