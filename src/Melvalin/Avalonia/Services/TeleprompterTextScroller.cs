@@ -285,7 +285,16 @@ internal sealed class TeleprompterTextScroller
     public void SetScrollSpeed(int speed)
     {
         // Floored at 1 px/s.
-        _scrollSpeed = Math.Max(1, speed);
+        double newSpeed = Math.Max(1, speed);
+        // Rescales the banked elapsed time so the current position is kept at the new speed.
+        if (_stopwatch != null && !_inInitialPause && !_pauseAtCenter && !_isHovering)
+        {
+            _elapsedBeforePause += _stopwatch.Elapsed.TotalSeconds;
+            _stopwatch.Restart();
+        }
+
+        _elapsedBeforePause = _elapsedBeforePause * _scrollSpeed / newSpeed;
+        _scrollSpeed = newSpeed;
     }
 
     public void ScrollByWheel(int delta)
