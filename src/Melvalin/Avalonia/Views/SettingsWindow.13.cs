@@ -41,7 +41,7 @@ namespace Melvalin.Avalonia.Views
         {
             // The palette follows the configured theme, with "Light" used when none is set.
             var palette = ApplicationThemeService.GetPalette(_config.GetString("Theme", "Light"));
-            var input = new TextBox { Width = 320, Height = 28, VerticalContentAlignment = VerticalAlignment.Center };
+            var input = new TextBox { Text = defaultValue, Width = 320, Height = 28, VerticalContentAlignment = VerticalAlignment.Center };
             var okButton = new Button { Content = Tr("ok"), Width = 80, Height = 26 };
             var cancelButton = new Button { Content = Tr("cancel"), Width = 80, Height = 26, Margin = new Thickness(0, 0, 6, 0) };
             var closeButton = new Button
