@@ -228,7 +228,7 @@ public partial class SettingsWindow : ProtectedWindow
             HorizontalAlignment = HorizontalAlignment.Left
         };
         _sttSilenceTextBox.TextInput += DigitsOnlyTextInput;
-        _sttSilenceTextBox.TextChanged += (_, _) => ClampSilenceTextBox();
+        _sttSilenceTextBox.LostFocus += (_, _) => ClampSilenceTextBox();
         _sttSilencePanel = new StackPanel
         {
             Margin = new Thickness(0, 0, 0, 10),
@@ -422,7 +422,7 @@ public partial class SettingsWindow : ProtectedWindow
     }
 
     /// <summary>
-    /// This runs on every text change. Any parsed value below 500 is replaced with 500 at once, and
+    /// This runs when the box loses focus. Any parsed value below 500 is replaced with 500 at once, and
     /// the caret is moved to the end. Empty or unparsable text is left as it is.
     /// </summary>
     private void ClampSilenceTextBox()
