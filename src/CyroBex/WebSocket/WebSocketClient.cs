@@ -151,6 +151,7 @@ namespace CyroBex.WebSocket
                 {
                     var buffer = new byte[4096];
                     var messageBuilder = new System.Text.StringBuilder();
+                    var decoder = Encoding.UTF8.GetDecoder();
                     
                     // Читаем сообщение полностью (может быть фрагментированным)
                     WebSocketReceiveResult result;
@@ -168,7 +169,10 @@ namespace CyroBex.WebSocket
 
                         if (result.MessageType == WebSocketMessageType.Text)
                         {
-                            var chunk = Encoding.UTF8.GetString(buffer, 0, result.Count);
+                            // One decoder per message keeps a multi-byte UTF-8 character that is
+                            // split across frames intact.
+                            var chunk = new char[decoder.GetCharCount(buffer, 0, result.Count, result.EndOfMessage)];
+                            decoder.GetChars(buffer, 0, result.Count, chunk, 0, result.EndOfMessage);
                             messageBuilder.Append(chunk);
                         }
                     }
