@@ -43,6 +43,11 @@ namespace CyroBex.Services
             
             // Сразу загружаем баланс для правильного отображения времени
             await RefreshBalanceFromServerAsync();
+            // A stop during that first fetch leaves no timers behind.
+            if (!_isSessionActive)
+            {
+                return;
+            }
 
             // Обновляем баланс с сервера каждые 60 секунд
             _refreshTimer = new Timer(async _ =>
