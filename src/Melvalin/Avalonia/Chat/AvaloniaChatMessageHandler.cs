@@ -2260,13 +2260,13 @@ namespace Melvalin.Avalonia.Chat
                     break;
                 // Text bubbles also get a minimum height of 1.5 times the font size, matching
                 // AddMessageToChat. At 14 that is 21.
-                case Border { Child: TextBlock }:
+                case Border { Child: TextBlock } textBorder:
                     control.MinHeight = fontSize * 1.5;
 
-                    ApplyFontSizeToControl(((Border)control).Child, fontSize);
+                    ApplyFontSizeToControl(textBorder.Child, fontSize);
                     break;
-                case Border:
-                    ApplyFontSizeToControl(((Border)control).Child, fontSize);
+                case Border border:
+                    ApplyFontSizeToControl(border.Child, fontSize);
                     break;
                 case Panel panel:
                     foreach (var nestedChild in panel.Children)
@@ -2296,8 +2296,8 @@ namespace Melvalin.Avalonia.Chat
                 case TextBlock textBlock:
                     textBlock.FontFamily = CreateFontFamily(fontFamily);
                     break;
-                case Border:
-                    ApplyFontFamilyToControl(((Border)control).Child, fontFamily);
+                case Border border:
+                    ApplyFontFamilyToControl(border.Child, fontFamily);
                     break;
                 case Panel panel:
                     foreach (var nestedChild in panel.Children)
@@ -2338,8 +2338,8 @@ namespace Melvalin.Avalonia.Chat
                 case UmlDiagramBlockView diagramBlockView:
                     diagramBlockView.UpdateTheme(themeIndex);
                     break;
-                case Border:
-                    ApplyThemeToControl(((Border)control).Child, themeIndex);
+                case Border border:
+                    ApplyThemeToControl(border.Child, themeIndex);
                     break;
                 case Panel panel:
                     foreach (var nestedChild in panel.Children)

@@ -31,8 +31,7 @@ internal static class MacTeleprompterWindowNative
         return TryInvoke(window, nsWindow =>
         {
             // Native code receives the flag as 1 or 0; a zero return means success.
-            var result = _configureTeleprompterWindow!(nsWindow, enabled ? 1 : 0, LogCallback);
-            return result;
+            return _configureTeleprompterWindow!(nsWindow, enabled ? 1 : 0, LogCallback);
         });
     }
 
@@ -43,8 +42,7 @@ internal static class MacTeleprompterWindowNative
 
         return TryInvoke(window, nsWindow =>
         {
-            var result = _ensureTeleprompterWindowAbove!(nsWindow, LogCallback);
-            return result;
+            return _ensureTeleprompterWindowAbove!(nsWindow, LogCallback);
         });
     }
 

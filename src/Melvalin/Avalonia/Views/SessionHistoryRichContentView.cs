@@ -99,8 +99,7 @@ internal sealed class SessionHistoryRichContentView : StackPanel
 
     private static string ResolveLanguage(SessionHistoryContentSegment segment)
     {
-        var language = CodeBlockParser.NormalizeLanguage(segment.Language, null);
-        return language;
+        return CodeBlockParser.NormalizeLanguage(segment.Language, null);
     }
 
     /// <summary>

@@ -80,7 +80,7 @@ internal static class HotkeyGestureFormatter
             or Key.LeftAlt or Key.RightAlt or Key.LWin or Key.RWin or Key.Tab or Key.Escape)
             return string.Empty;
 
-        var key = e.Key is >= Key.D0 and <= Key.D9 ? ((int)(e.Key - Key.D0)).ToString(CultureInfo.InvariantCulture) : e.Key.ToString();
+        var key = e.Key is >= Key.D0 and <= Key.D9 ? (e.Key - Key.D0).ToString(CultureInfo.InvariantCulture) : e.Key.ToString();
         return Join(e.KeyModifiers, key);
     }
 
