@@ -17,7 +17,7 @@ namespace Melvalin.Avalonia.Views
     {
         private static partial class MainWindowXamlBuilder
         {
-            public static object BuildMainWindowContent(IServiceProvider serviceProvider)
+            public static object BuildThumbTemplate(IServiceProvider serviceProvider)
             {
                 var border = new Border
                 {

@@ -106,7 +106,7 @@ namespace Melvalin.Avalonia.Views
                 track.SetValue(Track.ThumbProperty, thumb, BindingPriority.Template);
                 thumb.SetValue(Layoutable.WidthProperty, 14d, BindingPriority.Template);
                 thumb.SetValue(Layoutable.HeightProperty, 14d, BindingPriority.Template);
-                thumb.SetValue(TemplatedControl.TemplateProperty, CreateTemplate(serviceProvider, BuildMainWindowContent), BindingPriority.Template);
+                thumb.SetValue(TemplatedControl.TemplateProperty, CreateTemplate(serviceProvider, BuildThumbTemplate), BindingPriority.Template);
 
                 return grid;
             }

@@ -100,7 +100,7 @@ namespace Melvalin.Avalonia.Views
                 Content = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, Children =
                 {
                     new TextBlock { Text = T("delete"), VerticalAlignment = VerticalAlignment.Center },
-                    new Path { Margin = new Thickness(4, 0, 0, 0), Width = 13, Height = 13, Stretch = Stretch.Uniform, Data = Geometry.Parse(HotkeyClearPathData), Fill = ApplicationThemeService.CreateBrush(ApplicationThemeService.GetPalette(_config.GetString("Theme", "Light")).MutedForeground, "#000000") }
+                    new Path { Margin = new Thickness(4, 0, 0, 0), Width = 13, Height = 13, Stretch = Stretch.Uniform, Data = Geometry.Parse(CrossIconPathData), Fill = ApplicationThemeService.CreateBrush(ApplicationThemeService.GetPalette(_config.GetString("Theme", "Light")).MutedForeground, "#000000") }
                 } }
             };
             deleteButton.Click += (_, _) =>
@@ -213,7 +213,7 @@ namespace Melvalin.Avalonia.Views
                 BorderThickness = new Thickness(0),
                 Content = new Path
                 {
-                    Data = Geometry.Parse(HotkeyClearPathData),
+                    Data = Geometry.Parse(CrossIconPathData),
                     Width = 13,
                     Height = 13,
                     Stretch = Stretch.Uniform,

@@ -313,7 +313,7 @@ public partial class SettingsWindow : ProtectedWindow
         // Melvalin.Avalonia, so the library type is qualified from global.
         var icon = new global::Avalonia.Controls.Shapes.Path
         {
-            Data = Geometry.Parse(HotkeyClearPathData),
+            Data = Geometry.Parse(CrossIconPathData),
             Width = 11,
             Height = 11,
             Stretch = Stretch.Uniform

@@ -139,7 +139,7 @@ namespace Melvalin.Avalonia.Views
                 BorderThickness = new Thickness(0),
                 Content = new global::Avalonia.Controls.Shapes.Path
                 {
-                    Data = Geometry.Parse(HotkeyClearPathData),
+                    Data = Geometry.Parse(CrossIconPathData),
                     Width = 13,
                     Height = 13,
                     Stretch = Stretch.Uniform,

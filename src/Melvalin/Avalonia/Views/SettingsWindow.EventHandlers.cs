@@ -14,7 +14,7 @@ namespace Melvalin.Avalonia.Views;
 
 public partial class SettingsWindow : ProtectedWindow
 {
-    private sealed partial class lz
+    private sealed partial class HotkeyTextBoxHandlers
     {
         internal void HotkeyTextBox_OnKeyDown(object? sender, KeyEventArgs e)
         {
@@ -25,8 +25,8 @@ public partial class SettingsWindow : ProtectedWindow
                 action.Gesture = string.Empty;
                 action.MouseGesture = string.Empty;
                 UiSafe.Do(gestureText, () => gestureText.Text = string.Empty);
-                cjs.SyncHotkeyTextBoxes(action, gestureText);
-                cjs.NotifyHotkeysChanged(actions);
+                settingsWindow.SyncHotkeyTextBoxes(action, gestureText);
+                settingsWindow.NotifyHotkeysChanged(actions);
                 e.Handled = true;
                 return;
             }
@@ -40,7 +40,7 @@ public partial class SettingsWindow : ProtectedWindow
             // current binding, so no two actions share a shortcut.
             if (TryFindDuplicateHotkey(actions, action, gesture, out var duplicate))
             {
-                cjs.ShowHotkeyDuplicateMessage(gesture, duplicate!);
+                settingsWindow.ShowHotkeyDuplicateMessage(gesture, duplicate!);
                 RestoreHotkeyTextBox(gestureText, action);
                 e.Handled = true;
                 return;
@@ -50,8 +50,8 @@ public partial class SettingsWindow : ProtectedWindow
             action.Gesture = gesture;
             action.MouseGesture = string.Empty;
             UiSafe.Do(gestureText, () => gestureText.Text = gesture);
-            cjs.SyncHotkeyTextBoxes(action, gestureText);
-            cjs.NotifyHotkeysChanged(actions);
+            settingsWindow.SyncHotkeyTextBoxes(action, gestureText);
+            settingsWindow.NotifyHotkeysChanged(actions);
             e.Handled = true;
         }
 
@@ -65,7 +65,7 @@ public partial class SettingsWindow : ProtectedWindow
 
             if (TryFindDuplicateHotkey(actions, action, gesture, out var duplicate))
             {
-                cjs.ShowHotkeyDuplicateMessage(gesture, duplicate!);
+                settingsWindow.ShowHotkeyDuplicateMessage(gesture, duplicate!);
                 RestoreHotkeyTextBox(gestureText, action);
                 e.Handled = true;
                 return;
@@ -74,8 +74,8 @@ public partial class SettingsWindow : ProtectedWindow
             action.Gesture = string.Empty;
             action.MouseGesture = gesture;
             UiSafe.Do(gestureText, () => gestureText.Text = gesture);
-            cjs.SyncHotkeyTextBoxes(action, gestureText);
-            cjs.NotifyHotkeysChanged(actions);
+            settingsWindow.SyncHotkeyTextBoxes(action, gestureText);
+            settingsWindow.NotifyHotkeysChanged(actions);
             e.Handled = true;
         }
 
@@ -88,8 +88,8 @@ public partial class SettingsWindow : ProtectedWindow
                 action.Gesture = string.Empty;
                 action.MouseGesture = string.Empty;
                 UiSafe.Do(gestureText, () => gestureText.Text = string.Empty);
-                cjs.SyncHotkeyTextBoxes(action, gestureText);
-                cjs.NotifyHotkeysChanged(actions);
+                settingsWindow.SyncHotkeyTextBoxes(action, gestureText);
+                settingsWindow.NotifyHotkeysChanged(actions);
                 return;
             }
 
@@ -103,7 +103,7 @@ public partial class SettingsWindow : ProtectedWindow
 
             if (TryFindDuplicateHotkey(actions, action, value, out var duplicate))
             {
-                cjs.ShowHotkeyDuplicateMessage(value, duplicate!);
+                settingsWindow.ShowHotkeyDuplicateMessage(value, duplicate!);
                 RestoreHotkeyTextBox(gestureText, action);
                 return;
             }
@@ -113,8 +113,8 @@ public partial class SettingsWindow : ProtectedWindow
             action.Gesture = value;
             if (!string.IsNullOrWhiteSpace(value))
                 action.MouseGesture = string.Empty;
-            cjs.SyncHotkeyTextBoxes(action, gestureText);
-            cjs.NotifyHotkeysChanged(actions);
+            settingsWindow.SyncHotkeyTextBoxes(action, gestureText);
+            settingsWindow.NotifyHotkeysChanged(actions);
         }
     }
 
@@ -227,7 +227,7 @@ public partial class SettingsWindow : ProtectedWindow
                 {
                     Content = new global::Avalonia.Controls.Shapes.Path
                     {
-                        Data = Geometry.Parse(HotkeyClearPathData),
+                        Data = Geometry.Parse(CrossIconPathData),
                         Classes = { "header-path-icon" }
                     },
                     Width = 20,
@@ -291,7 +291,7 @@ public partial class SettingsWindow : ProtectedWindow
         }
     }
 
-    private sealed partial class my
+    private sealed partial class TemplateEditorState
     {
         public ComboBox combo = null!;
         public CheckBox useBox = null!;

@@ -447,7 +447,7 @@ public partial class SettingsWindow : ProtectedWindow
             Padding = new Thickness(0),
             Content = new Path
             {
-                Data = Geometry.Parse(HotkeyClearPathData),
+                Data = Geometry.Parse(CrossIconPathData),
                 Width = 11,
                 Height = 11,
                 Stretch = Stretch.Uniform,

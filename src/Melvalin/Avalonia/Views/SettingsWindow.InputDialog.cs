@@ -53,7 +53,7 @@ namespace Melvalin.Avalonia.Views
                 BorderThickness = new Thickness(0),
                 Content = new Path
                 {
-                    Data = Geometry.Parse(HotkeyClearPathData),
+                    Data = Geometry.Parse(CrossIconPathData),
                     Width = 13,
                     Height = 13,
                     Stretch = Stretch.Uniform,

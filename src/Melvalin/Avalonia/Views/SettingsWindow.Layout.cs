@@ -291,7 +291,7 @@ public partial class SettingsWindow : ProtectedWindow
         closePath.IsHitTestVisible = false;
         // Parsing happens while the window is constructed. Invalid path markup in this string
         // throws here, before the window can be shown.
-        closePath.Data = Geometry.Parse(HotkeyClearPathData);
+        closePath.Data = Geometry.Parse(CrossIconPathData);
         closePath.EndInit();
         closeButton.EndInit();
         headerBar.EndInit();

@@ -28,7 +28,7 @@ public partial class SettingsWindow
     private const string DefaultFontFamilyName = ApplicationFontFamilySettings.DefaultFontFamilyName;
     private const string AlwaysUseVirtualCursorForRegionShotKey = "AlwaysUseVirtualCursorForRegionShot";
 
-    private const string HotkeyClearPathData = "M2,0 L8,6 L14,0 L16,2 L10,8 L16,14 L14,16 L8,10 L2,16 L0,14 L6,8 L0,2 Z";
+    private const string CrossIconPathData = "M2,0 L8,6 L14,0 L16,2 L10,8 L16,14 L14,16 L8,10 L2,16 L0,14 L6,8 L0,2 Z";
     private const string ChevronRightPathData = "M5,1 L12,8 L5,15 L3,13 L8,8 L3,3 Z";
     private const string ChevronDownPathData = "M1,5 L8,12 L15,5 L13,3 L8,8 L3,3 Z";
     private const string TemplateAddPathData = "M7,1 H9 V7 H15 V9 H9 V15 H7 V9 H1 V7 H7 Z";
@@ -176,15 +176,15 @@ public partial class SettingsWindow
     private string? _stealthIconPath;
     private Bitmap? _stealthIconPreviewBitmap;
 
-    private sealed partial class lz
+    private sealed partial class HotkeyTextBoxHandlers
     {
         public HotkeyActionConfig action = null!;
         public TextBox gestureText = null!;
         public IReadOnlyList<HotkeyActionConfig> actions = null!;
-        public SettingsWindow cjs = null!;
+        public SettingsWindow settingsWindow = null!;
     }
 
-    private sealed partial class my
+    private sealed partial class TemplateEditorState
     {
         public Button editButton = null!;
         public Button deleteButton = null!;

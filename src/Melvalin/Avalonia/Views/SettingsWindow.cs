@@ -43,7 +43,7 @@ public partial class SettingsWindow : ProtectedWindow
         var deleteButton = new Button {Width = 28, Height = 24, Padding = new Thickness(0)};
         var clearIcon = new Path
         {
-            Data = Geometry.Parse(HotkeyClearPathData), Width = 11, Height = 11, Stretch = Stretch.Uniform,
+            Data = Geometry.Parse(CrossIconPathData), Width = 11, Height = 11, Stretch = Stretch.Uniform,
             Classes = {"header-path-icon"},
             Fill = ApplicationThemeService.CreateBrush(
                 ApplicationThemeService.GetPalette(_config.GetString("Theme", "Light")).Foreground, "#000000"),
