@@ -339,7 +339,7 @@ public partial class App : Application
 		try
 		{
 			var updateService = new Services.UpdateService();
-			var currentVersion = "1.0.1";
+			var currentVersion = Const.VERSION;
 			var lastIgnoredVersion = Services.ConfigManager.GetCached()?.LastIgnoredVersion;
 			var updateInfo = await updateService.CheckForUpdatesAsync(currentVersion, lastIgnoredVersion);
 

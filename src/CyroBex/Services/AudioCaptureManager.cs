@@ -25,7 +25,7 @@ public class AudioCaptureManager : IDisposable
     public AudioCaptureManager(AppConfiguration config)
     {
         // 16000 samples × 2 bytes × 1 channel = 32000 bytes per second of audio.
-        _waveFormat = new WaveFormat(16000, 16, 1); // 16kHz, 1 channel, 16-bit PCM
+        _waveFormat = new WaveFormat(AudioConst.SampleRate, AudioConst.BitsPerSample, AudioConst.Channels); // 16kHz, 1 channel, 16-bit PCM
         _deviceEnumerator = new MMDeviceEnumerator();
         
         _audioSource = config.AudioSourceType;

@@ -23,7 +23,7 @@ namespace CyroBex.Services
 		/// messages keep their slot in both lists so indices stay stable.
 		/// </summary>
 		private readonly List<Border> _visual = new();
-		private double _fontSize = 14;
+		private double _fontSize = Const.DefaultChatFontSize;
 
 		public PanelChatService(StackPanel panel)
 		{

@@ -30,8 +30,8 @@ namespace CyroBex.ViewModels
     public class MainWindowViewModel : ViewModelBase
     {
         private string _greeting = "Добро пожаловать в VelbeDex!";
-        private double _windowOpacity = 1.0;
-        private double _chatFontSize = 14.0;
+        private double _windowOpacity = Const.DefaultWindowOpacity;
+        private double _chatFontSize = Const.DefaultChatFontSize;
         private string _selectedTheme = "light"; // Тема: 'dark', 'light'
 
         public ObservableCollection<string> Themes { get; } = new()
@@ -636,7 +636,7 @@ namespace CyroBex.ViewModels
                 Logger.Info($"Восстановлена тема: {theme}");
 
                 // Размер шрифта чата
-                var fontSize = config?.ChatFontSize ?? 14.0;
+                var fontSize = config?.ChatFontSize ?? Const.DefaultChatFontSize;
                 ChatFontSize = fontSize;
                 Logger.Info($"Восстановлен размер шрифта чата: {fontSize}");
             });
