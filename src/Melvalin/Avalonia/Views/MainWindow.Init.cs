@@ -598,7 +598,7 @@ namespace Melvalin.Avalonia.Views
             // below QuestionInputMinControlHeight, rounded up.
             return Math.Ceiling(Math.Max(
                 QuestionInputMinControlHeight,
-                CalculateQuestionInputLineHeight(fontSize) + 8 + 2));
+                CalculateQuestionInputLineHeight(fontSize) + QuestionInputVerticalPadding + QuestionInputBorderHeight));
         }
 
         private static double CalculateQuestionInputLineHeight(int fontSize)

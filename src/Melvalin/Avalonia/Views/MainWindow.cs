@@ -108,9 +108,8 @@ namespace Melvalin.Avalonia.Views
             var popupTop = comboRectForPopup.Bottom;
             // The 2 px on each side widens the accepted area a little beyond the combo box's
             // width.
-            var popupHorizontalMargin = 2.0;
-            var popupLeft = comboRectForPopup.Left - popupHorizontalMargin;
-            var popupRight = comboRectForPopup.Right + popupHorizontalMargin;
+            var popupLeft = comboRectForPopup.Left - TemplateComboBoxPopupHitPadding;
+            var popupRight = comboRectForPopup.Right + TemplateComboBoxPopupHitPadding;
             // A negative offset means the click landed above the popup's assumed top edge, so it
             // cannot be a row.
             var clickOffsetFromPopupTop = windowPoint.Y - popupTop;

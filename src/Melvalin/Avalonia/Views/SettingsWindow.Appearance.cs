@@ -59,7 +59,7 @@ public partial class SettingsWindow : ProtectedWindow
         StackPanel fontSizePanel = Vertical(0);
         // The upper bound comes from "MaxFontSize" (26 when absent), so the slider range follows
         // that config value rather than a fixed maximum.
-        AddSlider(fontSizePanel, "FontSize", "Размер шрифта чата:", 16, 8, _config.GetInt("MaxFontSize", 26), 1, false, true, true, HotkeyGestureTextBoxWidth, 210, 44, 8, 0, true);
+        AddSlider(fontSizePanel, "FontSize", "Размер шрифта чата:", MainVisualSettingsStore.DefaultFontSize, MainVisualSettingsStore.MinFontSize, _config.GetInt("MaxFontSize", 26), 1, false, true, true, HotkeyGestureTextBoxWidth, 210, 44, 8, 0, true);
         sliders.Children.Add(opacityPanel);
         sliders.Children.Add(fontSizePanel);
         content.Children.Add(sliders);

@@ -11,7 +11,7 @@ namespace Melvalin.Avalonia.Views;
 
 public partial class SettingsWindow
 {
-    private TextBox CreateHotkeyTextBox(HotkeyActionConfig action, IReadOnlyList<HotkeyActionConfig> actions, double width = 180, double height = 24, bool showWatermark = true)
+    private TextBox CreateHotkeyTextBox(HotkeyActionConfig action, IReadOnlyList<HotkeyActionConfig> actions, double width = HotkeyGestureTextBoxWidth, double height = 24, bool showWatermark = true)
     {
         var gestureText = new TextBox { Text = GetHotkeyText(action), Width = width, Height = height, TextAlignment = global::Avalonia.Media.TextAlignment.Center };
         if (showWatermark)

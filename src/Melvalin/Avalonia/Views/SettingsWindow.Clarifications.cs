@@ -12,6 +12,7 @@ using Avalonia.Media;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using AvaloniaEdit;
+using Melvalin.Avalonia.Models;
 using Melvalin.Avalonia.Services;
 
 namespace Melvalin.Avalonia.Views;
@@ -54,9 +55,9 @@ public partial class SettingsWindow : ProtectedWindow
             TextWrapping = TextWrapping.Wrap
         };
 
-        var titleTextBox = new TextBox { Width = 130, MaxLength = 15, HorizontalAlignment = HorizontalAlignment.Left };
+        var titleTextBox = new TextBox { Width = 130, MaxLength = AnswerClarificationModel.MaxTitleLength, HorizontalAlignment = HorizontalAlignment.Left };
         UiSafe.Do(titleTextBox, () => titleTextBox.Watermark = T("Название"));
-        var promptTextBox = new TextBox { Width = 240, MaxLength = 100, Margin = new Thickness(8, 0, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
+        var promptTextBox = new TextBox { Width = 240, MaxLength = AnswerClarificationModel.MaxPromptTextLength, Margin = new Thickness(8, 0, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
         UiSafe.Do(promptTextBox, () => promptTextBox.Watermark = T("Текст запроса"));
         // The draft action is never put in hotkeyActions. It only holds the gesture typed for the
         // next clarification, so the duplicate check compares it against the real actions without
@@ -121,7 +122,7 @@ public partial class SettingsWindow : ProtectedWindow
             // The title is trimmed before checking. "  ab  " has length 2 and is rejected even
             // though the box holds 6 characters.
             string title = (titleTextBox.Text ?? string.Empty).Trim();
-            if (title.Length is < 3 or > 15)
+            if (title.Length is < AnswerClarificationModel.MinTitleLength or > AnswerClarificationModel.MaxTitleLength)
             {
                 ShowClarificationStatus(statusText, T("Название должно быть от 3 до 15 символов"), true);
                 return;
@@ -129,7 +130,7 @@ public partial class SettingsWindow : ProtectedWindow
 
             string prompt = (promptTextBox.Text ?? string.Empty).Trim();
             // After trimming, a prompt of only spaces is empty and is rejected.
-            if (string.IsNullOrWhiteSpace(prompt) || prompt.Length > 100)
+            if (string.IsNullOrWhiteSpace(prompt) || prompt.Length > AnswerClarificationModel.MaxPromptTextLength)
             {
                 ShowClarificationStatus(statusText, T("Текст запроса должен быть от 1 до 100 символов"), true);
                 return;
