@@ -679,16 +679,16 @@ public partial class MainWindow
                     ApplyMouseCursorProtection(!_mouseCursorProtectionEnabled);
                     break;
                 case "MoveWindowLeft":
-                    Position += new PixelPoint(-(int)HotkeyWindowStep, 0);
+                    Position += new PixelPoint(-HotkeyWindowStep, 0);
                     break;
                 case "MoveWindowRight":
-                    Position += new PixelPoint((int)HotkeyWindowStep, 0);
+                    Position += new PixelPoint(HotkeyWindowStep, 0);
                     break;
                 case "MoveWindowUp":
-                    Position += new PixelPoint(0, -(int)HotkeyWindowStep);
+                    Position += new PixelPoint(0, -HotkeyWindowStep);
                     break;
                 case "MoveWindowDown":
-                    Position += new PixelPoint(0, (int)HotkeyWindowStep);
+                    Position += new PixelPoint(0, HotkeyWindowStep);
                     break;
                 default:
                     if (actionId.StartsWith(AnswerClarificationHotkeyActions.ActionIdPrefix, StringComparison.OrdinalIgnoreCase))

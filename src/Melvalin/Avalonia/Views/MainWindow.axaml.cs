@@ -159,7 +159,7 @@ public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionO
     private int? _questionInputSelectionAnchor;
     private int _externalPageWindowPositionSaveSuspendCount;
 
-    private const double HotkeyWindowStep = 50;
+    private const int HotkeyWindowStep = 50;
     private const double HotkeyMinWindowSize = 100;
     /// <summary>
     /// A window moved to this coordinate is parked far outside any normal screen area while cursor
