@@ -51,7 +51,7 @@ public class AvaloniaEditChatService : IChatService
         var index = AddHistoryEntry(text, role, isFinal: false);
         var msg = _history[index];
 
-        var line = FormatLine(msg).Replace("\r", " ").Replace("\n", " ");
+        var line = FormatLine(msg);
 
         UiSafe.DoAsync(() =>
         {
@@ -189,7 +189,7 @@ public class AvaloniaEditChatService : IChatService
                 var line = document.GetLineByNumber(lineNumber);
                 // TotalLength includes the line break, and one "\n" is put back, so the line count
                 // and the stored line numbers of other messages stay the same.
-                document.Replace(line.Offset, line.TotalLength, newLine.Replace("\r", " ").Replace("\n", " ") + "\n");
+                document.Replace(line.Offset, line.TotalLength, newLine + "\n");
                 _editor.CaretOffset = document.TextLength;
             }
         });
@@ -287,10 +287,11 @@ public class AvaloniaEditChatService : IChatService
 
     private static string FormatLine(ChatMessage msg)
     {
+        // A message is one document line, so its line breaks are shown as spaces.
+        var text = msg.Text.Replace("\r", " ").Replace("\n", " ");
         if (msg.Role == ChatRole.System || msg.Role == ChatRole.SystemError)
         {
             // Системные сообщения отображаются без timestamp
-            var text = msg.Text;
             // Centres the text in an assumed width of about 50 characters. A 20-character text
             // gets 25 - 10 = 15 spaces, and text of 50 or more characters gets none.
             var padding = Math.Max(0, 25 - (text.Length / 2)); // Центрирование для системных сообщений
@@ -300,7 +301,7 @@ public class AvaloniaEditChatService : IChatService
         // Timestamps are shown to the second with no date.
         var ts = msg.Timestamp.ToString("HH:mm:ss");
         var role = msg.Role == ChatRole.AI ? "[AI] " : string.Empty;
-        return $"[{ts}] {role}{msg.Text}";
+        return $"[{ts}] {role}{text}";
     }
 
     private static Avalonia.Media.SolidColorBrush GetSystemMessageBrush()
