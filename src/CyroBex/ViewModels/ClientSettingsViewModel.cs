@@ -761,6 +761,7 @@ public partial class ClientSettingsViewModel : ObservableObject
         // constructor.
         EditSelectedPromptCommand.NotifyCanExecuteChanged();
         DeleteSelectedPromptCommand.NotifyCanExecuteChanged();
+        OnPropertyChanged(nameof(IsPromptAreaVisible));
         OnPropertyChanged(nameof(IsPromptReadOnlyVisible));
         if (!_isInitializing && value != null)
         {
